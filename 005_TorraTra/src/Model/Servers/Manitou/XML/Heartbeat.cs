@@ -1,0 +1,36 @@
+/*
+ * Serializes a heartbeat message that has no fields of its own to XML bytes, carrying only the
+ * default namespace declared by Message.
+ */
+using System.Xml;
+using System.Xml.Serialization;
+using System.IO;
+
+namespace TorraTra.Model.Servers.Manitou.XML
+{
+    [XmlRoot("Heartbeat")]
+    public class Heartbeat:Message
+    {
+        public Heartbeat():base()
+        {
+
+        }
+
+        public override byte[] serialize()
+        {
+            var x = new XmlSerializer(GetType());
+            using (var stream = new MemoryStream())
+            {
+                // Uses the standard XmlTextWriter rather than the full-end-tag writer from
+                // Message. A null encoding means UTF-8 output with no encoding attribute in the
+                // declaration.
+                using (var xtw = new XmlTextWriter(stream, null))
+                {
+                    x.Serialize(xtw, this, Namespaces);
+                    return stream.ToArray();
+                }
+            }
+        }
+
+    }
+}

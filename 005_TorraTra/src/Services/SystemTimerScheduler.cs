@@ -1,0 +1,29 @@
+/*
+ * Implements IGatewayScheduler with System.Threading.Timer, whose callback runs on a thread-pool
+ * thread. Disposing the returned handle stops the timer.
+ */
+using System;
+using System.Threading;
+using TorraTra.Services.Abstractions;
+
+namespace TorraTra.Services;
+
+/// <summary>
+/// Default BCL-backed scheduler.
+/// </summary>
+public sealed class SystemTimerScheduler : IGatewayScheduler
+{
+    public ITimerHandle Schedule(Action callback, TimeSpan dueTime, TimeSpan period)
+    {
+        // A null callback makes each tick do nothing.
+        var t = new Timer(_ => callback?.Invoke(), null, dueTime, period);
+        return new TimerHandle(t);
+    }
+
+    private sealed class TimerHandle : ITimerHandle
+    {
+        private readonly Timer timer;
+        public TimerHandle(Timer timer) => this.timer = timer;
+        public void Dispose() => timer?.Dispose();
+    }
+}
