@@ -29,7 +29,7 @@ public sealed class DeviceVendor
     public static readonly DeviceVendor FENDATOR = 
         new DeviceVendor(0, BRAVANIA.Global.HIKVISION_STRING, DeviceVendorEnum.FENDATOR);
     public static readonly DeviceVendor XSECURITY =
-        new DeviceVendor(1, BRAVANIA.Global.DAHUA_STRING, DeviceVendorEnum.DAHUA);
+        new DeviceVendor(1, BRAVANIA.Global.DAHUA_STRING, DeviceVendorEnum.XSECURITY);
     public static readonly DeviceVendor EZVIZ =
         new DeviceVendor(2, BRAVANIA.Global.EZVIZ_STRING, DeviceVendorEnum.EZVIZ);
     public static readonly DeviceVendor UNIVIEW =
@@ -39,7 +39,7 @@ public sealed class DeviceVendor
     /// they hash alike; only VendorEnum tells them apart.
     /// </summary>
     public static readonly DeviceVendor T_SASM =
-        new DeviceVendor(5, BRAVANIA.Global.SAFIRESMART_STRING, DeviceVendorEnum.SAFIRESMART);
+        new DeviceVendor(5, BRAVANIA.Global.SAFIRESMART_STRING, DeviceVendorEnum.T_SASM);
     public static readonly DeviceVendor HIKVISION =
         new DeviceVendor(5, BRAVANIA.Global.SAFIRESMART_STRING, DeviceVendorEnum.HIKVISION);
 

@@ -82,7 +82,7 @@ namespace TorraTra.Services
                         // A vendor of None leaves DeviceVendor null, but Vendor still gets the
                         // vendor's string form; with a null vendor both keep the values the
                         // constructor gave them.
-                        newDevice.DeviceVendor = vendor.VendorEnum == DeviceVendorEnum.None ? null : vendor;
+                        newDevice.DeviceVendor = vendor.VendorEnum == DeviceVendorEnum.UNKNOWN ? null : vendor;
                         newDevice.Vendor = vendor.ToString();
                     }
 

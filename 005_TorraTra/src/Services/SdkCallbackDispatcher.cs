@@ -283,7 +283,7 @@ namespace TorraTra.Services
 
                 var deviceLibIdFromCallback = DevicesIdsStore.FendatorSmart.ContainsKey(lUserID) ? DevicesIdsStore.FendatorSmart[lUserID] : null;
                 var deviceFromCallback = Devs
-                .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.FENDATOR_SMART)
+                .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.T_SASM)
                 .Where(x => x?.deviceLibService?.Device is FendatorSmartDevice device && ((DeviceLib.DeviceX32)device).LoginId == lUserID)
                 .FirstOrDefault()?
                 .deviceLibService?.Device;
@@ -297,7 +297,7 @@ namespace TorraTra.Services
                 if (deviceFromCallback == null)
                 {
                     deviceFromCallback = Devs
-                    .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.FENDATOR_SMART)
+                    .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.T_SASM)
                     .Where(x => x.deviceLibService?.Device?.IsOnline == true)
                     .FirstOrDefault()?
                     .deviceLibService?.Device;

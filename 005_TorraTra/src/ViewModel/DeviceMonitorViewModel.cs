@@ -956,9 +956,9 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         if (vendorEnumNull == null && !string.IsNullOrEmpty(selectedDevice.Vendor))
         {
             if (selectedDevice.Vendor == Global.UNIVIEW_STRING)
-                vendorEnumNull = DeviceVendorEnum.Uniview;
+                vendorEnumNull = DeviceVendorEnum.UNIVIEW;
             else if (selectedDevice.Vendor == Global.SAFIRESMART_STRING)
-                vendorEnumNull = DeviceVendorEnum.FendatorInternational;
+                vendorEnumNull = DeviceVendorEnum.FENDATOR;
         }
 
         // A failed or declined probe returns before EndEdit, so the device stays in edit mode with
@@ -1129,12 +1129,12 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         // No probe is made unless the vendor is Uniview and the username contains '@'. A Hikvision
         // device or a Uniview user "admin" returns true at once; a Uniview user "ops@site" is
         // probed.
-        if (vendorEnum != DeviceVendorEnum.Uniview || string.IsNullOrEmpty(username) || !username.Contains('@'))
+        if (vendorEnum != DeviceVendorEnum.UNIVIEW || string.IsNullOrEmpty(username) || !username.Contains('@'))
             return true;
 
         // After the guard above, vendorEnum is Uniview, so this flag is true for the rest of the
         // method.
-        bool isUniviewCloudAccount = vendorEnum == DeviceVendorEnum.Uniview;
+        bool isUniviewCloudAccount = vendorEnum == DeviceVendorEnum.UNIVIEW;
 
         // The defaults describe a failure. If CreateDevice returns null, they stay as they are:
         // connectOk is false, the status is Unreachable and the serial is empty, which leads to
@@ -1201,7 +1201,7 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
             // Excepción/Advertencia: Dispositivo de Nube Univiews (T-Nube) encontrado y serial extraído, pero entorno offline
             if (status == BRAVANIA.DeviceLib.DeviceDataStructure.DeviceStatus.Unreachable &&
                 !string.IsNullOrEmpty(cloudSerial) &&
-                vendorEnum == DeviceVendorEnum.Uniview &&
+                vendorEnum == DeviceVendorEnum.UNIVIEW &&
                 isUniviewCloudAccount)
             {
                 return dialogService.ConfirmAddOfflineUniviewCloudDevice();

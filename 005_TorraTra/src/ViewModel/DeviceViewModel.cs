@@ -2925,7 +2925,7 @@ namespace TorraTra.ViewModel
                             }
                             else
                             {
-                                deviceLibService = ResolveDeviceManager().CreateDevice(IPAddr, Port, Username, Password, RTSPPort, DeviceID, DeviceVendor?.VendorEnum ?? DeviceVendorEnum.Unknown);
+                                deviceLibService = ResolveDeviceManager().CreateDevice(IPAddr, Port, Username, Password, RTSPPort, DeviceID, DeviceVendor?.VendorEnum ?? DeviceVendorEnum.UNKNOWN);
                             }
                         }
                         else // Reinitializing device

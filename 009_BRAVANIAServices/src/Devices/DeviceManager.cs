@@ -84,13 +84,13 @@ public class DeviceManager : IDeviceManager, IDisposable
         return int.TryParse(Global.GetGlobalConfig(key), out int value) && value > 0
             ? value : fallback;
     }
-    public IDeviceLibServiceBase CreateDevice(string address, int port, string user, string password, int rtspPort, string deviceID, DeviceVendorEnum vendor = DeviceVendorEnum.Unknown)
+    public IDeviceLibServiceBase CreateDevice(string address, int port, string user, string password, int rtspPort, string deviceID, DeviceVendorEnum vendor = DeviceVendorEnum.UNKNOWN)
     {
         IDeviceLibServiceBase forced = new DeviceLibServiceUnknown(new UnknownDevice(address, port, user, password, rtspPort));
         HashSet<Task<IDeviceLibServiceBase>> brandTasks = new HashSet<Task<IDeviceLibServiceBase>>();
         IDeviceLibServiceBase firstAttempt = default;
 
-        if (vendor == DeviceVendorEnum.Unknown || vendor == DeviceVendorEnum.Uniview)
+        if (vendor == DeviceVendorEnum.UNKNOWN || vendor == DeviceVendorEnum.UNIVIEW)
         {
             if (AllowedBrands[Global.UNIVIEW_STRING])
             {
@@ -106,7 +106,7 @@ public class DeviceManager : IDeviceManager, IDisposable
             }
         }
 
-        if (vendor == DeviceVendorEnum.Unknown || vendor == DeviceVendorEnum.Hikvision || vendor == DeviceVendorEnum.Fendator)
+        if (vendor == DeviceVendorEnum.UNKNOWN || vendor == DeviceVendorEnum.HIKVISION || vendor == DeviceVendorEnum.FENDATOR)
         {
             if (AllowedBrands.ContainsKey(Global.HIKVISION_STRING) && AllowedBrands[Global.HIKVISION_STRING])
             {
@@ -121,7 +121,7 @@ public class DeviceManager : IDeviceManager, IDisposable
             }
         }
 
-        if (vendor == DeviceVendorEnum.Unknown || vendor == DeviceVendorEnum.FendatorSmart)
+        if (vendor == DeviceVendorEnum.UNKNOWN || vendor == DeviceVendorEnum.T_SASM)
         {
             if (AllowedBrands[Global.SAFIRESMART_STRING])
             {

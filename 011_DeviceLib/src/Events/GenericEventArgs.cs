@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using BRAVANIA;
-using BRAVANIA.Common.DataStructure;
 using BRAVANIA.Common.Utils;
 
 namespace DeviceLib.Events {
