@@ -112,6 +112,10 @@ namespace BRAVANIA.Common.Database
         public int? RTSPPort { get; set; }
         [Column("SecretKey")]
         public string SecretKey { get; set; }
+        [Column("SerialNumber")]
+        public string SerialNumber { get; set; }
+        [Column("IsP2P")]
+        public int? IsP2P { get; set; }
 
         public virtual ICollection<RelDevicesSubscription> RelDevicesSubscriptions { get; set; }
         public virtual ICollection<EFRelAlarmInVideo> RelAlarmInVideos { get; set; }

@@ -8,6 +8,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using SQLitePCL;
+using SQLite3Provider_e_sqlcipher = SQLitePCL.SQLite3Provider_sqlite3mc;
 
 namespace BRAVANIA.Common.Database
 {

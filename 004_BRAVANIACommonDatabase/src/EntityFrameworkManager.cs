@@ -27,7 +27,7 @@ namespace BRAVANIA.Common.Database
     /// Gestor principal de Entity Framework Core para la aplicación BRAVANIA
     /// Proporciona una interfaz moderna y fuertemente tipada para las operaciones de base de datos
     /// </summary>
-    public static class EntityFrameworkManager
+    public class EntityFrameworkManager
     {
         private static readonly object sqliteInitLock = new object();
         private static bool sqliteInitialized = false;
@@ -819,12 +819,12 @@ namespace BRAVANIA.Common.Database
             return context.LicenseQuota
                 .Where(q => q.IDLicense == licenseId)
                 .AsNoTracking()
+                .AsEnumerable()
                 .Select(q => new Dictionary<string, string>
                 {
                     ["Key"] = q.QuotaKey ?? string.Empty,
                     ["Value"] = q.QuotaValue ?? string.Empty
                 })
-                .AsEnumerable()
                 .ToList();
         }
 
