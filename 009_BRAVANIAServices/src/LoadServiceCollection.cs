@@ -3,7 +3,6 @@
  * consumer that resolves one of these interfaces from the container shares a single instance.
  */
 using Microsoft.Extensions.DependencyInjection;
-using BRAVANIA.Common.ServiceContracts;
 using BRAVANIA.Services.Application;
 using BRAVANIA.Services.Devices;
 using BRAVANIA.Services.Files;

@@ -54,7 +54,8 @@ namespace BRAVANIA.Services.Logger
                     return true;
                 }
 
-                s3Client = new AmazonS3Client(model.AwsAccessKey, model.AwsSecretKey, RegionEndpoint.GetBySystemName(model.AwsRegion));
+                // S3_Stand_In "1" (the shipped setting) keeps the uploads in memory, off any real endpoint.
+                s3Client = Global.GetGlobalConfig("S3_Stand_In") == "1" ? new Stubs.S3.InMemoryAmazonS3() : new AmazonS3Client(model.AwsAccessKey, model.AwsSecretKey, RegionEndpoint.GetBySystemName(model.AwsRegion));
                 transferUtility = new TransferUtility(s3Client);
 
                 foreach (var logPath in currentFiles)
