@@ -41,7 +41,7 @@ namespace BRAVANIA.Common.Database
                 if (context.Database.EnsureCreated())
                 {
                     foreach (var name in new[] { "ConnectionStatus", "AlarmIn", "HDDEvent", "VideoLoss", "VideoMasking", "MotionDetection", "LineCrossing", "EnterRegion", "Intrusion", "ExitRegion" })
-                        context.Subscriptions.Add(new EFSubscriptionModel { SubscriptionName = name });
+                        context.Subscriptions.Add(new EFSubscriptionModel { SubscriptionName = name, Description = name });
                     context.SaveChanges();
                 }
             }

@@ -1,0 +1,96 @@
+using BRAVANIA;
+using BRAVANIA.Common.Database;
+using Xunit;
+
+namespace TorraTra.Tests.Database
+{
+    [Collection("Global")]
+    public class DatabaseTests
+    {
+        class Matrix { public List<object> Items { get; set; } = new() { new { AlarmInName = "Door" } }; }
+        class Dev
+        {
+            public int IDDevice { get; set; }
+            public string FriendlyName { get; set; }
+            public string DeviceID { get; set; }
+            public string IPAddr { get; set; } = "127.0.0.1";
+            public int Port { get; set; } = 8000;
+            public string Username { get; set; } = "admin";
+            public string Password { get; set; } = "pw";
+            public string Vendor { get; set; } = "Uniview";
+            public bool SubscribeToAlarmIn { get; set; } = true;
+            public bool SubscribeToVideoLoss { get; set; }
+            public bool IsDisconnected { get; set; }
+            public Matrix VideoMatrix { get; set; } = new();
+        }
+
+        static string NewDb()
+        {
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
+            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            DatabaseManager.InitDB();
+            return DatabaseManager.DATABASE_FILE;
+        }
+
+        [Fact]
+        public void FreshDatabaseIsEncryptedAndKeepsDevicesLicenceAndServer()
+        {
+            var file = NewDb();
+            Assert.NotEqual("SQLite format 3", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 15));
+
+            var a = new Dev { FriendlyName = "A", DeviceID = "1" };
+            var b = new Dev { FriendlyName = "B", DeviceID = "2" };
+            DatabaseManager.SaveDeviceComplete(a);
+            DatabaseManager.SaveDeviceComplete(b);
+            var rows = DatabaseManager.GetAllDevices();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal("pw", rows[0]["Password"]);
+            Assert.Equal(1, rows[0]["SubscribeToAlarmIn"]);
+            Assert.Equal(0, rows[0]["SubscribeToVideoLoss"]);
+            var matrix = DatabaseManager.GetAlarmInVideoMatrix(a.IDDevice);
+            Assert.Equal("Door", Assert.Single(matrix)["AlarmInName"]);
+
+            DatabaseManager.DeleteDeviceDB(a.IDDevice);
+            Assert.Equal("B", Assert.Single(DatabaseManager.GetAllDevices())["FriendlyName"]);
+
+            DatabaseManager.SaveServerConfig("127.0.0.1", 1111, 7, 0, "T1", 60, "log", "rec", true, 1);
+            var server = DatabaseManager.GetServerConfig();
+            Assert.Equal("127.0.0.1", server["ServerAddress"]);
+            Assert.Equal(1111, server["ServerPort"]);
+
+            DatabaseManager.SaveLicenseInfo("LIC-1", false, 1, "app", "secret", DateTime.Now.AddDays(30), DateTime.Now, DateTime.Now, DateTime.Now.AddDays(60));
+            var licence = DatabaseManager.GetLicenseInfo();
+            Assert.Equal("LIC-1", licence["LicenseNumber"]);
+            Assert.Equal("secret", licence["Secret"]);
+        }
+
+        [Fact]
+        public void WrongKeyCannotOpenTheDatabase()
+        {
+            NewDb();
+            DatabaseManager.SaveDeviceComplete(new Dev { FriendlyName = "A", DeviceID = "1" });
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "other-key");
+            try
+            {
+                Assert.Empty(DatabaseManager.GetAllDevices());
+                Assert.False(EntityFrameworkManager.Initialize());
+                Assert.ThrowsAny<Exception>(() => DatabaseManager.InitDB());
+            }
+            finally { Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key"); }
+        }
+
+        [Fact]
+        public void UserAndDevConfigFilesMerge()
+        {
+            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
+            File.WriteAllText(dev, "{\"Enviroment\": \"DEV\"}");
+            try
+            {
+                Global.LoadGlobalConfigToDictionary();
+                Assert.Equal("DEV", Global.GetGlobalConfig("Enviroment"));
+                Assert.Equal("30", Global.GetGlobalConfig("Backup_Retention_Days"));
+            }
+            finally { File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
+        }
+    }
+}
