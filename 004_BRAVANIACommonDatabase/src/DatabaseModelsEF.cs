@@ -5,6 +5,7 @@
  * key/value quota rows, while the server settings row stands alone. Flags are nullable integers
  * and timestamps are text, so no conversion to bool or DateTime happens at this layer.
  */
+#nullable disable
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
