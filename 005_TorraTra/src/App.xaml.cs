@@ -8,7 +8,6 @@
  * ForceFinishCurrentBRAVANIA.
  */
 using Link.Licensing;
-using Link.Licensing.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using BRAVANIA;
@@ -151,7 +150,7 @@ namespace TorraTra
 
                 // Only a Valid result initialises the view model and starts hosted services, but
                 // MainWindow is shown in either case.
-                if (viewModel.LicensingViewModel.ValidateLicense(showExpirationMessage: false) == LicenseValidationResult.Valid)
+                if (viewModel.LicensingViewModel.ValidateLicense(callbackActivated: false) == LicenseValidationResult.Valid)
                 {
                     viewModel.Init();
                     StartHostedServices();

@@ -4,6 +4,7 @@
  * every question were answered yes.
  */
 using System.Windows;
+using TorraTra.Services.Abstractions;
 using TorraTra.ViewModel;
 
 namespace TorraTra.Services
