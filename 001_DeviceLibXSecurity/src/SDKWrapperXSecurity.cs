@@ -16,7 +16,7 @@ using DeviceLib;
 using DHNetSDK;
 using BRAVANIA;
 using BRAVANIA.DeviceLib;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 
 namespace DeviceLib.XSecurity
 {

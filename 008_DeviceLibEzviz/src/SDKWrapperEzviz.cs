@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using HKNetSDKCS;
 using BRAVANIA;
 using BRAVANIA.Common.Extensions;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 
 using static DeviceLib.Common.EntrustedDeviceServerResponse;
 

@@ -11,7 +11,7 @@ using TorraTra.Helpers;
 using TorraTra.ViewModel;
 using BRAVANIA;
 using BRAVANIA.Common.Database;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 
 namespace TorraTra.Services;

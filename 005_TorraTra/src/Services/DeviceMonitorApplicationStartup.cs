@@ -7,7 +7,7 @@ using TorraTra.ViewModel;
 using BRAVANIA;
 using BRAVANIA.Common.Database;
 using BRAVANIA.Constants;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 
 namespace TorraTra.Services;

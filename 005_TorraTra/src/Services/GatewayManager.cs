@@ -15,7 +15,7 @@ using TorraTra.ViewModel;
 using BRAVANIA;
 using BRAVANIA.Common.Database;
 using BRAVANIA.Common.Extensions;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -32,7 +32,7 @@ using BRAVANIA.Common.Abstractions;
 using BRAVANIA.Common.Extensions;
 using BRAVANIA.Common.Utils;
 using BRAVANIA.Database.Models;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Ezviz.Base;
 using BRAVANIA.Ezviz.Models;
 using BRAVANIA.SqsContracts.DeviceState;

@@ -3,7 +3,7 @@
  * display. The private constructor means the six static fields are the only instances, and Equals
  * and GetHashCode use only Code.
  */
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using TorraTra.Properties;
 using System.Collections.Generic;
 

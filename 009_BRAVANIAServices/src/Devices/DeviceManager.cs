@@ -6,7 +6,7 @@ using DeviceLib.Uniview;
 using System.Net;
 using BRAVANIA.Common.Extensions;
 using BRAVANIA.Common.Utils;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 
 namespace BRAVANIA.Services.Devices;

@@ -11,7 +11,7 @@
 using TorraTra.Db.Tables;
 using BRAVANIA;
 using BRAVANIA.Common;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 using System;
 using System.Collections.Generic;

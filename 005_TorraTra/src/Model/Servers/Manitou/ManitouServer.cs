@@ -25,7 +25,7 @@ using System.Xml.Linq;
 using TimerCallback = System.Threading.TimerCallback;
 using Encoding = System.Text.Encoding;
 
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using System.Runtime.CompilerServices;
 
 namespace TorraTra.Model.Servers.Manitou

@@ -23,7 +23,7 @@ using System.Xml;
 using System.Xml.Linq;
 using BRAVANIA;
 using BRAVANIA.Database;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 using TorraTra.Model.Servers.Helpers;
 using TorraTra.Model.Servers.SBN.XML;

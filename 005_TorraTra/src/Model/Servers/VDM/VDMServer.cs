@@ -19,7 +19,7 @@ using System.Xml.Linq;
 using TorraTra.Model.Servers.VDM.XML;
 using TorraTra.Properties;
 using BRAVANIA;
-using BRAVANIA.DeviceLib.DeviceDataStructure;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 
 namespace TorraTra.Model.Servers.VDM
