@@ -12,6 +12,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using DeviceLib;
 using DHNetSDK;
 using BRAVANIA;
@@ -244,6 +245,63 @@ namespace DeviceLib.XSecurity
             }
 
             return dwReturnFlag;
+        }
+
+        public override bool CheckConnectivity()
+        {
+            // Connect makes no connection, so there is none to check.
+            return false;
+        }
+
+        public override void Reset(string anAddress, int aPort, string anUser, string aPassword, int aRtspPort, string deviceId, bool isManually)
+        {
+            Device.Reset(anAddress, aPort, anUser, aPassword, aRtspPort, deviceId, isManually);
+        }
+
+        public override Task<Tuple<long, string>> DownloadVideoAsync(int aChannel, DateTime aStartTime, DateTime aStopTime, string aFilePath, bool anAddExtension, int aDownloadAsyncWaiting, int aRtspPort, int aPageBit, string alarmUniqueID, string logPrefix, bool aWaitForVideo = false)
+        {
+            // No download is started through this wrapper.
+            return Task.FromResult<Tuple<long, string>>(null);
+        }
+
+        public override int GetDownloadProgress(long aDownloadId, DateTime startTime, DateTime endTime, string logPrefix, string alarmUniqueID = "")
+        {
+            return 0;
+        }
+
+        public override DateTime GetCurrentTimeFromSDK(bool UTC_DST = true)
+        {
+            // The device time is not read through this wrapper.
+            return DateTime.MinValue;
+        }
+
+        public override DateTime GetCurrentTime(bool UTC_DST)
+        {
+            return GetCurrentTimeFromSDK(UTC_DST);
+        }
+
+        public override bool LoginCloudDevice(IntPtr CloudHandle)
+        {
+            return false;
+        }
+
+        public override void LoadCloudToDictionary(string userAccCloud, string passAccCloud)
+        {
+        }
+
+        public override bool SearchDeviceDictionary(string userAccCloud, string address)
+        {
+            return false;
+        }
+
+        public override string GetErrorMessage(int errorCodeInt)
+        {
+            return DHClient.DHGetErrorText(errorCodeInt);
+        }
+
+        public override int NETDEV_GetLastError_Wrap(ref bool restartSDKs, string sender)
+        {
+            return DHClient.DHGetLastError();
         }
     }
 }

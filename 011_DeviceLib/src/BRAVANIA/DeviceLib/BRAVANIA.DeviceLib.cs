@@ -90,7 +90,9 @@ namespace BRAVANIA.DeviceLib
         /// </summary>
         public enum ConnectivityLevel
         {
-            UNKNOWN, ONLINE, OFFLINE, LAST
+            UNKNOWN, ONLINE, OFFLINE, LAST,
+            // Added after LAST so the first four keep the positions 005's ConnectivityLevels matches.
+            Normal
         }
 
         public enum DeviceStatus
