@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA;
 using static HCNetSDK.HCNetSDK;
@@ -228,6 +229,80 @@ namespace DeviceLib.Fendator
 
             return success;
         }
+
+        /// <summary>
+        /// Check connectivity
+        /// </summary>
+        /// <returns></returns>
+        public override bool CheckConnectivity()
+        {
+            // No connectivity check happens here, like Connect.
+            return false;
+        }
+
+        /// <summary>
+        /// Reset device with new credentials
+        /// </summary>
+        public override void Reset(string anAddress, int aPort, string anUser, string aPassword, int aRtspPort, string deviceId, bool isManually)
+        {
+            Device.Reset(anAddress, aPort, anUser, aPassword, aRtspPort, deviceId, isManually);
+        }
+
+        /// <summary>
+        /// Download video; this wrapper has no download, so there is no handle.
+        /// </summary>
+        public override Task<Tuple<long, string>> DownloadVideoAsync(int aChannel, DateTime aStartTime, DateTime aStopTime, string aFilePath, bool anAddExtension, int aDownloadAsyncWaiting, int aRtspPort, int aPageBit, string alarmUniqueID, string logPrefix, bool aWaitForVideo = false)
+        {
+            return Task.FromResult<Tuple<long, string>>(null);
+        }
+
+        /// <summary>
+        /// Download progress; always 0 as nothing is downloaded.
+        /// </summary>
+        public override int GetDownloadProgress(long aDownloadId, DateTime startTime, DateTime endTime, string logPrefix, string alarmUniqueID = "")
+        {
+            return 0;
+        }
+
+        /// <summary>
+        /// Device time is not read here, so MinValue stands for "unknown".
+        /// </summary>
+        public override DateTime GetCurrentTimeFromSDK(bool UTC_DST = true)
+        {
+            return DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// Passes the flag to GetCurrentTimeFromSDK.
+        /// </summary>
+        public override DateTime GetCurrentTime(bool UTC_DST)
+        {
+            return GetCurrentTimeFromSDK(UTC_DST);
+        }
+
+        public override bool LoginCloudDevice(IntPtr CloudHandle)
+        {
+            return false;
+        }
+
+        public override void LoadCloudToDictionary(string userAccCloud, string passAccCloud)
+        {
+        }
+
+        public override bool SearchDeviceDictionary(string userAccCloud, string address)
+        {
+            return false;
+        }
+
+        public override string GetErrorMessage(int errorCodeInt)
+        {
+            return string.Empty;
+        }
+
+        public override int NETDEV_GetLastError_Wrap(ref bool restartSDKs, string sender)
+        {
+            return 0;
+        }
         #endregion
 
         /// <summary>
@@ -242,7 +317,7 @@ namespace DeviceLib.Fendator
             }
 
             // The work state is polled only when both the SDK and the ping channel are up.
-            if (Device.ConnLevel == ConnectivityLevel.SDKAndPingChannel)
+            if (Device.ConnLevel == ConnectivityLevel.ONLINE)
             {
                 int iStructSize = Marshal.SizeOf(typeof(NET_DVR_WORKSTATE_V30));
                 // Unmanaged buffer sized to the work-state struct for the SDK to fill; it is
