@@ -186,16 +186,16 @@ namespace DeviceLib.Ezviz
                     // A rejected token leaves LoginId at -1, so the device goes Offline and
                     // Connect returns false. An empty accepted token sums to 0, which also counts
                     // as Offline.
-                    this.Device.SetStatus((this.Device as EzvizDevice).LoginId > 0 ? DeviceStatus.Online : DeviceStatus.Offline);
-                    if (this.Device.Status == DeviceStatus.Online)
+                    this.Device.SetStatus((this.Device as EzvizDevice).LoginId > 0 ? DeviceStatus.EVERYTHING_OK : DeviceStatus.DEVICE_OFFLINE);
+                    if (this.Device.Status == DeviceStatus.EVERYTHING_OK)
                     {
                         if (CheckConnectivity())
                         {
-                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.CheckDevice);
+                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.ONLINE);
                         }
                         else
                         {
-                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.Cloud);
+                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.OFFLINE);
                         }
                         retry = true;
                     }
@@ -259,7 +259,7 @@ namespace DeviceLib.Ezviz
             // fails.
             DateTime dateNow = DateTime.MinValue;
 
-            if (this.Device.Status == DeviceStatus.Online)
+            if (this.Device.Status == DeviceStatus.EVERYTHING_OK)
             {
                 try
                 {
