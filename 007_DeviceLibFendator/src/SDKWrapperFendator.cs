@@ -317,7 +317,7 @@ namespace DeviceLib.Fendator
             }
 
             // The work state is polled only when both the SDK and the ping channel are up.
-            if (Device.ConnLevel == ConnectivityLevel.ONLINE)
+            if (Device.ConnLevel == ConnectivityLevel.SDKAndPingChannel)
             {
                 int iStructSize = Marshal.SizeOf(typeof(NET_DVR_WORKSTATE_V30));
                 // Unmanaged buffer sized to the work-state struct for the SDK to fill; it is

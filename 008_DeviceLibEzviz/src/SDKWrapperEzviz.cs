@@ -186,16 +186,16 @@ namespace DeviceLib.Ezviz
                     // A rejected token leaves LoginId at -1, so the device goes Offline and
                     // Connect returns false. An empty accepted token sums to 0, which also counts
                     // as Offline.
-                    this.Device.SetStatus((this.Device as EzvizDevice).LoginId > 0 ? DeviceStatus.EVERYTHING_OK : DeviceStatus.DEVICE_OFFLINE);
-                    if (this.Device.Status == DeviceStatus.EVERYTHING_OK)
+                    this.Device.SetStatus((this.Device as EzvizDevice).LoginId > 0 ? DeviceStatus.Online : DeviceStatus.Offline);
+                    if (this.Device.Status == DeviceStatus.Online)
                     {
                         if (CheckConnectivity())
                         {
-                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.ONLINE);
+                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.CheckDevice);
                         }
                         else
                         {
-                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.OFFLINE);
+                            (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.Cloud);
                         }
                         retry = true;
                     }
@@ -259,7 +259,7 @@ namespace DeviceLib.Ezviz
             // fails.
             DateTime dateNow = DateTime.MinValue;
 
-            if (this.Device.Status == DeviceStatus.EVERYTHING_OK)
+            if (this.Device.Status == DeviceStatus.Online)
             {
                 try
                 {

@@ -92,12 +92,14 @@ namespace BRAVANIA.DeviceLib
         {
             UNKNOWN, ONLINE, OFFLINE, LAST,
             // Added after LAST so the first four keep the positions 005's ConnectivityLevels matches.
-            Normal
+            Normal, SDKAndPingChannel, CheckDevice, Cloud
         }
 
         public enum DeviceStatus
         {
-            EVERYTHING_OK, WRONG_CREDENTIALS, ACCOUNT_BLOCKED, DEVICE_OFFLINE, MAX_USERS, UNKNOWN_DEVICE
+            EVERYTHING_OK, WRONG_CREDENTIALS, ACCOUNT_BLOCKED, DEVICE_OFFLINE, MAX_USERS, UNKNOWN_DEVICE,
+            // Named by the device libraries' wrappers.
+            Online, Offline
         }
 
         /// <summary>
