@@ -9,7 +9,6 @@
 using SASMSDK.SASMSDKCS;
 using BRAVANIA.Common.Extensions;
 using BRAVANIA.Common.Logger;
-using BRAVANIA.Common.Types;
 using BRAVANIA.DeviceLib;
 using BRAVANIA.Services.Interfaces;
 using System;

@@ -8,7 +8,6 @@ using DeviceLib;
 using DeviceLib.Fendator;
 using DeviceLib.FendatorSmart;
 using BRAVANIA.DeviceLib.Hikvision;
-using BRAVANIA.DeviceLib.Fendator;
 using BRAVANIA.DeviceLib.Uniview;
 using BRAVANIA.DeviceLib.Uniview.Core.Interfaces;
 using BRAVANIA.DeviceLib.Uniview.Core.Parameter;

@@ -7,8 +7,6 @@ using DeviceLib;
 using DeviceLib.Fendator;
 using DeviceLib.XSecurity;
 using BRAVANIA.DeviceLib.Hikvision;
-using BRAVANIA.DeviceLib.Fendator;
-using BRAVANIA.DeviceLib.XSecurity;
 using System;
 using System.Threading.Tasks;
 
