@@ -6,7 +6,7 @@
  * the wait runs out. It then calls StopDownload and attaches the MP4 only if a usable file exists.
  * Device, set by the derived class, is checked for null again at each step of that flow.
  */
-using SASMSDK.SASMSDKCS;
+using static SASMSDK.SASMSDKCS;
 using BRAVANIA.Common.Extensions;
 using BRAVANIA.Common.Logger;
 using BRAVANIA.Common.Types;

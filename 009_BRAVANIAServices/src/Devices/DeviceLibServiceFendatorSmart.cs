@@ -14,7 +14,6 @@ using DeviceLib.Uniview;
 using DeviceLib.Uniview.Core.Enums;
 using DeviceLib.Uniview.Core.Parameter;
 using BRAVANIA.DeviceLib.Hikvision;
-using BRAVANIA.DeviceLib.FendatorSmart;
 using BRAVANIA.DeviceLib.Uniview.Core.Parameter;
 using BRAVANIA.DeviceLib.Uniview.Core.Parameter.Output;
 using System;
