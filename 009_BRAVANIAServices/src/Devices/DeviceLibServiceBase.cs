@@ -14,7 +14,7 @@ using BRAVANIA.Services.Interfaces;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using UNVSDK.UNNetSDKCS;
+using static UNVSDK.UNNetSDKCS;
 
 namespace BRAVANIA.Services.Devices
 {

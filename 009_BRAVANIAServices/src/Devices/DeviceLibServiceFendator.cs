@@ -9,8 +9,6 @@ using DeviceLib.Fendator;
 using DeviceLib.FendatorSmart;
 using BRAVANIA.DeviceLib.Hikvision;
 using BRAVANIA.DeviceLib.Uniview;
-using BRAVANIA.DeviceLib.Uniview.Core.Interfaces;
-using BRAVANIA.DeviceLib.Uniview.Core.Parameter;
 using System;
 using System.Threading.Tasks;
 

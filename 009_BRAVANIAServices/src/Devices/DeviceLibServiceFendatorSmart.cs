@@ -11,11 +11,7 @@ using DeviceLib;
 using DeviceLib.Fendator;
 using DeviceLib.FendatorSmart;
 using DeviceLib.Uniview;
-using DeviceLib.Uniview.Core.Enums;
-using DeviceLib.Uniview.Core.Parameter;
 using BRAVANIA.DeviceLib.Hikvision;
-using BRAVANIA.DeviceLib.Uniview.Core.Parameter;
-using BRAVANIA.DeviceLib.Uniview.Core.Parameter.Output;
 using System;
 using System.Threading.Tasks;
 

@@ -8,7 +8,6 @@
  * null-case value.
  */
 using DeviceLib;
-using BRAVANIA.Common.Models;
 using BRAVANIA.DeviceLib.Hikvision;
 using System;
 using System.Threading.Tasks;

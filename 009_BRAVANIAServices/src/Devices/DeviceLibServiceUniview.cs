@@ -11,7 +11,7 @@ using DeviceLib;
 using DeviceLib.Uniview;
 using System;
 using System.Threading.Tasks;
-using UNVSDK.UNNetSDKCS;
+using static UNVSDK.UNNetSDKCS;
 
 namespace BRAVANIA.Services.Devices
 {
