@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Win32.TaskScheduler;
 using System.Diagnostics;
 using System.Windows;

@@ -1,3 +1,4 @@
+using System.IO;
 using DeviceLib;
 using DeviceLib.Ezviz;
 using DeviceLib.Interfaces;
@@ -169,7 +170,7 @@ public class DeviceManager : IDeviceManager, IDisposable
 
     public IDeviceLibServiceBase CreateDevice(string appKey, string secretKey)
     {
-        DeviceLibServiceEzviz sDevice = new DeviceLibServiceEzviz(new DeviceLib.Ezviz.EzvizDevice());
+        DeviceLibServiceEzviz sDevice = new DeviceLibServiceEzviz(new EzvizDevice());
         ((IDeviceOperations)sDevice).Connect(appKey, secretKey);
         return sDevice;
     }

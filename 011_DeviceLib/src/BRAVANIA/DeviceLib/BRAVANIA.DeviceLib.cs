@@ -92,14 +92,14 @@ namespace BRAVANIA.DeviceLib
         {
             UNKNOWN, ONLINE, OFFLINE, LAST,
             // Added after LAST so the first four keep the positions 005's ConnectivityLevels matches.
-            Normal, SDKAndPingChannel, CheckDevice, Cloud
+            Normal, SDKAndPingChannel, CheckDevice, Cloud, None
         }
 
         public enum DeviceStatus
         {
             EVERYTHING_OK, WRONG_CREDENTIALS, ACCOUNT_BLOCKED, DEVICE_OFFLINE, MAX_USERS, UNKNOWN_DEVICE,
             // Named by the device libraries' wrappers.
-            Online, Offline
+            Online, Offline, VendorNotSupported, AuthFailed
         }
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace BRAVANIA.Common.Extensions
             });
         }
 
-        public static Task<T> Run<T>(string threadName, Func<T> action)
+        public static Task<T> Run<T>(this string threadName, Func<T> action)
         {
             return Task.Run(() =>
             {
