@@ -30,7 +30,6 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using BRAVANIA.Services.Models;
 using BRAVANIA.TorraTra.Views;
 using Color = System.Windows.Media.Color;
 

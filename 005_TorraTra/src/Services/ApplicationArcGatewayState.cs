@@ -3,7 +3,6 @@
  * window object. Bind stores a delegate that returns the current ServerViewModel.
  */
 using Microsoft.Extensions.DependencyInjection;
-using TorraTra.Helpers.DependencyInjection;
 using TorraTra.ViewModel;
 using System;
 namespace TorraTra.Services;

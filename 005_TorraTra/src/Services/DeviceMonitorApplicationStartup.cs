@@ -6,7 +6,6 @@ using TorraTra.Services.Abstractions;
 using TorraTra.ViewModel;
 using BRAVANIA;
 using BRAVANIA.Common.Database;
-using BRAVANIA.Constants;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 

@@ -8,7 +8,6 @@
  * by server event unsubscribe and subscribe calls, and the IsDisconnected flag set here decides
  * which devices the bulk reconnect skips.
  */
-using DeviceLib.Enums;
 using DeviceLib;
 using TorraTra.Helpers;
 using TorraTra.ViewModel;
@@ -17,10 +16,8 @@ using BRAVANIA.Common;
 using BRAVANIA.Common.Database;
 using BRAVANIA.Common.Extensions;
 using BRAVANIA.Common.Utils;
-using BRAVANIA.Common.ViewModelBase;
 using System;
 using System.Linq;
-using static DeviceLib.Utils.DeviceVendorEnumToNiceString;
 
 namespace TorraTra.Services
 {

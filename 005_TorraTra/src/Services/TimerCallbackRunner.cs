@@ -5,6 +5,7 @@
  */
 using System;
 using BRAVANIA;
+using TorraTra.Services.Abstractions;
 
 namespace TorraTra.Services
 {

@@ -9,7 +9,6 @@ using System;
 using System.Windows;
 using Microsoft.Win32;
 
-using TorraTra.Interfaces;
 using TorraTra.Properties;
 using BRAVANIA.Services.Interfaces;
 

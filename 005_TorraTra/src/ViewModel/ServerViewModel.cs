@@ -29,7 +29,6 @@ using TorraTra.Converters;
 using TorraTra.Model.Servers;
 using TorraTra.Services;
 using TorraTra.Model.Servers.SBN;
-using TorraTra.Helpers.DependencyInjection;
 using TorraTra.Model.Servers.Manitou;
 using TorraTra.Model.Servers.VDM;
 

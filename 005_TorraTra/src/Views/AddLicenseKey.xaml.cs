@@ -11,7 +11,6 @@ using TorraTra.ViewModel;
 using TorraTra.Properties;
 using BRAVANIA;
 using BRAVANIA.Common.Extensions;
-using BRAVANIA.Services.Database;
 using Microsoft.Extensions.DependencyInjection;
 using BRAVANIA.Services.Interfaces;
 using System.Threading;

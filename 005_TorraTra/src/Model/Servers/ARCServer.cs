@@ -8,7 +8,6 @@
  * acknowledgement wait with payload size. Dispose releases the clients, the timer and the
  * semaphore once, guarded by the Disposed flag.
  */
-using TorraTra.Db.Tables;
 using BRAVANIA;
 using BRAVANIA.Common;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;

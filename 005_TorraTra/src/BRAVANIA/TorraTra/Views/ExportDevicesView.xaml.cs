@@ -5,7 +5,6 @@
  * ExportType.SELECTED. Each tab appends timestamped lines to its own text block, and the selected
  * count is refreshed on Loaded and after each selection export.
  */
-using BRAVANIA.Services.Database;
 using TorraTra.Services;
 using System;
 using System.Windows.Controls;

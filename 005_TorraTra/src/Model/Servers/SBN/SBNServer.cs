@@ -22,7 +22,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using BRAVANIA;
-using BRAVANIA.Database;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
 using BRAVANIA.Services.Interfaces;
 using TorraTra.Model.Servers.Helpers;

@@ -1,0 +1,11 @@
+// Kinds that the server, period and licence classes name; ServerCommType is stored as its number.
+namespace TorraTra
+{
+    public enum ServerType { Standalone, Manitou, SBN, VDM, S24, Softguard, Avante }
+
+    public enum ServerCommType { Continuous, Discontinuous }
+
+    public enum CommType { NONE, CONTINOUS, DISCONTINOUS, TIMEOUT }
+
+    public enum PeriodType { Never, Always, Minutely, Hourly, Daily, Weekly }
+}
