@@ -52,6 +52,15 @@ namespace HKNetSDKCS
             public uint iSecond;
         }
 
+        /// <summary>The app key the library was started with; nothing else is kept of the two addresses.</summary>
+        public static string AppKey { get; private set; }
+
+        public static int OpenSDK_InitLib(string szAuthAddr, string szPlatform, string szAppKey)
+        {
+            AppKey = szAppKey;
+            return string.IsNullOrEmpty(szAppKey) ? -1 : 0;
+        }
+
         public static int OpenSDK_SetAccessToken(string szAccessToken)
         {
             if (szAccessToken == null || !Accounts.ContainsKey(szAccessToken))

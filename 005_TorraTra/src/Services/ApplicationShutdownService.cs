@@ -59,7 +59,7 @@ public static class ApplicationShutdownService
                 {
                     try
                     {
-                        ApplicationDeviceState.Devices[i]?.DisconnectDevice(waitWorking: false, userRequest: false);
+                        ApplicationDeviceState.Devices[i]?.DisconnectDevice(isManually: false);
                         ApplicationDeviceState.Devices[i]?.Dispose();
                     }
                     catch (Exception ex)

@@ -12,6 +12,7 @@ using TorraTra.ViewModel;
 using BRAVANIA;
 using BRAVANIA.Common.Database;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
+using DeviceStatus = TorraTra.ViewModel.DeviceStatus;
 using BRAVANIA.Services.Interfaces;
 
 namespace TorraTra.Services;

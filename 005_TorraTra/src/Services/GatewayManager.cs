@@ -1301,9 +1301,9 @@ public sealed class GatewayManager : IGatewayManager
 
             // One alarm input per row: 4 rows give a matrix with 4 inputs.
             var videoMatrix = new DeviceViewModel.AlarmInVideoMatrix(
-                numAlarmInputs: videoMatrixData.Count,
-                numAnalogChannels: numAnalogChannels,
-                numIPChannels: numIPChannels);
+                videoMatrixData.Count,
+                numAnalogChannels,
+                numIPChannels);
 
             foreach (var alarmData in videoMatrixData)
             {

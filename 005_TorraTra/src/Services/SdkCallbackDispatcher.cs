@@ -49,7 +49,8 @@ namespace TorraTra.Services
             if (service is BRAVANIA.Services.Devices.DeviceLibServiceUniview uniview)
                 return uniview.SetAllCallbacks(
                     PerformAlarmCallbackUniview,
-                    PerformExceptionCallBackUniview);
+                    PerformExceptionCallBackUniview,
+                    PerformStructAlarmCallbackUniview);
             if (service is BRAVANIA.Services.Devices.DeviceLibServiceFendatorSmart fendatorSmart)
                 return fendatorSmart.SetAllCallbacks(
                     PerformAlarmCallbackFendatorSmart,

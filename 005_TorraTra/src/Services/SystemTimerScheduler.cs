@@ -13,10 +13,10 @@ namespace TorraTra.Services;
 /// </summary>
 public sealed class SystemTimerScheduler : IGatewayScheduler
 {
-    public ITimerHandle Schedule(Action callback, TimeSpan dueTime, TimeSpan period)
+    public ITimerHandle Schedule(Action callback, TimeSpan delay, TimeSpan period)
     {
         // A null callback makes each tick do nothing.
-        var t = new Timer(_ => callback?.Invoke(), null, dueTime, period);
+        var t = new Timer(_ => callback?.Invoke(), null, delay, period);
         return new TimerHandle(t);
     }
 

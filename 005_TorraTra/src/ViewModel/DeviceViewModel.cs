@@ -1367,7 +1367,7 @@ namespace TorraTra.ViewModel
         public void SetPrivateSubscriptions(
             bool? subscribeToConnectionStatus = null,
             bool? subscribeToAlarmIn = null,
-           bool? subscribeToHDDEvent = null,
+           bool? subscribeToHddEvent = null,
            bool? subscribeToVideoLoss = null,
            bool? subscribeToVideoMasking = null,
            bool? subscribeToMotionDetection = null,
@@ -1387,9 +1387,9 @@ namespace TorraTra.ViewModel
                 this.subscribeToAlarmIn = subscribeToAlarmIn.Value;
             }
 
-            if (subscribeToHDDEvent.HasValue)
+            if (subscribeToHddEvent.HasValue)
             {
-                this.subscribeToHDDEvent = subscribeToHDDEvent.Value;
+                this.subscribeToHDDEvent = subscribeToHddEvent.Value;
             }
 
             if (subscribeToVideoLoss.HasValue)
@@ -3196,7 +3196,7 @@ namespace TorraTra.ViewModel
         /// Stores the keys and callbacks on every call, so later calls can replace them. The timer
         /// itself is created only once, and never for Ezviz devices.
         /// </summary>
-        public void SetSelfMonitoring(string appKey, string secretKey, Func<DeviceViewModel, bool>? manageCallbacksFunc, Action<DeviceViewModel>? postConnectAction, int totalDevices, Action<DeviceViewModel>? onConnectivityAttemptCompleted = null)
+        public void SetSelfMonitoring(string appKey, string secretKey, Func<DeviceViewModel, bool>? manageCallbacksFunc, Action<DeviceViewModel>? postConnectAction, int totalDevices = 0, Action<DeviceViewModel>? onConnectivityAttemptCompleted = null)
         {
             _appKey = appKey;
             _secretKey = secretKey;

@@ -13,7 +13,7 @@ namespace TorraTra.ViewModel
 {
     public static class DeviceViewModelValidation
     {
-        public static bool IsValid(this DeviceViewModel deviceVM, bool sendLog)
+        public static bool IsValid(this DeviceViewModel deviceVM, bool showMessage)
         {
             // Port 0 passes the > -1 test, while Port 554 with RTSPPort -1 fails.
             bool _isDeviceValid = deviceVM != null
@@ -21,7 +21,7 @@ namespace TorraTra.ViewModel
                 && !string.IsNullOrWhiteSpace(deviceVM.DeviceID)
                 && !string.IsNullOrWhiteSpace(deviceVM.IPAddr) && deviceVM.Port > -1 && deviceVM.RTSPPort > -1
                 && !string.IsNullOrWhiteSpace(deviceVM.Username) && !string.IsNullOrWhiteSpace(deviceVM.Password);
-            if (sendLog && _isDeviceValid == false)
+            if (showMessage && _isDeviceValid == false)
             {
                 // A null deviceVM also reaches this branch, so the ?. operators keep the log line
                 // from throwing. The password value itself is never written.

@@ -29,9 +29,9 @@ namespace BRAVANIA.Services.Devices
         /// <summary>
         /// Forwards to the derived Connect and returns its result unchanged.
         /// </summary>
-        public bool ConnectAndUpdateCounter(string anAppKey = null, string aSecretKey = null)
+        public bool ConnectAndUpdateCounter(string appKey = null, string secretKey = null)
         {
-            bool result = Connect(anAppKey, aSecretKey);
+            bool result = Connect(appKey, secretKey);
             return result;
         }
 

@@ -11,6 +11,7 @@ namespace BRAVANIA
         DEV = 0,
         UAT = 1,
         PROD = 2,
+        Debug = DEV,
     }
 }
 

@@ -151,10 +151,10 @@ namespace TorraTra.Model.Servers
 		    List<Tuple<int, string>> videoAttachments, string? alarmUniqueID = null, string? vendor = null);
 
 	    public abstract Task handleMotionDetectionEvent(string deviceId, List<Tuple<int, bool, int>> changeset,
-		    string? alarmUniqueID = null, string? vendor = null);
+		    string? alarmUniqueId = null, string? vendor = null);
 
 	    public abstract Task handleMotionDetectionEvent(string deviceId, Tuple<int, bool, int> change,
-		    List<Tuple<int, string>> videoAttachments, string? alarmUniqueID = null, string? vendor = null);
+		    List<Tuple<int, string>> videoAttachments, string? alarmUniqueId = null, string? vendor = null);
 
 	    public abstract Task handleLineCrossingEvent(string deviceId, List<Tuple<int, bool, int>> changeset,
 		    string? alarmUniqueID = null, string? vendor = null);

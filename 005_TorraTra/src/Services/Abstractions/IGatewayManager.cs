@@ -49,7 +49,7 @@ public interface IGatewayHost
 /// <summary>Schedules the gateway's periodic work; <see cref="SystemTimerScheduler"/> implements it.</summary>
 public interface IGatewayScheduler
 {
-    ITimerHandle Schedule(Action callback, TimeSpan dueTime, TimeSpan period);
+    ITimerHandle Schedule(Action callback, TimeSpan delay, TimeSpan period);
 }
 
 /// <summary>A scheduled timer; disposing it stops it.</summary>

@@ -92,14 +92,21 @@ namespace BRAVANIA.DeviceLib
         {
             UNKNOWN, ONLINE, OFFLINE, LAST,
             // Added after LAST so the first four keep the positions 005's ConnectivityLevels matches.
-            Normal, SDKAndPingChannel, CheckDevice, Cloud, None
+            Cloud, None,
+            // Other names that the device libraries and 005 give the same levels.
+            Normal = ONLINE, SDKAndPingChannel = ONLINE, CheckDevice = ONLINE, Connected = ONLINE,
+            TRY_CONNECTION_OK = ONLINE, CONNECTIVITY_PING_OK = ONLINE, EVERYTHING_OK = ONLINE, PING_OK = OFFLINE, SEARCHING_ARC = UNKNOWN
         }
 
         public enum DeviceStatus
         {
             EVERYTHING_OK, WRONG_CREDENTIALS, ACCOUNT_BLOCKED, DEVICE_OFFLINE, MAX_USERS, UNKNOWN_DEVICE,
-            // Named by the device libraries' wrappers.
-            Online, Offline, VendorNotSupported, AuthFailed
+            VendorNotSupported, Unreachable,
+            // Other names that the device libraries and 005 give the same statuses.
+            EverythingOk = EVERYTHING_OK, Ok = EVERYTHING_OK, Online = EVERYTHING_OK, ONLINE = EVERYTHING_OK,
+            WrongCredentials = WRONG_CREDENTIALS, Fail = WRONG_CREDENTIALS, AuthFailed = WRONG_CREDENTIALS,
+            AccountBlocked = ACCOUNT_BLOCKED, DeviceOffline = DEVICE_OFFLINE, Offline = DEVICE_OFFLINE,
+            Timeout = DEVICE_OFFLINE, MaximumUsers = MAX_USERS, UnknownDevice = UNKNOWN_DEVICE
         }
 
         /// <summary>

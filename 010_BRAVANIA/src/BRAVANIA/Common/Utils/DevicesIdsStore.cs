@@ -19,7 +19,7 @@ namespace BRAVANIA.Common.Utils
         /// El vendor nos ayuda a determinar el diccionario de búsqueda.
         /// Si no lo encontramos controlamos y añadimos un guid
         /// </summary>
-        public static string GetDeviceId(string sender, object? loginId, DeviceVendorEnum deviceVendor, bool reportError = true, string? uuid = null)
+        public static string GetDeviceId(string sender, object? loginId, DeviceVendorEnum deviceVendor, bool isLogPrefix = true, string? alarmUniqueId = null)
         {
             // The returned text is one of four things: the stored id, the sender, the sender
             // annotated with a differing stored id, or an unknown-id text.
@@ -61,14 +61,14 @@ namespace BRAVANIA.Common.Utils
 
             var correctDeviceId = correctDeviceIdFixed;
 
-            // When the lookup differs from the sender and reportError is true, both are returned,
+            // When the lookup differs from the sender and isLogPrefix is true, both are returned,
             // as in "cam1 (correct_device_id_fixed: cam2)".
-            if (reportError && correctDeviceIdFixed != null && !correctDeviceIdFixed.Equals(sender))
+            if (isLogPrefix && correctDeviceIdFixed != null && !correctDeviceIdFixed.Equals(sender))
             {
                 correctDeviceId = $"{sender} (correct_device_id_fixed: {correctDeviceIdFixed})";
             }
 
-            // Int login id 7 with no entry and no uuid gives "device_id_unknown-7-" followed by a
+            // Int login id 7 with no entry and no alarmUniqueId gives "device_id_unknown-7-" followed by a
             // new GUID, so every such call yields a different text. A handle prints in
             // hexadecimal. A login id of neither type leaves the text starting directly with "-"
             // and the GUID.
@@ -83,8 +83,8 @@ namespace BRAVANIA.Common.Utils
                     correctDeviceId = $"device_id_unknown-{((int)loginId).ToString()}";
                 }
 
-                // A non-empty uuid suppresses both the GUID suffix and the info log.
-                if (String.IsNullOrEmpty(uuid))
+                // A non-empty alarmUniqueId suppresses both the GUID suffix and the info log.
+                if (String.IsNullOrEmpty(alarmUniqueId))
                 {
                     correctDeviceId += "-" + Guid.NewGuid().ToString();
                     switch (deviceVendor)
