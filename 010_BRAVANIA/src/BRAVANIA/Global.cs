@@ -95,7 +95,7 @@ namespace BRAVANIA
             // starts a numbered file once one passes 5,000,000 bytes and keeps at most 100 files.
             // shared lets several processes write the same file.
             var loggerConfiguration2 = loggerConfiguration
-               .WriteTo.File($"{storagePath}\\{releaseLogName}_{license}_.log",
+               .WriteTo.File(Path.Combine(storagePath, $"{releaseLogName}_{license}_.log"),
                  outputTemplate: DefaultOutputTemplateGood,
                  fileSizeLimitBytes: 5000000,
                  shared: true,
