@@ -1,0 +1,218 @@
+using BRAVANIA;
+using BRAVANIA.Common.Utils;
+using BRAVANIA.DeviceLib.Hikvision;
+using BRAVANIA.Services;
+using BRAVANIA.Services.Devices;
+using BRAVANIA.Services.Interfaces;
+using DeviceLib;
+using DeviceLib.Events;
+using DeviceLib.Ezviz;
+using DeviceLib.FendatorSmart;
+using DeviceLib.Uniview;
+using DeviceLib.XSecurity;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using static BRAVANIA.DeviceLib.DeviceDataStructure;
+
+namespace TorraTra.Tests.Devices
+{
+    [Collection("Global")]
+    public class DeviceTests
+    {
+        const string Host = "127.0.0.1";
+
+        /// <summary>The device manager as LoadServiceCollection registers it, with one brand allowed.</summary>
+        static IDeviceManager Manager(string brand)
+        {
+            var manager = new ServiceCollection().AddSingletonServices().BuildServiceProvider().GetRequiredService<IDeviceManager>();
+            manager.AllowedBrands[brand] = true;
+            return manager;
+        }
+
+        static List<GenericEventArgs> AlarmsOf(Device device)
+        {
+            var alarms = new List<GenericEventArgs>();
+            device.AlarmEvent += (sender, args) => alarms.Add(args);
+            return alarms;
+        }
+
+        // SdkCallbackDispatcher (005) finds the device through WPF view models; these handlers hand
+        // each callback to a per-event wrapper of the device as its handlers do.
+        [Fact]
+        public void UniviewLogsInRaisesAlarmsThroughItsCallbacksAndDisconnects()
+        {
+            UNVSDK.UNNetSDKCS.Devices.Add(new UNVSDK.UNNetSDKCS.SimulatedDevice { Address = Host, Port = 37001, User = "admin", Password = "pw" });
+            var service = (DeviceLibServiceUniview)Manager(Global.UNIVIEW_STRING).CreateDevice(Host, 37001, "admin", "pw", 554, "uv1", DeviceVendorEnum.UNIVIEW);
+            var device = (UniviewDevice)service.Device;
+            Assert.True(device.IsOnline);
+            Assert.Equal(ConnectivityLevel.ONLINE, device.ConnLevel);
+            Assert.Equal("uv1", DevicesIdsStore.UniviewIntPtr[device.theDevHandle]);
+
+            var alarms = AlarmsOf(device);
+            var intrusions = new List<GenericEventArgs>();
+            device.IntrusionEvent += (sender, args) => intrusions.Add(args);
+            Assert.True(service.SetAllCallbacks(
+                (IntPtr id, ref UNVSDK.UNNetSDKCS.NETDEV_REPORT_INFO_S report, IntPtr buf, int len, IntPtr user) => new SDKWrapperUniview(device).PerformAlarmCallback_v30(id, ref report, buf, len, user, "cb"),
+                (id, type, handle, user) => new SDKWrapperUniview(device).PerformExceptionCallBack(id, type, handle, user),
+                (IntPtr id, ref UNVSDK.UNNetSDKCS.NETDEV_STRUCT_ALARM_INFO_S info, ref UNVSDK.UNNetSDKCS.NETDEV_STRUCT_DATA_INFO_S data, IntPtr user) => new SDKWrapperUniview(device).PerformStructAlarmCallback(id, ref info, ref data, "cb")));
+            Assert.True(device.IsAlarmCallbackRegistered && device.IsExceptionCallbackRegistered);
+
+            var input = new UNVSDK.UNNetSDKCS.NETDEV_REPORT_INFO_S { dwReportType = UNVSDK.UNNetSDKCS.REPORT_TYPE_ALARM, stAlarmInfo = new UNVSDK.UNNetSDKCS.NETDEV_ALARM_INFO_S { dwAlarmType = UNVSDK.UNNetSDKCS.ALARM_TYPE_INPUT, dwChannelID = 2, dwActive = 1 } };
+            Assert.True(UNVSDK.UNNetSDKCS.RaiseAlarm(device.theDevHandle, input));
+            Assert.Equal(Tuple.Create(2, true, 0), Assert.Single(Assert.Single(alarms).Changeset));
+            Assert.Equal(1, device.theAlarmInStatus[1]);
+            Assert.True(UNVSDK.UNNetSDKCS.RaiseStructAlarm(device.theDevHandle, new UNVSDK.UNNetSDKCS.NETDEV_STRUCT_ALARM_INFO_S { dwAlarmType = UNVSDK.UNNetSDKCS.STRUCT_ALARM_INTRUSION, dwChannelID = 3 }, default));
+            Assert.Equal(3, Assert.Single(Assert.Single(intrusions).Changeset).Item1);
+            // The device dropping off reaches the device through the exception callback.
+            Assert.True(UNVSDK.UNNetSDKCS.RaiseException(device.theDevHandle, UNVSDK.UNNetSDKCS.EXCEPTION_OFFLINE));
+            Assert.False(device.IsOnline);
+            Assert.False(service.CheckConnectivity());
+
+            IntPtr handle = device.theDevHandle;
+            Assert.True(((IDeviceLibServiceBase)service).DisconnectAndUpdateCounter());
+            Assert.False(device.IsLoginOK || device.IsAlarmCallbackRegistered);
+            Assert.False(DevicesIdsStore.UniviewIntPtr.ContainsKey(handle));
+            Assert.False(UNVSDK.UNNetSDKCS.RaiseAlarm(handle, input));
+        }
+
+        // Fendator recorders are reached through the Hikvision SDK: the manager builds a Hikvision device for them.
+        [Fact]
+        public void FendatorLogsInThroughHikvisionAndArmedAlarmsReachTheDeviceUntilItDisconnects()
+        {
+            var sim = new HCNetSDK.HCNetSDK.SimulatedDevice { Address = Host, Port = 37002, User = "admin", Password = "pw" };
+            HCNetSDK.HCNetSDK.Devices.Add(sim);
+            var service = Manager(Global.HIKVISION_STRING).CreateDevice(Host, 37002, "admin", "pw", 554, "hk1", DeviceVendorEnum.FENDATOR);
+            var device = Assert.IsType<HikvisionDevice>(service.Device);
+            Assert.True(device.IsOnline && device.IsAlarmCallbackRegistered);
+            Assert.Equal(DeviceStatus.EVERYTHING_OK, device.Status);
+            Assert.True(service.CheckConnectivity());
+
+            var alarms = AlarmsOf(device);
+            Assert.True(service.Arm());
+            HCNetSDK.HCNetSDK.RaiseAlarm(sim, 4, true); // input 4 counted from 0 is channel 5
+            Assert.Equal(Tuple.Create(5, true, 0), Assert.Single(Assert.Single(alarms).Changeset));
+
+            Assert.True(((IDeviceLibServiceBase)service).DisconnectAndUpdateCounter());
+            Assert.False(device.IsLoginOK);
+            HCNetSDK.HCNetSDK.RaiseAlarm(sim, 4, false);
+            Assert.Single(alarms);
+        }
+
+        [Fact]
+        public void FendatorSmartLogsInRaisesAlarmsThroughItsCallbacksAndDisconnects()
+        {
+            SASMSDK.SASMSDKCS.Devices.Add(new SASMSDK.SASMSDKCS.SimulatedDevice { Address = Host, Port = 37003, User = "admin", Password = "pw" });
+            var service = Manager(Global.SAFIRESMART_STRING).CreateDevice(Host, 37003, "admin", "pw", 554, "fs1", DeviceVendorEnum.T_SASM);
+            var device = Assert.IsType<FendatorSmartDevice>(service.Device);
+            Assert.True(device.IsOnline);
+            Assert.Equal(ConnectivityLevel.ONLINE, device.ConnLevel);
+            Assert.Equal("fs1", DevicesIdsStore.FendatorSmart[device.LoginId]);
+
+            var alarms = AlarmsOf(device);
+            Assert.True(service.SetAllCallbacks(
+                (command, id, buf, len, user) => new SDKWrapperFendatorSmart(device).PerformAlarmCallback(command, id, buf, len, user),
+                (type, id, handle, user) => new SDKWrapperFendatorSmart(device).PerformExceptionCallback(type, id, handle, user)));
+            Assert.True(service.Arm());
+            Assert.True(SASMSDK.SASMSDKCS.RaiseAlarmMessage(device.LoginId, SASMSDK.SASMSDKCS.COMM_ALARM_INPUT, new byte[] { 0, 1, 0 }));
+            Assert.Equal(Tuple.Create(2, true, 0), Assert.Single(Assert.Single(alarms).Changeset)); // channels count from 1
+            Assert.True(SASMSDK.SASMSDKCS.RaiseException(device.LoginId, SASMSDK.SASMSDKCS.EXCEPTION_DISCONNECTED));
+            Assert.False(device.IsOnline);
+
+            Assert.True(((IDeviceLibServiceBase)service).DisconnectAndUpdateCounter());
+            Assert.False(device.IsLoginOK);
+            Assert.False(service.CheckConnectivity());
+        }
+
+        /// <summary>A wrong password leaves the manager's attempt not connected, with the SDK's own error text.</summary>
+        [Theory]
+        [InlineData(DeviceVendorEnum.UNIVIEW, 37011, "User name or password error")]
+        [InlineData(DeviceVendorEnum.HIKVISION, 37012, "User name or password is wrong")]
+        [InlineData(DeviceVendorEnum.T_SASM, 37013, "Wrong user name or password")]
+        public void AWrongPasswordIsRefusedWithTheSdkErrorText(DeviceVendorEnum vendor, int port, string errorText)
+        {
+            string brand;
+            switch (vendor)
+            {
+                case DeviceVendorEnum.UNIVIEW:
+                    brand = Global.UNIVIEW_STRING;
+                    UNVSDK.UNNetSDKCS.Devices.Add(new UNVSDK.UNNetSDKCS.SimulatedDevice { Address = Host, Port = port, User = "admin", Password = "pw" });
+                    break;
+                case DeviceVendorEnum.HIKVISION:
+                    brand = Global.HIKVISION_STRING;
+                    HCNetSDK.HCNetSDK.Devices.Add(new HCNetSDK.HCNetSDK.SimulatedDevice { Address = Host, Port = port, User = "admin", Password = "pw" });
+                    break;
+                default:
+                    brand = Global.SAFIRESMART_STRING;
+                    SASMSDK.SASMSDKCS.Devices.Add(new SASMSDK.SASMSDKCS.SimulatedDevice { Address = Host, Port = port, User = "admin", Password = "pw" });
+                    break;
+            }
+
+            var service = Manager(brand).CreateDevice(Host, port, "admin", "wrong", 554, "bad", vendor);
+            var device = service.Device;
+            Assert.False(device.IsLoginOK || device.IsOnline);
+            Assert.Equal(DeviceStatus.AuthFailed, device.Status);
+            Assert.Equal(ConnectivityLevel.None, device.ConnLevel);
+
+            SDKWrapperBase wrapper = vendor switch
+            {
+                DeviceVendorEnum.UNIVIEW => new SDKWrapperUniview(device),
+                DeviceVendorEnum.HIKVISION => new SDKWrapperHikvision(device),
+                _ => new SDKWrapperFendatorSmart(device)
+            };
+            Assert.EndsWith(" - " + errorText, wrapper.GetSDKLastErrorMessage("test"));
+        }
+
+        // The XSecurity service and wrapper make no connection (Connect returns false); a session
+        // opened on the stand-in is listened to and its alarm inputs are read by CheckStatus.
+        [Fact]
+        public void XSecurityMakesNoConnectionButListensToAnOpenSessionAndReadsItsAlarmInputs()
+        {
+            var sim = DHNetSDK.SimulatedDHDevices.Add(Host, 37004, "admin", "pw");
+            var device = new XSecurityDevice();
+            Assert.False(new DeviceLibServiceXSecurity(device).Connect());
+
+            var wrapper = new SDKWrapperXSecurity { Device = device };
+            Assert.Equal(-1, DHNetSDK.SimulatedDHDevices.Login(Host, 37004, "admin", "wrong"));
+            Assert.EndsWith(" - Wrong user or password", wrapper.GetSDKLastErrorMessage("test"));
+
+            device.LoginId = DHNetSDK.SimulatedDHDevices.Login(Host, 37004, "admin", "pw");
+            Assert.True(wrapper.Arm());
+            Assert.True(DHNetSDK.SimulatedDHDevices.IsListening(device.LoginId));
+
+            device.theAlarmInStatus = new byte[DHNetSDK.DHClient.DH_MAX_CHANNUM];
+            device.theChannelVLossStatus = new byte[DHNetSDK.DHClient.DH_MAX_CHANNUM];
+            device.theChannelVMaskingStatus = new byte[16];
+            device.theDiskErrorStatus = new byte[2];
+            device.SetConnLevel(ConnectivityLevel.Normal);
+            sim.AlarmIn[5] = 1;
+            sim.DiskStatus = new byte[] { 0x12 };
+            wrapper.CheckStatus();
+            Assert.Equal(1, device.theAlarmInStatus[5]);
+            Assert.Equal(new byte[] { 1, 0 }, device.theDiskErrorStatus);
+            Assert.Equal(1, device.theMissingDisks);
+
+            Assert.True(wrapper.Disarm());
+            Assert.False(DHNetSDK.SimulatedDHDevices.IsListening(device.LoginId));
+        }
+
+        // Connect fetches the token over HTTPS from the cloud, so the device is given its token.
+        [Fact]
+        public void EzvizAccountListsItsCloudDevicesAndACameraReportsItsCloudState()
+        {
+            string token = Guid.NewGuid().ToString("N");
+            HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0001", "Door");
+            var garden = HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0002", "Garden");
+
+            var account = new DeviceLibServiceEzviz(new EzvizDevice { AccessTokenStr = token });
+            var devices = account.GetEzvizDevices();
+            Assert.Equal(new[] { "EZ0001", "EZ0002" }, devices.Select(d => d.deviceSerial));
+            Assert.Equal("Garden", devices[1].deviceName);
+            Assert.Empty(new DeviceLibServiceEzviz(new EzvizDevice { AccessTokenStr = "expired" }).GetEzvizDevices());
+
+            var camera = new DeviceLibServiceEzviz(new EzvizDevice("EZ0002", token, null, "ez2"));
+            Assert.True(camera.CheckConnectivity());
+            garden.Online = false;
+            Assert.False(camera.CheckConnectivity());
+        }
+    }
+}
