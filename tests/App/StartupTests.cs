@@ -127,7 +127,7 @@ namespace TorraTra.Tests.App
         }
 
         [Fact]
-        public void InitBuildsTheArcServerFromStoredSettingsBehindTheRefusal()
+        public void InitsArcServerStepBuildsTheServerFromStoredSettingsAndTheLicenceTechnology()
         {
             NewDb();
             var sp = NewContainer();
@@ -139,8 +139,6 @@ namespace TorraTra.Tests.App
             Assert.Equal("127.0.0.1", server.ServerAddress);
             Assert.Equal(1111, server.ServerPort);
             Assert.Equal(licensing.CRATech, server.SelectedServer);
-            var app = sp.GetRequiredService<IDeviceMonitorApplicationService>();
-            app.AttachServerArcContext(server);
         }
     }
 }
