@@ -1,0 +1,177 @@
+using BRAVANIA;
+using BRAVANIA.Common.Database;
+using BRAVANIA.Services;
+using BRAVANIA.Services.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using ProtoBuf;
+using TorraTra.Composition;
+using TorraTra.Helpers;
+using TorraTra.MagicSettings;
+using TorraTra.Model.Devices;
+using TorraTra.Services;
+using TorraTra.ViewModel;
+using Xunit;
+
+namespace TorraTra.Tests.App
+{
+    [Collection("Global")]
+    public class AppTests
+    {
+        static readonly IServiceProvider Services = new ServiceCollection().AddSingletonServices().AddTorraTraClient().BuildServiceProvider();
+
+        static void NewDb()
+        {
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
+            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            DatabaseManager.InitDB();
+        }
+
+        static void WaitFor(Func<bool> done)
+        {
+            for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        // As NewDevice_Execute turns the registration draft into a device.
+        static DeviceViewModel FromDraft(NewDeviceRegistrationViewModel d) => new DeviceViewModel(d.FriendlyName, d.DeviceId, d.IpAddr,
+            int.Parse(d.Port), d.Username, d.Password, d.Group, d.Notes, int.Parse(d.RtspPort), d.SecretKey, false, 0) { Vendor = Global.UNIVIEW_STRING };
+
+        static DeviceViewModel Saved(string name, string id)
+        {
+            var device = FromDraft(new NewDeviceRegistrationViewModel { FriendlyName = name, DeviceId = id, IpAddr = "127.0.0.1", Port = "8000", RtspPort = "554", Username = "admin", Password = "pw", Group = "G", Notes = "n" });
+            DatabaseManager.SaveDeviceComplete(device);
+            return device;
+        }
+
+        static void AssertSameDevices(IEnumerable<DeviceViewModel> expected, IEnumerable<Dictionary<string, object>> rows)
+        {
+            Assert.Equal(expected.Select(d => (d.FriendlyName, d.DeviceID, d.IPAddr, d.Port, d.Username, d.Password)),
+                rows.Select(r => ((string)r["FriendlyName"], (string)r["DeviceID"], (string)r["IPAddr"], Convert.ToInt32(r["Port"]), (string)r["Username"], (string)r["Password"])));
+        }
+
+        [Fact]
+        public void RegisteredDeviceIsValidatedAndSaved()
+        {
+            NewDb();
+            var draft = new NewDeviceRegistrationViewModel { FriendlyName = "Cam", DeviceId = "D1", IpAddr = "127.0.0.1", Port = "8000", RtspPort = "554", Username = "admin", Password = "pw", Group = "G", Notes = "n" };
+            var device = FromDraft(draft);
+            Assert.True(device.IsValid(false));
+            Assert.False(device.CheckDuplicity(ApplicationDeviceState.Snapshot()));
+
+            DevicePersistenceService.SaveDeviceConfigSingle(device);
+            WaitFor(() => DatabaseManager.GetAllDevices().Count == 1);
+            AssertSameDevices(new[] { device }, DatabaseManager.GetAllDevices());
+        }
+
+        [Fact]
+        public void ValidationRefusesEmptyNameBadPortAndDuplicates()
+        {
+            var good = new DeviceViewModel("Cam", "D1", "127.0.0.1", 8000, "admin", "pw", "", "", 554, "", false, 1);
+            Assert.False(new DeviceViewModel(" ", "D1", "127.0.0.1", 8000, "admin", "pw", "", "", 554, "", false, 0).IsValid(true));
+            Assert.False(new DeviceViewModel("Cam", "D1", "127.0.0.1", -1, "admin", "pw", "", "", 554, "", false, 0).IsValid(true));
+            Assert.Throws<FormatException>(() => FromDraft(new NewDeviceRegistrationViewModel { Port = "80a", RtspPort = "554" }));
+            Assert.True(new DeviceViewModel("Other", "d1", "10.0.0.1", 1, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
+            Assert.True(new DeviceViewModel("CAM", "D2", "127.0.0.1", 8000, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
+            Assert.False(new DeviceViewModel("Cam", "D2", "127.0.0.1", 8001, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
+            // An edited device is not a duplicate of its own saved copy.
+            Assert.False(good.CheckDuplicity(new[] { good }));
+        }
+
+        [Fact]
+        public void EditCancelRestoresAndCommitIsSaved()
+        {
+            NewDb();
+            var device = Saved("Cam", "D1");
+            device.BeginEdit();
+            device.FriendlyName = "Changed";
+            device.Port = 9000;
+            device.CancelEdit();
+            Assert.Equal(("Cam", 8000, false), (device.FriendlyName, device.Port, device.IsInEditMode));
+
+            device.BeginEdit();
+            device.FriendlyName = "Renamed";
+            device.EndEdit();
+            device.CancelEdit();
+            Assert.Equal("Renamed", device.FriendlyName);
+            DeviceWorkspaceService.QueueSaveDeviceConfiguration(device, new ServerViewModel(), "app", "secret", DevicePersistenceService.SaveDeviceConfigSingle, null);
+            WaitFor(() => (string)DatabaseManager.GetAllDevices()[0]["FriendlyName"] == "Renamed");
+        }
+
+        [Fact]
+        public void DeleteRemovesDeviceFromDatabase()
+        {
+            NewDb();
+            var device = Saved("Cam", "D1");
+            var kept = Saved("Other", "D2");
+            ApplicationDeviceState.Devices.Add(device);
+            var synced = false;
+            DeviceWorkspaceService.QueueDeleteDevice(new ServerViewModel(), device, () => synced = true);
+            WaitFor(() => synced);
+            AssertSameDevices(new[] { kept }, DatabaseManager.GetAllDevices());
+            Assert.DoesNotContain(device, ApplicationDeviceState.Devices);
+        }
+
+        [Fact]
+        public void DevicesExportedToDatabaseSubsetAndSemicolonTextImportBack()
+        {
+            NewDb();
+            var a = Saved("A", "1");
+            var b = Saved("B", "2");
+            Saved("C", "3");
+            var before = Directory.Exists(Path.GetDirectoryName(Global.DATABASE_BASEDIR)) ? Directory.GetFiles(Global.DATABASE_BASEDIR).Length : 0;
+            DeviceExportService.PerformExport(new object(), Services.GetRequiredService<IFilesService>(), new[] { a, b }, new[] { a, b }, ExportType.SELECTED, 0);
+            var subset = Directory.GetDirectories(Global.DATABASE_BASEDIR, "export_selected_*").OrderBy(d => d).Last();
+            DatabaseManager.DATABASE_FILE = Assert.Single(Directory.GetFiles(subset, "*_2.db"));
+            AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
+
+            var text = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllLines(text, new[] { "Nombre;ID;IP;Puerto;Usuario;Clave", "A;1;127.0.0.1;8000;admin;pw", "B;2;127.0.0.1;8000;admin;pw;554;;Uniview", "bad;row" });
+            var imported = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.CSV, text, Services.GetRequiredService<IEncryptionService>());
+            Assert.Equal(new[] { "<IMPORTED>", "Uniview" }, imported.Select(d => d.Group));
+            NewDb();
+            foreach (var d in imported) DatabaseManager.SaveDeviceComplete(d);
+            AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
+        }
+
+        [Fact]
+        public void MalformedPssXmlImportReportsFailure()
+        {
+            var xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(xml, "<devices><device name=\"Cam\" ip=\"127.0.0.1\" port=\"37777\" username=\"admin\" password=\"pw\"/><group title=\"no address\"/></devices>");
+            var list = new List<DeviceEntity>();
+            Assert.True(new ImportDeviceManager().GetDevicesToImport(xml, ref list));
+            var entity = Assert.Single(list);
+            Assert.Equal(("Cam", "127.0.0.1", 37777u, "admin", "pw"), (entity.deviceName, entity.domain, entity.port, entity.username, entity.password));
+
+            File.WriteAllText(xml, "<devices><device name=\"Cam\" ip=\"127.0.0.1\"></devices>");
+            list = new List<DeviceEntity>();
+            Assert.False(new ImportDeviceManager().GetDevicesToImport(xml, ref list));
+            Assert.Empty(list);
+        }
+
+        [Fact]
+        public void StartupPurgesTheVideoTempFolder()
+        {
+            Directory.CreateDirectory(Global.VIDEO_TEMP_FOLDER);
+            var old = Path.Combine(Global.VIDEO_TEMP_FOLDER, Guid.NewGuid() + ".mp4");
+            File.WriteAllText(old, "x");
+            DeviceMonitorApplicationStartup.RunPreGatewayInfrastructure();
+            Assert.False(File.Exists(old));
+            Assert.True(Directory.Exists(Global.VIDEO_TEMP_FOLDER));
+        }
+
+        [Fact]
+        public void MagicDevicesReaderReadsTheFileAndRefusesBadOnes()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+            MagicDevices? read = null;
+            Assert.False(MagicDevicesReader.Read(file, ref read));
+            File.WriteAllText(file, "{\"RemoveOtherDevices\": true, \"Devices\": [{\"FriendlyName\": \"Cam\", \"IPAddr\": \"127.0.0.1\", \"Port\": \"8000\"}]}");
+            Assert.True(MagicDevicesReader.Read(file, ref read));
+            Assert.True(read!.RemoveOtherDevices);
+            Assert.Equal(("Cam", "8000", true), (read.Devices[0].FriendlyName, read.Devices[0].Port, read.Devices[0].ActivateLineCrossingEvent));
+            File.WriteAllText(file, "{ not json");
+            Assert.False(MagicDevicesReader.Read(file, ref read));
+        }
+    }
+}
