@@ -9,6 +9,7 @@ using TorraTra.Helpers;
 using TorraTra.MagicSettings;
 using TorraTra.Model.Devices;
 using TorraTra.Services;
+using TorraTra.Services.Abstractions;
 using TorraTra.ViewModel;
 using Xunit;
 
@@ -118,7 +119,6 @@ namespace TorraTra.Tests.App
             var a = Saved("A", "1");
             var b = Saved("B", "2");
             Saved("C", "3");
-            var before = Directory.Exists(Path.GetDirectoryName(Global.DATABASE_BASEDIR)) ? Directory.GetFiles(Global.DATABASE_BASEDIR).Length : 0;
             DeviceExportService.PerformExport(new object(), Services.GetRequiredService<IFilesService>(), new[] { a, b }, new[] { a, b }, ExportType.SELECTED, 0);
             var subset = Directory.GetDirectories(Global.DATABASE_BASEDIR, "export_selected_*").OrderBy(d => d).Last();
             DatabaseManager.DATABASE_FILE = Assert.Single(Directory.GetFiles(subset, "*_2.db"));
@@ -131,6 +131,29 @@ namespace TorraTra.Tests.App
             NewDb();
             foreach (var d in imported) DatabaseManager.SaveDeviceComplete(d);
             AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
+        }
+
+        [Fact]
+        public void DeviceListZipExportImportsBackWithSameFields()
+        {
+            NewDb();
+            var devices = new SynchronizedObservableCollection<DeviceViewModel> { Saved("A", "1"), Saved("B", "2") };
+            var encryption = Services.GetRequiredService<IEncryptionService>();
+            // The encrypted device list the export zips, as a previous version left it on disk.
+            var cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.MANUFACTURER, Global.PRODUCT_NAME, "cfg");
+            Directory.CreateDirectory(cfg);
+            var plain = Path.GetTempFileName();
+            using (var file = File.Create(plain)) Serializer.Serialize(file, devices);
+            encryption.EncryptFile(plain, Path.Combine(cfg, "enc_device.cfg"), Global.SHARED_KEY);
+
+            var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bravania");
+            Services.GetRequiredService<IDeviceMonitorApplicationService>().ExportDevicesToFile(zip, ImportExportManager.FILETYPE.BRAVANIA);
+            File.Delete(Path.Combine(cfg, "enc_device.cfg"));
+            var imported = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.BRAVANIA, zip, encryption);
+            NewDb();
+            foreach (var d in imported) DatabaseManager.SaveDeviceComplete(d);
+            AssertSameDevices(devices, DatabaseManager.GetAllDevices());
+            Assert.False(Directory.Exists(zip + "_dir"));
         }
 
         [Fact]

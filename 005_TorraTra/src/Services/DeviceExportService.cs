@@ -86,7 +86,7 @@ public static class DeviceExportService
                 var expectedGroupCount = perGroup <= 0 ? 1 : (int)Math.Ceiling(totalDevices / (double)perGroup);
                 var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 var folderName = $"export_{baseFileName}_{timestamp}";
-                var exportFolder = Global.DATABASE_BASEDIR + "\\" + folderName;
+                var exportFolder = System.IO.Path.Combine(Global.DATABASE_BASEDIR, folderName);
                 filesService.CreateDirectoy(exportFolder, false);
 
                 for (var i = 0; i < expectedGroupCount; i++)
@@ -126,7 +126,7 @@ public static class DeviceExportService
                     var subsetFileName = string.IsNullOrEmpty(groupNumber)
                         ? $"export_{baseFileName}_{timestamp}_{groupIdList.Count}"
                         : $"export_{baseFileName}_{timestamp}_{totalDevices}_{groupNumber}";
-                    DatabaseManager.ExportDeviceSubsetToFile($"{exportFolder}\\{subsetFileName}.db", groupIdList);
+                    DatabaseManager.ExportDeviceSubsetToFile(System.IO.Path.Combine(exportFolder, $"{subsetFileName}.db"), groupIdList);
                 }
             }
             catch (Exception ex)

@@ -25,7 +25,7 @@ namespace TorraTra.Services
         /// The configuration folder sits under the common application data directory, with the
         /// manufacturer and the product name as subfolders.
         /// </summary>
-        private static readonly String DEV_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + Global.MANUFACTURER + @"\" + Global.PRODUCT_NAME + @"\" + "cfg";
+        private static readonly String DEV_FILE_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.MANUFACTURER, Global.PRODUCT_NAME, "cfg");
 
         /// <summary>
         /// Zips enc_device.cfg, which is already encrypted, as it currently is on disk. The archive
@@ -38,7 +38,7 @@ namespace TorraTra.Services
             {
                 using (ZipArchive zip = ZipFile.Open(aPath, ZipArchiveMode.Create))
                 {
-                    zip.CreateEntryFromFile(String.Format("{0}\\{1}", DEV_FILE_PATH, ENCRYPT_DEV_FILE_NAME), ENCRYPT_DEV_FILE_NAME);
+                    zip.CreateEntryFromFile(Path.Combine(DEV_FILE_PATH, ENCRYPT_DEV_FILE_NAME), ENCRYPT_DEV_FILE_NAME);
                 }
             }
             catch (Exception e)
@@ -102,8 +102,8 @@ namespace TorraTra.Services
 
                 ZipFile.ExtractToDirectory(aPath, tmpPath);
 
-                string encDevPath = string.Format("{0}\\{1}", tmpPath, ENCRYPT_DEV_FILE_NAME);
-                string devPath = string.Format("{0}\\{1}", tmpPath, DEV_FILE_NAME);
+                string encDevPath = Path.Combine(tmpPath, ENCRYPT_DEV_FILE_NAME);
+                string devPath = Path.Combine(tmpPath, DEV_FILE_NAME);
 
                 // Writes the decrypted device.cfg beside the encrypted entry using the shared key;
                 // the protobuf-net stream is then read from that plain file.
