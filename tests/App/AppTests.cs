@@ -196,5 +196,66 @@ namespace TorraTra.Tests.App
             File.WriteAllText(file, "{ not json");
             Assert.False(MagicDevicesReader.Read(file, ref read));
         }
+
+        [Fact]
+        public void ShutdownRunsItsStepsInOrder()
+        {
+            var server = new ServerViewModel();
+            var device = new DeviceViewModel("Cam", "D1", "127.0.0.1", 8000, "admin", "pw", "", "", 554, "", false, 0) { Status = DeviceStatus.EVERYTHING_OK };
+            server.SubscribeToEvents(device);
+            ApplicationDeviceState.Replace(new SynchronizedObservableCollection<DeviceViewModel> { device });
+            ConnectedDevicesRegistry.TryRegisterSession("D1");
+            var steps = new List<string>();
+            var logTemp = $@"{Global.LOG_BASEDIR}\temp";
+            try
+            {
+                ApplicationShutdownService.DisposeMonitoredRuntime("test", Services.GetRequiredService<IDeviceManager>(), server,
+                    () => steps.Add($"root unsubscribed={device.EventServerCounter == 0} registry={ConnectedDevicesRegistry.RegisteredSessionCount}"),
+                    () => { steps.Add("session"); Directory.CreateDirectory(logTemp); });
+            }
+            finally { ApplicationDeviceState.Replace(new SynchronizedObservableCollection<DeviceViewModel>()); }
+            Assert.Equal(new[] { "root unsubscribed=True registry=0", "session" }, steps);
+            Assert.False(Directory.Exists(logTemp));
+        }
+
+        [Fact]
+        public async Task ShellyScenarioRunsOnlyInDevAgainstTheConfiguredHost()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var bodies = new List<string>();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    lock (bodies) bodies.Add(context.Request.Url!.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
+                    context.Response.Close();
+                }
+            });
+            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
+            File.WriteAllText(dev, $"{{\"Shelly_Dev_Test_Enabled\": \"True\", \"Shelly_Dev_Test_Host\": \"127.0.0.1:{port}\", \"Shelly_Dev_Test_Switch_Id\": \"2\", " +
+                "\"Shelly_Dev_Test_Cycles\": \"1\", \"Shelly_Dev_Test_Off_Seconds\": \"1\", \"Shelly_Dev_Test_On_Seconds\": \"1\"}");
+            var environment = Global.AppEnvironment;
+            try
+            {
+                Global.LoadGlobalConfigToDictionary();
+                var device = new DeviceLib.Uniview.UniviewDevice("127.0.0.1", 8000, "admin", "pw", 554, "D1");
+                Global.AppEnvironment = AppEnvironment.PROD;
+                await TorraTra.DevTools.ShellyDisconnectScenarioRunner.RunAsync(device, "test");
+                Assert.Empty(bodies);
+
+                Global.AppEnvironment = AppEnvironment.DEV;
+                await TorraTra.DevTools.ShellyDisconnectScenarioRunner.RunAsync(device, "test");
+                lock (bodies) Assert.Equal(new[] { false, true, true }, bodies.Select(b => b.Contains("\"on\":true")));
+                Assert.All(bodies, b => Assert.Matches("^/rpc .*\"method\":\"Switch.Set\",\"params\":\\{\"id\":2,", b));
+            }
+            finally { Global.AppEnvironment = environment; File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
+        }
     }
 }
