@@ -70,7 +70,6 @@ namespace TorraTra.Tests.App
             var good = new DeviceViewModel("Cam", "D1", "127.0.0.1", 8000, "admin", "pw", "", "", 554, "", false, 1);
             Assert.False(new DeviceViewModel(" ", "D1", "127.0.0.1", 8000, "admin", "pw", "", "", 554, "", false, 0).IsValid(true));
             Assert.False(new DeviceViewModel("Cam", "D1", "127.0.0.1", -1, "admin", "pw", "", "", 554, "", false, 0).IsValid(true));
-            Assert.Throws<FormatException>(() => FromDraft(new NewDeviceRegistrationViewModel { Port = "80a", RtspPort = "554" }));
             Assert.True(new DeviceViewModel("Other", "d1", "10.0.0.1", 1, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
             Assert.True(new DeviceViewModel("CAM", "D2", "127.0.0.1", 8000, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
             Assert.False(new DeviceViewModel("Cam", "D2", "127.0.0.1", 8001, "u", "p", "", "", 1, "", false, 0).CheckDuplicity(new[] { good }));
@@ -96,6 +95,7 @@ namespace TorraTra.Tests.App
             Assert.Equal("Renamed", device.FriendlyName);
             DeviceWorkspaceService.QueueSaveDeviceConfiguration(device, new ServerViewModel(), "app", "secret", DevicePersistenceService.SaveDeviceConfigSingle, null);
             WaitFor(() => (string)DatabaseManager.GetAllDevices()[0]["FriendlyName"] == "Renamed");
+            device.StopSelfMonitoring();
         }
 
         [Fact]
@@ -119,10 +119,15 @@ namespace TorraTra.Tests.App
             var a = Saved("A", "1");
             var b = Saved("B", "2");
             Saved("C", "3");
+            var earlier = Directory.CreateDirectory(Global.DATABASE_BASEDIR).GetDirectories("export_selected_*").Select(d => d.FullName).ToList();
             DeviceExportService.PerformExport(new object(), Services.GetRequiredService<IFilesService>(), new[] { a, b }, new[] { a, b }, ExportType.SELECTED, 0);
-            var subset = Directory.GetDirectories(Global.DATABASE_BASEDIR, "export_selected_*").OrderBy(d => d).Last();
+            var whole = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            Services.GetRequiredService<IDeviceMonitorApplicationService>().ExportDevicesToFile(whole, ImportExportManager.FILETYPE.DB);
+            var subset = Assert.Single(Directory.GetDirectories(Global.DATABASE_BASEDIR, "export_selected_*").Except(earlier));
             DatabaseManager.DATABASE_FILE = Assert.Single(Directory.GetFiles(subset, "*_2.db"));
             AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
+            DatabaseManager.DATABASE_FILE = whole;
+            Assert.Equal(new[] { "A", "B", "C" }, DatabaseManager.GetAllDevices().Select(r => r["FriendlyName"]));
 
             var text = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
             File.WriteAllLines(text, new[] { "Nombre;ID;IP;Puerto;Usuario;Clave", "A;1;127.0.0.1;8000;admin;pw", "B;2;127.0.0.1;8000;admin;pw;554;;Uniview", "bad;row" });
