@@ -1,0 +1,134 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BRAVANIA.Common.Database;
+using BRAVANIA.Common.Utils;
+using BRAVANIA.Services;
+using BRAVANIA.Services.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using TorraTra.Services;
+using TorraTra.ViewModel;
+using System.Reflection;
+using TorraTra.Model.Servers;
+using TorraTra.Model.Servers.Manitou;
+using TorraTra.Model.Servers.SBN;
+using TorraTra.Model.Servers.VDM;
+using Xunit;
+
+namespace TorraTra.Tests.Gateway
+{
+    [Collection("Global")]
+    public class GatewayTests
+    {
+        static readonly IServiceProvider Services = new ServiceCollection().AddSingletonServices().BuildServiceProvider();
+        static IFilesService Files => Services.GetRequiredService<IFilesService>();
+
+        /// <summary>
+        /// Sits between a server class and TestARCServer (which listens on its own fixed loopback
+        /// port) on a free port, forwarding both ways and keeping what the gateway sent and what
+        /// the ARC answered.
+        /// </summary>
+        sealed class ArcTap : IDisposable
+        {
+            readonly TestARCServer arc = TestARCServer.Instance;
+            readonly TcpListener listener = new(IPAddress.Loopback, 0);
+            readonly StringBuilder sent = new(), acks = new();
+            public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+            public ArcTap()
+            {
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient client;
+                        try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
+                        var upstream = new TcpClient("127.0.0.1", 1111);
+                        _ = Pump(client.GetStream(), upstream.GetStream(), sent);
+                        _ = Pump(upstream.GetStream(), client.GetStream(), acks);
+                    }
+                });
+            }
+            static async Task Pump(Stream from, Stream to, StringBuilder log)
+            {
+                var buf = new byte[4096];
+                try
+                {
+                    int n;
+                    while ((n = await from.ReadAsync(buf)) > 0)
+                    {
+                        lock (log) log.Append(Encoding.ASCII.GetString(buf, 0, n));
+                        await to.WriteAsync(buf.AsMemory(0, n));
+                    }
+                }
+                catch { }
+                from.Dispose(); to.Dispose();
+            }
+            public string Sent { get { lock (sent) return sent.ToString(); } }
+            public string Acks { get { lock (acks) return acks.ToString(); } }
+            public bool WaitFor(Func<string> text, string part, int ms = 5000)
+            {
+                var end = DateTime.UtcNow.AddMilliseconds(ms);
+                while (DateTime.UtcNow < end) { if (text().Contains(part)) return true; Thread.Sleep(50); }
+                return text().Contains(part);
+            }
+            public void Dispose() { listener.Stop(); arc.Dispose(); }
+        }
+
+        /// <summary>
+        /// Builds the server class as ServerViewModel.ReinitServer does (that method resolves the
+        /// files service through the WPF App type, which cannot load on Linux) and hands it to the
+        /// view model, which forwards device events to it.
+        /// </summary>
+        static ARCServer Arc(ServerType type, int port) => type switch
+        {
+            ServerType.Manitou => new ManitouServer(Files, "127.0.0.1", port, 7, "T1", 60 * 60 * 1000, true),
+            ServerType.SBN => new SBNServer(Files, "127.0.0.1", port, 0, null, -1, true),
+            _ => new VDMServer(Files, "127.0.0.1", port, 0, null, -1, true),
+        };
+
+        static ServerViewModel ViewModelOver(ARCServer arc)
+        {
+            var server = new ServerViewModel(ServerType.Manitou, Files);
+            typeof(ServerViewModel).GetField("theArcServer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(server, arc);
+            return server;
+        }
+
+        // The end of one message in each protocol: Manitou frames end in ETX, SBN and VDM close
+        // their root element.
+        static readonly Dictionary<ServerType, string> End = new() { [ServerType.Manitou] = "\u0003", [ServerType.SBN] = "</sbn_rd>", [ServerType.VDM] = "</message>" };
+        static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+
+        [Theory]
+        [InlineData(ServerType.Manitou, "DEV-M1")]
+        [InlineData(ServerType.SBN, "DEV-S1")]
+        [InlineData(ServerType.VDM, "DEV-V1")]
+        public async Task DeviceEventsReachTheArcInTheServersProtocolAndStopWhenUnsubscribed(ServerType type, string id)
+        {
+            using var tap = new ArcTap();
+            var server = Arc(type, tap.Port);
+            server.CommType = CommType.CONTINOUS;
+            Assert.True(server.Connected);
+            var vm = ViewModelOver(server);
+            var device = new DeviceViewModel("Door", id, "127.0.0.1", 8000, "admin", "pw", "g", "", 554, "", false, 1)
+            { DeviceVendor = DeviceLib.DeviceVendor.HIKVISION, ConnectivityLevel = DeviceViewModel.ConnectivityLevels.ONLINE };
+            vm.SubscribeToEvents(device);
+
+            // An unrecognised device event goes device -> view model -> server -> ARC, which acks.
+            device.RaiseUnrecEvent(0, "U-1", new() { Tuple.Create(3, true, 0) });
+            Assert.True(tap.WaitFor(() => tap.Sent, id), tap.Sent);
+            Assert.EndsWith(End[type], tap.Sent.TrimEnd());
+            // An alarm on input 2 goes out as one more message with the device's ID.
+            await server.handleAlarmEvent(id + "-A", new() { Tuple.Create(2, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
+            Assert.Contains(id + "-A", tap.Sent);
+            Assert.Contains("ack", tap.Acks, StringComparison.OrdinalIgnoreCase);
+
+            vm.UnsubscribeToEvents(device);
+            int before = tap.Sent.Length;
+            device.RaiseUnrecEvent(0, "U-2", new() { Tuple.Create(4, true, 0) });
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(id, tap.Sent.Substring(before));
+            server.Dispose();
+        }
+    }
+}
