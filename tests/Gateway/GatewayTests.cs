@@ -31,11 +31,13 @@ namespace TorraTra.Tests.Gateway
         sealed class ArcTap : IDisposable
         {
             readonly TestARCServer arc = TestARCServer.Instance;
-            readonly TcpListener listener = new(IPAddress.Loopback, 0);
+            readonly TcpListener listener;
+            readonly List<TcpClient> clients = new();
             readonly StringBuilder sent = new(), acks = new();
             public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-            public ArcTap()
+            public ArcTap(int port = 0)
             {
+                listener = new(IPAddress.Loopback, port);
                 listener.Start();
                 _ = Task.Run(async () =>
                 {
@@ -44,6 +46,7 @@ namespace TorraTra.Tests.Gateway
                         TcpClient client;
                         try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
                         var upstream = new TcpClient("127.0.0.1", 1111);
+                        lock (clients) clients.AddRange(new[] { client, upstream });
                         _ = Pump(client.GetStream(), upstream.GetStream(), sent);
                         _ = Pump(upstream.GetStream(), client.GetStream(), acks);
                     }
@@ -72,7 +75,12 @@ namespace TorraTra.Tests.Gateway
                 while (DateTime.UtcNow < end) { if (text().Contains(part)) return true; Thread.Sleep(50); }
                 return text().Contains(part);
             }
-            public void Dispose() { listener.Stop(); arc.Dispose(); }
+            public void Dispose()
+            {
+                listener.Stop();
+                lock (clients) clients.ForEach(c => c.Dispose());
+                arc.Dispose();
+            }
         }
 
         /// <summary>
@@ -129,6 +137,78 @@ namespace TorraTra.Tests.Gateway
             Thread.Sleep(1000);
             Assert.DoesNotContain(id, tap.Sent.Substring(before));
             server.Dispose();
+        }
+    
+        [Fact]
+        public void EachServerSendsItsHeartbeatAtOnceAndThenEveryThirtySeconds()
+        {
+            var types = new[] { ServerType.Manitou, ServerType.SBN, ServerType.VDM };
+            var taps = types.Select(_ => new ArcTap()).ToArray();
+            var servers = types.Select((t, i) => Arc(t, taps[i].Port)).ToArray();
+            foreach (var server in servers) server.CommType = CommType.CONTINOUS;
+            Thread.Sleep(2000);
+            for (int i = 0; i < types.Length; i++) Assert.Equal(1, Count(taps[i].Sent, End[types[i]]));
+            Thread.Sleep(30000);
+            for (int i = 0; i < types.Length; i++) Assert.Equal(2, Count(taps[i].Sent, End[types[i]]));
+            foreach (var server in servers) server.Dispose();
+            foreach (var tap in taps) tap.Dispose();
+        }
+
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.SBN)]
+        [InlineData(ServerType.VDM)]
+        public async Task RefusedArcLeavesTheServerDownUntilReconnectAndAClosedOneIsReportedOffline(ServerType type)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = Arc(type, port);
+            var reported = new List<bool>();
+            server.ServerConnectionEvent += (_, e) => reported.Add(e.IsOnline);
+
+            server.CommType = CommType.CONTINOUS;
+            Assert.False(server.Connected);
+            Assert.Empty(reported);
+
+            var tap = new ArcTap(port);
+            server.CommType = CommType.CONTINOUS;
+            Assert.True(server.Connected);
+            Assert.Equal(new[] { true }, reported);
+
+            // The code counts the empty read from a closed ARC as an answer, so the first send after
+            // the close passes; the next one fails on the reset socket and is reported offline.
+            tap.Dispose();
+            for (int i = 0; i < 2; i++)
+            {
+                await server.handleAlarmEvent("DEV-X", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
+                Thread.Sleep(200);
+            }
+            Assert.False(server.Connected);
+            Assert.Equal(new[] { true, false }, reported);
+            server.Dispose();
+        }
+
+        [Fact]
+        public void ServerSettingsRoundTripThroughTheDatabase()
+        {
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
+            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            DatabaseManager.InitDB();
+            var saved = new ServerViewModel(ServerType.Manitou, Files)
+            {
+                ServerAddress = "127.0.0.1", ServerPort = 1111, ServerGatewayID = 7, ServerCommType = ServerCommType.Discontinuous,
+                ServerTestID = "T1", ServerTestFrequency = 60, ServerLocalLogPath = Path.GetTempPath(), ServerLocalRecPath = "rec", SyslogEnabled = true,
+            };
+            DevicePersistenceService.SaveServerConfig(saved);
+
+            var loaded = new ServerViewModel(ServerType.Manitou, Files);
+            ServerConfigMapper.ApplyFromDictionary(DatabaseManager.GetServerConfig(), loaded);
+            Assert.Equal((saved.ServerAddress, saved.ServerPort, saved.ServerGatewayID, saved.ServerCommType, saved.ServerTestID, saved.ServerTestFrequency),
+                (loaded.ServerAddress, loaded.ServerPort, loaded.ServerGatewayID, loaded.ServerCommType, loaded.ServerTestID, loaded.ServerTestFrequency));
+            Assert.Equal((saved.ServerLocalLogPath, saved.ServerLocalRecPath, saved.SyslogEnabled), (loaded.ServerLocalLogPath, loaded.ServerLocalRecPath, loaded.SyslogEnabled));
+            Assert.True(loaded.ValidateData());
         }
     }
 }
