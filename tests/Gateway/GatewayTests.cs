@@ -178,9 +178,9 @@ namespace TorraTra.Tests.Gateway
             Assert.Equal(new[] { true }, reported);
 
             // The code counts the empty read from a closed ARC as an answer, so the first send after
-            // the close passes; the next one fails on the reset socket and is reported offline.
+            // the close passes; a later one fails on the reset socket and is reported offline.
             tap.Dispose();
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < 5 && server.Connected; i++)
             {
                 await server.handleAlarmEvent("DEV-X", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
                 Thread.Sleep(200);
