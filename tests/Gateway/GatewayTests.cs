@@ -1,0 +1,214 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BRAVANIA.Common.Database;
+using BRAVANIA.Common.Utils;
+using BRAVANIA.Services;
+using BRAVANIA.Services.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using TorraTra.Services;
+using TorraTra.ViewModel;
+using System.Reflection;
+using TorraTra.Model.Servers;
+using TorraTra.Model.Servers.Manitou;
+using TorraTra.Model.Servers.SBN;
+using TorraTra.Model.Servers.VDM;
+using Xunit;
+
+namespace TorraTra.Tests.Gateway
+{
+    [Collection("Global")]
+    public class GatewayTests
+    {
+        static readonly IServiceProvider Services = new ServiceCollection().AddSingletonServices().BuildServiceProvider();
+        static IFilesService Files => Services.GetRequiredService<IFilesService>();
+
+        /// <summary>
+        /// Sits between a server class and TestARCServer (which listens on its own fixed loopback
+        /// port) on a free port, forwarding both ways and keeping what the gateway sent and what
+        /// the ARC answered.
+        /// </summary>
+        sealed class ArcTap : IDisposable
+        {
+            readonly TestARCServer arc = TestARCServer.Instance;
+            readonly TcpListener listener;
+            readonly List<TcpClient> clients = new();
+            readonly StringBuilder sent = new(), acks = new();
+            public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+            public ArcTap(int port = 0)
+            {
+                listener = new(IPAddress.Loopback, port);
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient client;
+                        try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
+                        var upstream = new TcpClient("127.0.0.1", 1111);
+                        lock (clients) clients.AddRange(new[] { client, upstream });
+                        _ = Pump(client.GetStream(), upstream.GetStream(), sent);
+                        _ = Pump(upstream.GetStream(), client.GetStream(), acks);
+                    }
+                });
+            }
+            static async Task Pump(Stream from, Stream to, StringBuilder log)
+            {
+                var buf = new byte[4096];
+                try
+                {
+                    int n;
+                    while ((n = await from.ReadAsync(buf)) > 0)
+                    {
+                        lock (log) log.Append(Encoding.ASCII.GetString(buf, 0, n));
+                        await to.WriteAsync(buf.AsMemory(0, n));
+                    }
+                }
+                catch { }
+                from.Dispose(); to.Dispose();
+            }
+            public string Sent { get { lock (sent) return sent.ToString(); } }
+            public string Acks { get { lock (acks) return acks.ToString(); } }
+            public bool WaitFor(Func<string> text, string part, int ms = 5000)
+            {
+                var end = DateTime.UtcNow.AddMilliseconds(ms);
+                while (DateTime.UtcNow < end) { if (text().Contains(part)) return true; Thread.Sleep(50); }
+                return text().Contains(part);
+            }
+            public void Dispose()
+            {
+                listener.Stop();
+                lock (clients) clients.ForEach(c => c.Dispose());
+                arc.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Builds the server class as ServerViewModel.ReinitServer does (that method resolves the
+        /// files service through the WPF App type, which cannot load on Linux) and hands it to the
+        /// view model, which forwards device events to it.
+        /// </summary>
+        static ARCServer Arc(ServerType type, int port) => type switch
+        {
+            ServerType.Manitou => new ManitouServer(Files, "127.0.0.1", port, 7, "T1", 60 * 60 * 1000, true),
+            ServerType.SBN => new SBNServer(Files, "127.0.0.1", port, 0, null, -1, true),
+            _ => new VDMServer(Files, "127.0.0.1", port, 0, null, -1, true),
+        };
+
+        static ServerViewModel ViewModelOver(ARCServer arc)
+        {
+            var server = new ServerViewModel(ServerType.Manitou, Files);
+            typeof(ServerViewModel).GetField("theArcServer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(server, arc);
+            return server;
+        }
+
+        // The end of one message in each protocol: Manitou frames end in ETX, SBN and VDM close
+        // their root element.
+        static readonly Dictionary<ServerType, string> End = new() { [ServerType.Manitou] = "\u0003", [ServerType.SBN] = "</sbn_rd>", [ServerType.VDM] = "</message>" };
+        static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+
+        [Theory]
+        [InlineData(ServerType.Manitou, "DEV-M1")]
+        [InlineData(ServerType.SBN, "DEV-S1")]
+        [InlineData(ServerType.VDM, "DEV-V1")]
+        public async Task DeviceEventsReachTheArcInTheServersProtocolAndStopWhenUnsubscribed(ServerType type, string id)
+        {
+            using var tap = new ArcTap();
+            var server = Arc(type, tap.Port);
+            server.CommType = CommType.CONTINOUS;
+            Assert.True(server.Connected);
+            var vm = ViewModelOver(server);
+            var device = new DeviceViewModel("Door", id, "127.0.0.1", 8000, "admin", "pw", "g", "", 554, "", false, 1)
+            { DeviceVendor = DeviceLib.DeviceVendor.HIKVISION, ConnectivityLevel = DeviceViewModel.ConnectivityLevels.ONLINE };
+            vm.SubscribeToEvents(device);
+
+            // An unrecognised device event goes device -> view model -> server -> ARC, which acks.
+            device.RaiseUnrecEvent(0, "U-1", new() { Tuple.Create(3, true, 0) });
+            Assert.True(tap.WaitFor(() => tap.Sent, id), tap.Sent);
+            Assert.EndsWith(End[type], tap.Sent.TrimEnd());
+            // An alarm on input 2 goes out as one more message with the device's ID.
+            await server.handleAlarmEvent(id + "-A", new() { Tuple.Create(2, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
+            Assert.Contains(id + "-A", tap.Sent);
+            Assert.Contains("ack", tap.Acks, StringComparison.OrdinalIgnoreCase);
+
+            vm.UnsubscribeToEvents(device);
+            int before = tap.Sent.Length;
+            device.RaiseUnrecEvent(0, "U-2", new() { Tuple.Create(4, true, 0) });
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(id, tap.Sent.Substring(before));
+            server.Dispose();
+        }
+    
+        [Fact]
+        public void EachServerSendsItsHeartbeatAtOnceAndThenEveryThirtySeconds()
+        {
+            var types = new[] { ServerType.Manitou, ServerType.SBN, ServerType.VDM };
+            var taps = types.Select(_ => new ArcTap()).ToArray();
+            var servers = types.Select((t, i) => Arc(t, taps[i].Port)).ToArray();
+            foreach (var server in servers) server.CommType = CommType.CONTINOUS;
+            Thread.Sleep(2000);
+            for (int i = 0; i < types.Length; i++) Assert.Equal(1, Count(taps[i].Sent, End[types[i]]));
+            Thread.Sleep(30000);
+            for (int i = 0; i < types.Length; i++) Assert.Equal(2, Count(taps[i].Sent, End[types[i]]));
+            foreach (var server in servers) server.Dispose();
+            foreach (var tap in taps) tap.Dispose();
+        }
+
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.SBN)]
+        [InlineData(ServerType.VDM)]
+        public async Task RefusedArcLeavesTheServerDownUntilReconnectAndAClosedOneIsReportedOffline(ServerType type)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = Arc(type, port);
+            var reported = new List<bool>();
+            server.ServerConnectionEvent += (_, e) => reported.Add(e.IsOnline);
+
+            server.CommType = CommType.CONTINOUS;
+            Assert.False(server.Connected);
+            Assert.Empty(reported);
+
+            var tap = new ArcTap(port);
+            server.CommType = CommType.CONTINOUS;
+            Assert.True(server.Connected);
+            Assert.Equal(new[] { true }, reported);
+
+            // The code counts the empty read from a closed ARC as an answer, so the first send after
+            // the close passes; a later one fails on the reset socket and is reported offline.
+            tap.Dispose();
+            for (int i = 0; i < 5 && server.Connected; i++)
+            {
+                await server.handleAlarmEvent("DEV-X", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
+                Thread.Sleep(200);
+            }
+            Assert.False(server.Connected);
+            Assert.Equal(new[] { true, false }, reported);
+            server.Dispose();
+        }
+
+        [Fact]
+        public void ServerSettingsRoundTripThroughTheDatabase()
+        {
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
+            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            DatabaseManager.InitDB();
+            var saved = new ServerViewModel(ServerType.Manitou, Files)
+            {
+                ServerAddress = "127.0.0.1", ServerPort = 1111, ServerGatewayID = 7, ServerCommType = ServerCommType.Discontinuous,
+                ServerTestID = "T1", ServerTestFrequency = 60, ServerLocalLogPath = Path.GetTempPath(), ServerLocalRecPath = "rec", SyslogEnabled = true,
+            };
+            DevicePersistenceService.SaveServerConfig(saved);
+
+            var loaded = new ServerViewModel(ServerType.Manitou, Files);
+            ServerConfigMapper.ApplyFromDictionary(DatabaseManager.GetServerConfig(), loaded);
+            Assert.Equal((saved.ServerAddress, saved.ServerPort, saved.ServerGatewayID, saved.ServerCommType, saved.ServerTestID, saved.ServerTestFrequency),
+                (loaded.ServerAddress, loaded.ServerPort, loaded.ServerGatewayID, loaded.ServerCommType, loaded.ServerTestID, loaded.ServerTestFrequency));
+            Assert.Equal((saved.ServerLocalLogPath, saved.ServerLocalRecPath, saved.SyslogEnabled), (loaded.ServerLocalLogPath, loaded.ServerLocalRecPath, loaded.SyslogEnabled));
+            Assert.True(loaded.ValidateData());
+        }
+    }
+}
