@@ -34,6 +34,7 @@ namespace TorraTra.Tests.Gateway
             readonly TcpListener listener;
             readonly List<TcpClient> clients = new();
             readonly StringBuilder sent = new(), acks = new();
+            bool disposed;
             public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
             public ArcTap(int port = 0)
             {
@@ -45,10 +46,16 @@ namespace TorraTra.Tests.Gateway
                     {
                         TcpClient client;
                         try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
-                        var upstream = new TcpClient("127.0.0.1", 1111);
-                        lock (clients) clients.AddRange(new[] { client, upstream });
-                        _ = Pump(client.GetStream(), upstream.GetStream(), sent);
-                        _ = Pump(upstream.GetStream(), client.GetStream(), acks);
+                        // A client accepted while the tap is disposed is closed, never left open.
+                        lock (clients) { if (disposed) { client.Dispose(); return; } clients.Add(client); }
+                        try
+                        {
+                            var upstream = new TcpClient("127.0.0.1", 1111);
+                            lock (clients) clients.Add(upstream);
+                            _ = Pump(client.GetStream(), upstream.GetStream(), sent);
+                            _ = Pump(upstream.GetStream(), client.GetStream(), acks);
+                        }
+                        catch { client.Dispose(); }
                     }
                 });
             }
@@ -78,7 +85,7 @@ namespace TorraTra.Tests.Gateway
             public void Dispose()
             {
                 listener.Stop();
-                lock (clients) clients.ForEach(c => c.Dispose());
+                lock (clients) { disposed = true; clients.ForEach(c => c.Dispose()); }
                 arc.Dispose();
             }
         }
