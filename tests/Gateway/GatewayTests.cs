@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using BRAVANIA;
 using BRAVANIA.Common.Database;
 using BRAVANIA.Common.Utils;
 using BRAVANIA.Services;
@@ -210,6 +211,39 @@ namespace TorraTra.Tests.Gateway
                 (loaded.ServerAddress, loaded.ServerPort, loaded.ServerGatewayID, loaded.ServerCommType, loaded.ServerTestID, loaded.ServerTestFrequency));
             Assert.Equal((saved.ServerLocalLogPath, saved.ServerLocalRecPath, saved.SyslogEnabled), (loaded.ServerLocalLogPath, loaded.ServerLocalRecPath, loaded.SyslogEnabled));
             Assert.True(loaded.ValidateData());
+        }
+            // A Uniview alarm raised on the SDK stand-in goes through SdkCallbackDispatcher, the
+        // Uniview wrapper, the device and its view model to the ServerViewModel and out to the ARC.
+        // The program joins these in DeviceWorkspaceService.CreateDevice (which needs the WPF App);
+        // its steps are taken here one by one. Uniview devices record no extra stream, so no video
+        // is downloaded before the alarm is passed on.
+        [Fact]
+        public void AUniviewSdkAlarmIsDispatchedThroughTheDeviceToTheArc()
+        {
+            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
+            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            DatabaseManager.InitDB();
+            UNVSDK.UNNetSDKCS.Devices.Add(new UNVSDK.UNNetSDKCS.SimulatedDevice { Address = "127.0.0.1", Port = 37021, User = "admin", Password = "pw" });
+            var manager = Services.GetRequiredService<IDeviceManager>();
+            manager.AllowedBrands[Global.UNIVIEW_STRING] = true;
+            DeviceViewModel.SetUnitTestDeviceManager(manager);
+            var device = new DeviceViewModel("Door", "DEV-U1", "127.0.0.1", 37021, "admin", "pw", "g", "", 554, "", false, 0) { DeviceVendor = DeviceLib.DeviceVendor.UNIVIEW, IsConnecting = false };
+            // Only its last step, showing the level through the WPF dispatcher, cannot run here.
+            Assert.IsType<FileNotFoundException>(Record.Exception(() => device.BuildDevice(false, true, null, null, null, null, null, null)));
+            Assert.True(device.deviceLibService!.Device!.IsOnline && device.SubscribeToAlarmIn);
+            device.VideoMatrix.GetAlarmInVideo(2)!.ChannelsSelected[1] = true;
+            SdkCallbackDispatcher.Initialize(new MonitoredDevicesRegistry(() => new[] { device }));
+            Assert.True(SdkCallbackDispatcher.SetAllCallbacks(device.deviceLibService!));
+
+            using var tap = new ArcTap();
+            var server = Arc(ServerType.SBN, tap.Port);
+            server.CommType = CommType.CONTINOUS;
+            ViewModelOver(server).SubscribeToEvents(device);
+            var handle = ((DeviceLib.Uniview.UniviewDevice)device.deviceLibService!.Device!).theDevHandle;
+            var input = new UNVSDK.UNNetSDKCS.NETDEV_REPORT_INFO_S { dwReportType = UNVSDK.UNNetSDKCS.REPORT_TYPE_ALARM, stAlarmInfo = new UNVSDK.UNNetSDKCS.NETDEV_ALARM_INFO_S { dwAlarmType = UNVSDK.UNNetSDKCS.ALARM_TYPE_INPUT, dwChannelID = 2, dwActive = 1 } };
+            Assert.True(UNVSDK.UNNetSDKCS.RaiseAlarm(handle, input));
+            Assert.True(tap.WaitFor(() => tap.Sent, "DEV-U1"), tap.Sent);
+            server.Dispose();
         }
     }
 }

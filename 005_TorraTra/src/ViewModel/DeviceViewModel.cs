@@ -557,6 +557,13 @@ namespace TorraTra.ViewModel
                 return UnitTestDeviceManager.Value;
             }
 
+            return ResolveAppDeviceManager();
+        }
+
+        // Kept apart so the test override above works where the WPF App type cannot load.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static BRAVANIA.Services.Interfaces.IDeviceManager ResolveAppDeviceManager()
+        {
             if (App.Services is null)
             {
                 throw new InvalidOperationException("Application service provider is not initialized. For unit tests, call DeviceViewModel.SetUnitTestDeviceManager first.");
