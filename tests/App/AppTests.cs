@@ -11,6 +11,7 @@ using TorraTra.Model.Devices;
 using TorraTra.Services;
 using TorraTra.Services.Abstractions;
 using TorraTra.ViewModel;
+using TorraTra.Tests.Database;
 using Xunit;
 
 namespace TorraTra.Tests.App
@@ -19,13 +20,6 @@ namespace TorraTra.Tests.App
     public class AppTests
     {
         static readonly IServiceProvider Services = new ServiceCollection().AddSingletonServices().AddTorraTraClient().BuildServiceProvider();
-
-        static void NewDb()
-        {
-            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
-            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            DatabaseManager.InitDB();
-        }
 
         static void WaitFor(Func<bool> done)
         {
@@ -53,7 +47,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void RegisteredDeviceIsValidatedAndSaved()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var draft = new NewDeviceRegistrationViewModel { FriendlyName = "Cam", DeviceId = "D1", IpAddr = "127.0.0.1", Port = "8000", RtspPort = "554", Username = "admin", Password = "pw", Group = "G", Notes = "n" };
             var device = FromDraft(draft);
             Assert.True(device.IsValid(false));
@@ -80,7 +74,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void EditCancelRestoresAndCommitIsSaved()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var device = Saved("Cam", "D1");
             device.BeginEdit();
             device.FriendlyName = "Changed";
@@ -101,7 +95,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void DeleteRemovesDeviceFromDatabase()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var device = Saved("Cam", "D1");
             var kept = Saved("Other", "D2");
             ApplicationDeviceState.Devices.Add(device);
@@ -115,7 +109,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void DevicesExportedToDatabaseSubsetAndSemicolonTextImportBack()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var a = Saved("A", "1");
             var b = Saved("B", "2");
             Saved("C", "3");
@@ -133,7 +127,7 @@ namespace TorraTra.Tests.App
             File.WriteAllLines(text, new[] { "Nombre;ID;IP;Puerto;Usuario;Clave", "A;1;127.0.0.1;8000;admin;pw", "B;2;127.0.0.1;8000;admin;pw;554;;Uniview", "bad;row" });
             var imported = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.CSV, text, Services.GetRequiredService<IEncryptionService>());
             Assert.Equal(new[] { "<IMPORTED>", "Uniview" }, imported.Select(d => d.Group));
-            NewDb();
+            DatabaseTests.NewDb();
             foreach (var d in imported) DatabaseManager.SaveDeviceComplete(d);
             AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
         }
@@ -141,7 +135,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void DeviceListZipExportImportsBackWithSameFields()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var devices = new SynchronizedObservableCollection<DeviceViewModel> { Saved("A", "1"), Saved("B", "2") };
             var encryption = Services.GetRequiredService<IEncryptionService>();
             // The encrypted device list the export zips, as a previous version left it on disk.
@@ -155,7 +149,7 @@ namespace TorraTra.Tests.App
             Services.GetRequiredService<IDeviceMonitorApplicationService>().ExportDevicesToFile(zip, ImportExportManager.FILETYPE.BRAVANIA);
             File.Delete(Path.Combine(cfg, "enc_device.cfg"));
             var imported = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.BRAVANIA, zip, encryption);
-            NewDb();
+            DatabaseTests.NewDb();
             foreach (var d in imported) DatabaseManager.SaveDeviceComplete(d);
             AssertSameDevices(devices, DatabaseManager.GetAllDevices());
             Assert.False(Directory.Exists(zip + "_dir"));

@@ -8,6 +8,7 @@ using TorraTra.Composition;
 using TorraTra.Services;
 using TorraTra.Services.Abstractions;
 using TorraTra.ViewModel;
+using TorraTra.Tests.Database;
 using Xunit;
 using R = TorraTra.ViewModel.LicensingViewModel.ValidationExceptionResponse;
 
@@ -25,13 +26,6 @@ namespace TorraTra.Tests.App
             LoadServiceCollection.AddSingletonServices(services);
             services.AddTorraTraClient();
             return services.BuildServiceProvider();
-        }
-
-        static void NewDb()
-        {
-            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
-            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            DatabaseManager.InitDB();
         }
 
         // A licence as LicensingViewModel caches it after an online check, with its quotas.
@@ -66,7 +60,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void StoredLicenceIsUsedByLicenseManagerOnlyWhileCheckLastLicenseUpdateAllowsIt()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var validator = NewContainer().GetRequiredService<ILicenseValidator>();
             StoreLicence(DateTime.Now.AddDays(60));
             DatabaseManager.LicenseUpdateLastCheck();
@@ -96,7 +90,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void ValidateLicenseRefusesEvenWithAStoredLicenceAndEnablesNoBrand()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var sp = NewContainer();
             StoreLicence(DateTime.Now.AddDays(60));
             DatabaseManager.LicenseUpdateLastCheck();
@@ -129,7 +123,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public void InitsArcServerStepBuildsTheServerFromStoredSettingsAndTheLicenceTechnology()
         {
-            NewDb();
+            DatabaseTests.NewDb();
             var sp = NewContainer();
             DatabaseManager.SaveServerConfig("127.0.0.1", 1111, 7, 0, "T1", 60, "log", "rec", true, 1);
             var licensing = NewLicensing(sp);

@@ -24,7 +24,8 @@ namespace TorraTra.Tests.Database
             public Matrix VideoMatrix { get; set; } = new();
         }
 
-        static string NewDb()
+        // A fresh encrypted database in a temp file, as every test that saves to one starts.
+        internal static string NewDb()
         {
             Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
             DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");

@@ -14,6 +14,7 @@ using TorraTra.Model.Servers;
 using TorraTra.Model.Servers.Manitou;
 using TorraTra.Model.Servers.SBN;
 using TorraTra.Model.Servers.VDM;
+using TorraTra.Tests.Database;
 using Xunit;
 
 namespace TorraTra.Tests.Gateway
@@ -202,9 +203,7 @@ namespace TorraTra.Tests.Gateway
         [Fact]
         public void ServerSettingsRoundTripThroughTheDatabase()
         {
-            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
-            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            DatabaseManager.InitDB();
+            DatabaseTests.NewDb();
             var saved = new ServerViewModel(ServerType.Manitou, Files)
             {
                 ServerAddress = "127.0.0.1", ServerPort = 1111, ServerGatewayID = 7, ServerCommType = ServerCommType.Discontinuous,
@@ -227,9 +226,7 @@ namespace TorraTra.Tests.Gateway
         [Fact]
         public void AUniviewSdkAlarmIsDispatchedThroughTheDeviceToTheArc()
         {
-            Environment.SetEnvironmentVariable("BRAVANIA_DATABASE_ACCESS", "test-key");
-            DatabaseManager.DATABASE_FILE = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            DatabaseManager.InitDB();
+            DatabaseTests.NewDb();
             UNVSDK.UNNetSDKCS.Devices.Add(new UNVSDK.UNNetSDKCS.SimulatedDevice { Address = "127.0.0.1", Port = 37021, User = "admin", Password = "pw" });
             var manager = Services.GetRequiredService<IDeviceManager>();
             manager.AllowedBrands[Global.UNIVIEW_STRING] = true;
