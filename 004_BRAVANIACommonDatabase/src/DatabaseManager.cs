@@ -44,6 +44,8 @@ namespace BRAVANIA.Common.Database
                         context.Subscriptions.Add(new EFSubscriptionModel { SubscriptionName = name, Description = name });
                     context.SaveChanges();
                 }
+                // EnsureCreated leaves the file in WAL mode; the whole-database export copies the file alone.
+                context.Database.ExecuteSqlRaw("PRAGMA journal_mode=DELETE;");
             }
             Initialize();
         }

@@ -113,10 +113,10 @@ namespace TorraTra.Tests.App
             var a = Saved("A", "1");
             var b = Saved("B", "2");
             Saved("C", "3");
-            var earlier = Directory.CreateDirectory(Global.DATABASE_BASEDIR).GetDirectories("export_selected_*").Select(d => d.FullName).ToList();
-            DeviceExportService.PerformExport(new object(), Services.GetRequiredService<IFilesService>(), new[] { a, b }, new[] { a, b }, ExportType.SELECTED, 0);
             var whole = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
             Services.GetRequiredService<IDeviceMonitorApplicationService>().ExportDevicesToFile(whole, ImportExportManager.FILETYPE.DB);
+            var earlier = Directory.CreateDirectory(Global.DATABASE_BASEDIR).GetDirectories("export_selected_*").Select(d => d.FullName).ToList();
+            DeviceExportService.PerformExport(new object(), Services.GetRequiredService<IFilesService>(), new[] { a, b }, new[] { a, b }, ExportType.SELECTED, 0);
             var subset = Assert.Single(Directory.GetDirectories(Global.DATABASE_BASEDIR, "export_selected_*").Except(earlier));
             DatabaseManager.DATABASE_FILE = Assert.Single(Directory.GetFiles(subset, "*_2.db"));
             AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
