@@ -290,7 +290,7 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         // passes every device.
         bool matchesConnectivityFilter = SelectedConnectivityFilter switch
         {
-            DeviceListFilter.All => deviceViewModel.ConnectivityLevel <= DeviceViewModel.ConnectivityLevels.UNKNOWN,
+            DeviceListFilter.All => deviceViewModel.ConnectivityLevel >= DeviceViewModel.ConnectivityLevels.UNKNOWN,
             DeviceListFilter.Online => deviceViewModel.ConnectivityLevel == DeviceViewModel.ConnectivityLevels.ONLINE
                                        && deviceViewModel.Status == DeviceStatus.EVERYTHING_OK,
             DeviceListFilter.Offline => deviceViewModel.ConnectivityLevel == DeviceViewModel.ConnectivityLevels.OFFLINE,
