@@ -8,6 +8,8 @@
  * RaiseException and RaiseStructAlarm. Struct fields, alarm and exception type values and error
  * codes are this stand-in's own choice. Only the members the code calls, plus the test-facing
  * registry.
+ * A simulated cloud account (CloudAccounts: user, password and its devices with name, serial and
+ * online state) answers the cloud login, the list of its devices and the login to one of them.
  */
 using System;
 using System.Collections.Concurrent;
@@ -175,6 +177,7 @@ namespace UNVSDK
 
         public static bool NETDEV_Logout(IntPtr lpUserID)
         {
+            if (CloudSessions.TryRemove(lpUserID, out _)) return true;
             AlarmCallbacks.TryRemove(lpUserID, out _);
             StructAlarmCallbacks.TryRemove(lpUserID, out _);
             return Session(lpUserID, out _) && Sessions.TryRemove(lpUserID, out _);
@@ -349,5 +352,108 @@ namespace UNVSDK
             LastError = ERROR_BAD_HANDLE;
             return false;
         }
+
+        #region Cloud account
+        /// <summary>A device of a cloud account; a login through the account opens a session on it.</summary>
+        public class SimulatedCloudDevice : SimulatedDevice
+        {
+            public string Name;
+            public string Serial;
+        }
+
+        public class SimulatedCloudAccount
+        {
+            public string User;
+            public string Password;
+            public List<SimulatedCloudDevice> Devices = new List<SimulatedCloudDevice>();
+        }
+
+        public static readonly ConcurrentBag<SimulatedCloudAccount> CloudAccounts = new ConcurrentBag<SimulatedCloudAccount>();
+        public static readonly ConcurrentDictionary<IntPtr, SimulatedCloudAccount> CloudSessions = new ConcurrentDictionary<IntPtr, SimulatedCloudAccount>();
+        /// <summary>Find handle -> the account devices not yet returned.</summary>
+        private static readonly ConcurrentDictionary<IntPtr, ConcurrentQueue<SimulatedCloudDevice>> CloudDevLists = new ConcurrentDictionary<IntPtr, ConcurrentQueue<SimulatedCloudDevice>>();
+
+        public struct NETDEV_CLOUD_DEV_INFO_S
+        {
+            public string szDevName;
+            public string szDevSerialNum;
+            /// <summary>1 = online, 0 = offline.</summary>
+            public int dwDevState;
+        }
+
+        public struct NETDEV_CLOUD_DEV_LOGIN_INFO_S
+        {
+            public string szDeviceName;
+        }
+
+        /// <summary>
+        /// A cloud session handle for the account with this user and password, or IntPtr.Zero with
+        /// ERROR_BAD_CREDENTIALS. The server URL is not contacted: the accounts are CloudAccounts.
+        /// </summary>
+        public static IntPtr NETDEV_LoginCloud(string pszCloudSrvUrl, string pszUserName, string pszPassWord)
+        {
+            var account = CloudAccounts.FirstOrDefault(a => a.User == pszUserName && a.Password == pszPassWord);
+            if (account == null)
+            {
+                LastError = ERROR_BAD_CREDENTIALS;
+                return IntPtr.Zero;
+            }
+            var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
+            CloudSessions[handle] = account;
+            LastError = ERROR_NONE;
+            return handle;
+        }
+
+        /// <summary>A find handle over the cloud session's devices, or IntPtr.Zero for an unknown session.</summary>
+        public static IntPtr NETDEV_FindCloudDevList(IntPtr lpUserID)
+        {
+            if (!CloudSessions.TryGetValue(lpUserID, out var account))
+            {
+                LastError = ERROR_BAD_HANDLE;
+                return IntPtr.Zero;
+            }
+            var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
+            CloudDevLists[handle] = new ConcurrentQueue<SimulatedCloudDevice>(account.Devices);
+            return handle;
+        }
+
+        /// <summary>The next listed device; false when none is left.</summary>
+        public static bool NETDEV_FindNextCloudDevInfo(IntPtr lpFindHandle, ref NETDEV_CLOUD_DEV_INFO_S pstDevInfo)
+        {
+            if (!CloudDevLists.TryGetValue(lpFindHandle, out var devices) || !devices.TryDequeue(out var device)) return false;
+            pstDevInfo = new NETDEV_CLOUD_DEV_INFO_S { szDevName = device.Name, szDevSerialNum = device.Serial, dwDevState = device.Online ? 1 : 0 };
+            return true;
+        }
+
+        public static bool NETDEV_FindCloseCloudDevList(IntPtr lpFindHandle)
+        {
+            return CloudDevLists.TryRemove(lpFindHandle, out _);
+        }
+
+        /// <summary>
+        /// A session on the account's device of that name, as NETDEV_Login gives; IntPtr.Zero with
+        /// ERROR_NO_DEVICE when the account has no such device or it is offline.
+        /// </summary>
+        public static IntPtr NETDEV_LoginCloudDev(IntPtr lpUserID, ref NETDEV_CLOUD_DEV_LOGIN_INFO_S pstCloudInfo, ref NETDEV_DEVICE_INFO_S pstDevInfo)
+        {
+            if (!CloudSessions.TryGetValue(lpUserID, out var account))
+            {
+                LastError = ERROR_BAD_HANDLE;
+                return IntPtr.Zero;
+            }
+            string name = pstCloudInfo.szDeviceName;
+            var device = account.Devices.FirstOrDefault(d => d.Name == name);
+            if (device == null || !device.Online)
+            {
+                LastError = ERROR_NO_DEVICE;
+                return IntPtr.Zero;
+            }
+            var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
+            Sessions[handle] = device;
+            pstDevInfo = new NETDEV_DEVICE_INFO_S { dwChannelNum = device.Channels, dwAlarmInNum = device.AlarmInputs.Length, dwDiskNum = device.DiskErrors.Length };
+            LastError = ERROR_NONE;
+            return handle;
+        }
+        #endregion
     }
 }

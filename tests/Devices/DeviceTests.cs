@@ -75,6 +75,31 @@ namespace TorraTra.Tests.Devices
             Assert.False(UNVSDK.UNNetSDKCS.RaiseAlarm(handle, input));
         }
 
+        // A user name with '@' is a Uniview cloud account; the address names one of its devices.
+        [Fact]
+        public void UniviewCloudAccountReachesItsListedOnlineDeviceAndReportsOfflineUnlistedAndRefusedOnes()
+        {
+            UNVSDK.UNNetSDKCS.CloudAccounts.Add(new UNVSDK.UNNetSDKCS.SimulatedCloudAccount { User = "ops@site", Password = "pw", Devices =
+            {
+                new UNVSDK.UNNetSDKCS.SimulatedCloudDevice { Name = "Door", Serial = "SN-DOOR" },
+                new UNVSDK.UNNetSDKCS.SimulatedCloudDevice { Name = "Yard", Serial = "SN-YARD", Online = false }
+            } });
+            var manager = Manager(Global.UNIVIEW_STRING);
+            Device Connect(string address, string password) => manager.CreateDevice(address, 80, "ops@site", password, 554, "uvc-" + address, DeviceVendorEnum.UNIVIEW).Device;
+
+            var door = Connect("Door", "pw");
+            Assert.Equal(DeviceStatus.Ok, door.Status);
+            Assert.True(door.IsLoginOK && door.IsCloud);
+            Assert.Equal(ConnectivityLevel.Cloud, door.ConnLevel);
+            Assert.Equal("SN-DOOR", door.SerialNumber);
+
+            var yard = Connect("Yard", "pw");
+            Assert.Equal((DeviceStatus.Unreachable, "SN-YARD"), (yard.Status, yard.SerialNumber));
+            var gate = Connect("Gate", "pw");
+            Assert.Equal((DeviceStatus.Unreachable, (string)null), (gate.Status, gate.SerialNumber));
+            Assert.Equal(DeviceStatus.AuthFailed, Connect("Door", "wrong").Status);
+        }
+
         // Fendator recorders are reached through the Hikvision SDK: the manager builds a Hikvision device for them.
         [Fact]
         public void FendatorLogsInThroughHikvisionAndArmedAlarmsReachTheDeviceUntilItDisconnects()

@@ -6,9 +6,11 @@
  * them. The Perform... methods take the SDK callbacks that SetAllCallbacks registered and turn
  * them into Device events, passing the native handle as the login id. Alarm inputs and disks are
  * polled by InformOfChangeAlarmInputs and CheckDiskStatus and compared with the Device's status
- * arrays.
+ * arrays. A user name with '@' is a Uniview cloud account: Connect then reaches the device named
+ * by the address through the account (ConnectCloud).
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -29,6 +31,18 @@ namespace DeviceLib.Uniview
         /// device
         /// </summary>
         public override Device Device { get; set; }
+
+        /// <summary>
+        /// Cloud account user -> the devices its account listed at the last LoadCloudToDictionary,
+        /// by name.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Dictionary<string, NETDEV_CLOUD_DEV_INFO_S>> theCloudDevices = new ConcurrentDictionary<string, Dictionary<string, NETDEV_CLOUD_DEV_INFO_S>>();
+
+        /// <summary>
+        /// Cloud session opened by LoadCloudToDictionary and the device SearchDeviceDictionary found.
+        /// </summary>
+        private IntPtr theCloudHandle = IntPtr.Zero;
+        private NETDEV_CLOUD_DEV_INFO_S theCloudDevice;
 
         #region Constructors
         /// <summary>
@@ -67,6 +81,11 @@ namespace DeviceLib.Uniview
                 if (Device.IsLoginOK)
                 {
                     Disconnect();
+                }
+
+                if (Device.Username?.Contains('@') == true)
+                {
+                    return ConnectCloud();
                 }
 
                 NETDEV_DEVICE_INFO_S deviceInfo = new NETDEV_DEVICE_INFO_S();
@@ -382,18 +401,65 @@ namespace DeviceLib.Uniview
             }
         }
 
+        /// <summary>
+        /// Logs in through the cloud session to the device SearchDeviceDictionary found and stores
+        /// the session as Connect does; false when the SDK refuses (the device is offline).
+        /// </summary>
         public override bool LoginCloudDevice(IntPtr CloudHandle)
         {
-            return false;
+            NETDEV_CLOUD_DEV_LOGIN_INFO_S cloudInfo = new NETDEV_CLOUD_DEV_LOGIN_INFO_S { szDeviceName = theCloudDevice.szDevName };
+            NETDEV_DEVICE_INFO_S deviceInfo = new NETDEV_DEVICE_INFO_S();
+            IntPtr handle = NETDEV_LoginCloudDev(CloudHandle, ref cloudInfo, ref deviceInfo);
+            if (handle == IntPtr.Zero)
+            {
+                return false;
+            }
+
+            ((UniviewDevice)Device).theDevHandle = handle;
+            ((UniviewDevice)Device).SetLoginId(handle.ToInt64());
+            DevicesIdsStore.UniviewIntPtr[handle] = Device.DeviceId;
+
+            Device.SetTheDeviceInfo(new DeviceInfo(deviceInfo.dwAlarmInNum, 0, deviceInfo.dwDiskNum, deviceInfo.dwChannelNum, 0, 0));
+            Device.theAlarmInStatus ??= new byte[deviceInfo.dwAlarmInNum];
+            Device.theDiskErrorStatus ??= new byte[deviceInfo.dwDiskNum];
+            return true;
         }
 
+        /// <summary>
+        /// Logs in to the cloud account at EZ_CLOUD_URL, keeping the session in theCloudHandle, and
+        /// stores the devices it lists under the account user. A refused login leaves no session.
+        /// </summary>
         public override void LoadCloudToDictionary(string userAccCloud, string passAccCloud)
         {
+            theCloudHandle = NETDEV_LoginCloud(EZ_CLOUD_URL, userAccCloud, passAccCloud);
+            if (theCloudHandle == IntPtr.Zero)
+            {
+                return;
+            }
+
+            var devices = new Dictionary<string, NETDEV_CLOUD_DEV_INFO_S>();
+            IntPtr findHandle = NETDEV_FindCloudDevList(theCloudHandle);
+            NETDEV_CLOUD_DEV_INFO_S devInfo = new NETDEV_CLOUD_DEV_INFO_S();
+            while (NETDEV_FindNextCloudDevInfo(findHandle, ref devInfo))
+            {
+                devices[devInfo.szDevName] = devInfo;
+            }
+            NETDEV_FindCloseCloudDevList(findHandle);
+            theCloudDevices[userAccCloud] = devices;
         }
 
+        /// <summary>
+        /// Finds the device named address in the account's list and takes its serial number.
+        /// </summary>
         public override bool SearchDeviceDictionary(string userAccCloud, string address)
         {
-            return false;
+            if (!theCloudDevices.TryGetValue(userAccCloud, out var devices) || !devices.TryGetValue(address, out theCloudDevice))
+            {
+                return false;
+            }
+
+            Device.SerialNumber = theCloudDevice.szDevSerialNum;
+            return true;
         }
 
         public override string GetErrorMessage(int errorCodeInt)
@@ -406,6 +472,40 @@ namespace DeviceLib.Uniview
             return NETDEV_GetLastError();
         }
         #endregion
+
+        /// <summary>
+        /// Connect for a cloud account: logs in to the account, lists its devices and logs in
+        /// through it to the device named by the address, then closes the account session. Reached:
+        /// EVERYTHING_OK, IsCloud, the serial number and Cloud. Listed but offline, or not listed:
+        /// Unreachable (with the serial number when listed). A refused account: WRONG_CREDENTIALS
+        /// for bad credentials (DEVICE_OFFLINE otherwise).
+        /// </summary>
+        private bool ConnectCloud()
+        {
+            LoadCloudToDictionary(Device.Username, Device.Password);
+            if (theCloudHandle == IntPtr.Zero)
+            {
+                Device.SetStatus(NETDEV_GetLastError() == ERROR_BAD_CREDENTIALS ? DeviceStatus.WRONG_CREDENTIALS : DeviceStatus.DEVICE_OFFLINE);
+                Device.SetIsOnline(false);
+                Device.SetConnLevel(ConnectivityLevel.OFFLINE);
+                BRAVANIALog("Cloud login failed.", includeSDKLastError: true);
+                return false;
+            }
+
+            bool isConnected = SearchDeviceDictionary(Device.Username, Device.Address) && LoginCloudDevice(theCloudHandle);
+            NETDEV_Logout(theCloudHandle);
+
+            Device.SetIsCloud(true);
+            Device.SetStatus(isConnected ? DeviceStatus.EVERYTHING_OK : DeviceStatus.Unreachable);
+            Device.SetIsOnline(isConnected);
+            Device.SetConnLevel(isConnected ? ConnectivityLevel.Cloud : ConnectivityLevel.OFFLINE);
+            if (!isConnected)
+            {
+                BRAVANIALog("Cloud device not reachable.", includeSDKLastError: true);
+            }
+
+            return isConnected;
+        }
 
         /// <summary>
         /// Connection used for SQS video downloads: an open session is kept, otherwise Connect
