@@ -90,11 +90,11 @@ namespace TorraTra.Tests.Devices
             var door = Connect("Door", "pw");
             Assert.Equal(DeviceStatus.Ok, door.Status);
             Assert.True(door.IsLoginOK && door.IsCloud);
-            Assert.Equal(ConnectivityLevel.Cloud, door.ConnLevel);
+            Assert.Equal(ConnectivityLevel.ONLINE, door.ConnLevel);
             Assert.Equal("SN-DOOR", door.SerialNumber);
 
             var yard = Connect("Yard", "pw");
-            Assert.Equal((DeviceStatus.Unreachable, "SN-YARD"), (yard.Status, yard.SerialNumber));
+            Assert.Equal((DeviceStatus.Unreachable, "SN-YARD", ConnectivityLevel.Cloud), (yard.Status, yard.SerialNumber, yard.ConnLevel));
             var gate = Connect("Gate", "pw");
             Assert.Equal((DeviceStatus.Unreachable, (string)null), (gate.Status, gate.SerialNumber));
             Assert.Equal(DeviceStatus.AuthFailed, Connect("Door", "wrong").Status);

@@ -476,9 +476,10 @@ namespace DeviceLib.Uniview
         /// <summary>
         /// Connect for a cloud account: logs in to the account, lists its devices and logs in
         /// through it to the device named by the address, then closes the account session. Reached:
-        /// EVERYTHING_OK, IsCloud, the serial number and Cloud. Listed but offline, or not listed:
-        /// Unreachable (with the serial number when listed). A refused account: WRONG_CREDENTIALS
-        /// for bad credentials (DEVICE_OFFLINE otherwise).
+        /// EVERYTHING_OK, IsCloud, the serial number and ONLINE (BuildDevice arms only ONLINE
+        /// devices). Listed but offline: Unreachable at Cloud level with the serial number; not
+        /// listed: Unreachable, OFFLINE. A refused account: WRONG_CREDENTIALS for bad credentials
+        /// (DEVICE_OFFLINE otherwise).
         /// </summary>
         private bool ConnectCloud()
         {
@@ -498,7 +499,7 @@ namespace DeviceLib.Uniview
             Device.SetIsCloud(true);
             Device.SetStatus(isConnected ? DeviceStatus.EVERYTHING_OK : DeviceStatus.Unreachable);
             Device.SetIsOnline(isConnected);
-            Device.SetConnLevel(isConnected ? ConnectivityLevel.Cloud : ConnectivityLevel.OFFLINE);
+            Device.SetConnLevel(isConnected ? ConnectivityLevel.ONLINE : string.IsNullOrEmpty(Device.SerialNumber) ? ConnectivityLevel.OFFLINE : ConnectivityLevel.Cloud);
             if (!isConnected)
             {
                 BRAVANIALog("Cloud device not reachable.", includeSDKLastError: true);
