@@ -1,6 +1,6 @@
 /*
  * Adapts cloud cameras to the SDKWrapperBase contract by forwarding calls to the EzvizDevice held
- * in Device. Connect drives the login: while LoginId is -1, it fetches an access token over HTTPS
+ * in Device. Connect drives the login: while LoginId is -1, it asks Ezviz_Token_Url for a token
  * with the app key and secret and hands it to the native SDK. It then derives LoginId from the
  * token, sets the online status and connectivity level, and allocates a session. Disconnect closes
  * that allocation, and Arm reports whether a login exists. GetCurrentTimeFromSDK uses the device's
@@ -113,7 +113,7 @@ namespace DeviceLib.Ezviz
                         new KeyValuePair<string, string>("appSecret", aSecretKey)
                     });
 
-                    var response = await client.PostAsync("https://open.ezvizlife.com/api/lapp/token/get", content);
+                    var response = await client.PostAsync(Global.GetGlobalConfig("Ezviz_Token_Url"), content);
                     response.EnsureSuccessStatusCode();
 
                     var resultStr = await response.Content.ReadAsStringAsync();

@@ -3,11 +3,16 @@
  * cloud. A test adds accounts (by access token) and their devices; the blocking HTTP call answers
  * the device-info and device-list paths from that registry, SetAccessToken accepts only known
  * tokens, play sessions are kept by session id, and the OSD time comes from the simulated Clock.
+ * The cloud's token side: a test adds an app key and secret, and OpenSDK_InitLib starts an HTTP
+ * endpoint where the setting Ezviz_Token_Url names 127.0.0.1; it answers the token POST with that
+ * app's access token, or refuses a wrong secret without one.
  * Only the members the program calls are here.
  */
 using System.Collections.Concurrent;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Web;
 
 namespace HKNetSDKCS
 {
@@ -34,6 +39,19 @@ namespace HKNetSDKCS
 
         public static int LastError { get; private set; }
 
+        /// <summary>App key -> its secret and the access token the token endpoint hands out for it.</summary>
+        public static readonly ConcurrentDictionary<string, (string Secret, string Token)> Apps = new ConcurrentDictionary<string, (string Secret, string Token)>();
+
+        private static HttpListener tokenEndpoint;
+
+        /// <summary>Registers an app key and secret; returns the account's access token (add its devices under it).</summary>
+        public static string AddApp(string anAppKey, string anAppSecret)
+        {
+            var token = Guid.NewGuid().ToString("N");
+            Apps[anAppKey] = (anAppSecret, token);
+            return token;
+        }
+
         public static SimulatedDevice AddDevice(string anAccessToken, string aSerial, string aName = null, bool isOnline = true, bool isShared = false)
         {
             var device = new SimulatedDevice { Serial = aSerial, Name = aName ?? aSerial, Online = isOnline, Shared = isShared };
@@ -58,7 +76,47 @@ namespace HKNetSDKCS
         public static int OpenSDK_InitLib(string szAuthAddr, string szPlatform, string szAppKey)
         {
             AppKey = szAppKey;
+            StartTokenEndpoint();
             return string.IsNullOrEmpty(szAppKey) ? -1 : 0;
+        }
+
+        /// <summary>
+        /// Listens where Ezviz_Token_Url points when that is http on 127.0.0.1 (once per address).
+        /// Stubs sits below BRAVANIA, so the setting is read through Global.GetGlobalConfig by name.
+        /// </summary>
+        private static void StartTokenEndpoint()
+        {
+            var setting = Type.GetType("BRAVANIA.Global, BRAVANIA")?.GetMethod("GetGlobalConfig")?.Invoke(null, new object[] { "Ezviz_Token_Url" }) as string;
+            if (!Uri.TryCreate(setting, UriKind.Absolute, out var url) || url.Scheme != "http" || url.Host != "127.0.0.1")
+            {
+                return;
+            }
+            var prefix = url.GetLeftPart(UriPartial.Authority) + "/";
+            lock (Apps)
+            {
+                if (tokenEndpoint != null && tokenEndpoint.Prefixes.Contains(prefix))
+                {
+                    return;
+                }
+                tokenEndpoint?.Close();
+                var listener = tokenEndpoint = new HttpListener();
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = await listener.GetContextAsync();
+                        var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
+                        string json = Apps.TryGetValue(form["appKey"] ?? string.Empty, out var app) && app.Secret == form["appSecret"]
+                            ? "{\"code\":\"200\",\"msg\":\"Operate successfully!\",\"data\":{\"accessToken\":\"" + app.Token + "\"}}"
+                            : "{\"code\":\"10030\",\"msg\":\"appKey and appSecret mismatch\"}";
+                        var body = Encoding.UTF8.GetBytes(json);
+                        context.Response.OutputStream.Write(body);
+                        context.Response.Close();
+                    }
+                });
+            }
         }
 
         public static int OpenSDK_SetAccessToken(string szAccessToken)

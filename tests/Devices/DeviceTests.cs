@@ -11,6 +11,7 @@ using DeviceLib.FendatorSmart;
 using DeviceLib.Uniview;
 using DeviceLib.XSecurity;
 using Microsoft.Extensions.DependencyInjection;
+using TorraTra.Services;
 using Xunit;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
 
@@ -195,24 +196,52 @@ namespace TorraTra.Tests.Devices
             Assert.False(DHNetSDK.SimulatedDHDevices.IsListening(device.LoginId));
         }
 
-        // Connect fetches the token over HTTPS from the cloud, so the device is given its token.
-        [Fact]
-        public void EzvizAccountListsItsCloudDevicesAndACameraReportsItsCloudState()
+        sealed class EzvizSession : EzvizCloudCoordinator.IEzvizSessionHost
         {
-            string token = Guid.NewGuid().ToString("N");
+            public bool EnabledOpenSDK { get; set; }
+            public bool EzvizSessionEnabled { get; set; }
+            public ViewModel.DeviceViewModel RootEzvizDevice { get; set; }
+        }
+
+        // Connect asks the token of the address in Ezviz_Token_Url, here the stand-in's endpoint; the
+        // app key and secret are those a licence's quotas give, with the EZVIZ brand allowed.
+        [Fact]
+        public void EzvizAccountConnectsWithItsAppKeyAndSecretAndListsItsCloudDevices()
+        {
+            string token = HKNetSDKCS.EzvizNetSDKCS.AddApp("app-key-1", "secret-1");
             HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0001", "Door");
             var garden = HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0002", "Garden");
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
+            File.WriteAllText(dev, $"{{\"Ezviz_Token_Url\": \"http://127.0.0.1:{port}/api/lapp/token/get\"}}");
+            try
+            {
+                Global.LoadGlobalConfigToDictionary();
+                var manager = Manager(Global.EZVIZ_STRING);
+                ViewModel.DeviceViewModel.SetUnitTestDeviceManager(manager);
+                var licensing = new ViewModel.LicensingViewModel { AppKey = "app-key-1", SecretKey = "secret-1" };
+                var coordinator = new EzvizCloudCoordinator(licensing, new ViewModel.ServerViewModel(), () => { }, manager);
+                var session = new EzvizSession();
+                coordinator.EzvizConnect(session);
+                Assert.True(session.EzvizSessionEnabled);
+                var devices = session.RootEzvizDevice.GetSubEzvizDevices();
+                Assert.Equal(new[] { "EZ0001", "EZ0002" }, devices.Select(d => d.DeviceID));
+                Assert.Equal("Garden", devices[1].FriendlyName);
 
-            var account = new DeviceLibServiceEzviz(new EzvizDevice { AccessTokenStr = token });
-            var devices = account.GetEzvizDevices();
-            Assert.Equal(new[] { "EZ0001", "EZ0002" }, devices.Select(d => d.deviceSerial));
-            Assert.Equal("Garden", devices[1].deviceName);
-            Assert.Empty(new DeviceLibServiceEzviz(new EzvizDevice { AccessTokenStr = "expired" }).GetEzvizDevices());
+                var camera = new DeviceLibServiceEzviz(new EzvizDevice("EZ0002", token, null, "ez2"));
+                Assert.True(camera.CheckConnectivity());
+                garden.Online = false;
+                Assert.False(camera.CheckConnectivity());
 
-            var camera = new DeviceLibServiceEzviz(new EzvizDevice("EZ0002", token, null, "ez2"));
-            Assert.True(camera.CheckConnectivity());
-            garden.Online = false;
-            Assert.False(camera.CheckConnectivity());
+                licensing.SecretKey = "wrong";
+                coordinator.EzvizConnect(session);
+                Assert.False(session.EzvizSessionEnabled);
+                Assert.Null(session.RootEzvizDevice);
+            }
+            finally { ViewModel.DeviceViewModel.ClearUnitTestDeviceManager(); File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
         }
     }
 }
