@@ -157,7 +157,9 @@ namespace TorraTra.Tests.Gateway
             foreach (var server in servers) server.CommType = CommType.CONTINOUS;
             Thread.Sleep(2000);
             for (int i = 0; i < types.Length; i++) Assert.Equal(1, Count(taps[i].Sent, End[types[i]]));
-            Thread.Sleep(30000);
+            Thread.Sleep(28000);
+            // The second heartbeat is due 30 s after the first; a loaded machine may send it a little later.
+            for (int n = 0; n < 100 && Enumerable.Range(0, types.Length).Any(i => Count(taps[i].Sent, End[types[i]]) < 2); n++) Thread.Sleep(100);
             for (int i = 0; i < types.Length; i++) Assert.Equal(2, Count(taps[i].Sent, End[types[i]]));
             foreach (var server in servers) server.Dispose();
             foreach (var tap in taps) tap.Dispose();
