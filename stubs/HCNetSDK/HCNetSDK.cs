@@ -23,7 +23,7 @@ namespace HCNetSDK
         public const int ALARM_IN_SLOTS = 32;
 
         /// <summary>Error codes this stand-in sets.</summary>
-        public const int ERROR_NONE = 0, ERROR_BAD_CREDENTIALS = 1, ERROR_NO_DEVICE = 2, ERROR_BAD_HANDLE = 3;
+        public const int ERROR_NONE = 0, ERROR_BAD_CREDENTIALS = 1, ERROR_NO_DEVICE = 2, ERROR_BAD_HANDLE = 3, ERROR_DEVICE_OFFLINE = 4;
 
         public class SimulatedDevice
         {
@@ -31,6 +31,7 @@ namespace HCNetSDK
             public int Port;
             public string User;
             public string Password;
+            public bool Online = true;
             public uint[] DiskVolumes = new uint[DISK_SLOTS];
             public uint[] DiskStates = new uint[DISK_SLOTS];
             public byte[] ChannelSignal = new byte[CHANNEL_SLOTS];
@@ -56,6 +57,11 @@ namespace HCNetSDK
             {
                 if (device.Address == address && device.Port == port)
                 {
+                    if (!device.Online)
+                    {
+                        LastError = ERROR_DEVICE_OFFLINE;
+                        return -1;
+                    }
                     if (device.User != user || device.Password != password)
                     {
                         LastError = ERROR_BAD_CREDENTIALS;
@@ -113,6 +119,7 @@ namespace HCNetSDK
                 case ERROR_BAD_CREDENTIALS: return "User name or password is wrong";
                 case ERROR_NO_DEVICE: return "No device answers at this address and port";
                 case ERROR_BAD_HANDLE: return "Unknown session or handle";
+                case ERROR_DEVICE_OFFLINE: return "Device offline, the login timed out";
                 default: return "Unknown error";
             }
         }

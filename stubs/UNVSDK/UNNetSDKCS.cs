@@ -21,7 +21,7 @@ namespace UNVSDK
     public static class UNNetSDKCS
     {
         /// <summary>Error codes this stand-in sets.</summary>
-        public const int ERROR_NONE = 0, ERROR_BAD_CREDENTIALS = 1, ERROR_NO_DEVICE = 2, ERROR_BAD_HANDLE = 3, ERROR_NO_RECORD = 4;
+        public const int ERROR_NONE = 0, ERROR_BAD_CREDENTIALS = 1, ERROR_NO_DEVICE = 2, ERROR_BAD_HANDLE = 3, ERROR_NO_RECORD = 4, ERROR_DEVICE_OFFLINE = 5;
 
         /// <summary>Report type of an alarm in NETDEV_REPORT_INFO_S.</summary>
         public const int REPORT_TYPE_ALARM = 0;
@@ -161,6 +161,11 @@ namespace UNVSDK
                 LastError = ERROR_NO_DEVICE;
                 return IntPtr.Zero;
             }
+            if (!device.Online)
+            {
+                LastError = ERROR_DEVICE_OFFLINE;
+                return IntPtr.Zero;
+            }
             if (device.User != pszUserName || device.Password != pszPassword)
             {
                 LastError = ERROR_BAD_CREDENTIALS;
@@ -191,7 +196,8 @@ namespace UNVSDK
             {
                 case ERROR_NONE: return "No error";
                 case ERROR_BAD_CREDENTIALS: return "User name or password error";
-                case ERROR_NO_DEVICE: return "Device not reachable";
+                case ERROR_NO_DEVICE: return "No device answers at this address and port";
+                case ERROR_DEVICE_OFFLINE: return "Device not reachable";
                 case ERROR_BAD_HANDLE: return "Invalid session handle";
                 case ERROR_NO_RECORD: return "No recording in the time range";
                 default: return "Unknown error";
@@ -202,7 +208,7 @@ namespace UNVSDK
         public static bool NETDEV_GetOnlineState(IntPtr lpUserID)
         {
             if (!Session(lpUserID, out var device)) return false;
-            if (!device.Online) LastError = ERROR_NO_DEVICE;
+            if (!device.Online) LastError = ERROR_DEVICE_OFFLINE;
             return device.Online;
         }
 

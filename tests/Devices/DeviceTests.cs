@@ -21,11 +21,11 @@ namespace TorraTra.Tests.Devices
     {
         const string Host = "127.0.0.1";
 
-        /// <summary>The device manager as LoadServiceCollection registers it, with one brand allowed.</summary>
-        static IDeviceManager Manager(string brand)
+        /// <summary>The device manager as LoadServiceCollection registers it, with the given brands allowed.</summary>
+        static IDeviceManager Manager(params string[] brands)
         {
             var manager = new ServiceCollection().AddSingletonServices().BuildServiceProvider().GetRequiredService<IDeviceManager>();
-            manager.AllowedBrands[brand] = true;
+            foreach (var brand in brands) manager.AllowedBrands[brand] = true;
             return manager;
         }
 
@@ -160,6 +160,27 @@ namespace TorraTra.Tests.Devices
                 _ => new SDKWrapperFendatorSmart(device)
             };
             Assert.EndsWith(" - " + errorText, wrapper.GetSDKLastErrorMessage("test"));
+        }
+
+        // A device without a chosen vendor is tried with every allowed SDK at once; only the SDK that
+        // answers at the address counts, and a refusal or an address no SDK answers stays unconnected.
+        [Fact]
+        public void AnUnknownVendorIsFoundByTheSdkThatAnswersAtItsAddress()
+        {
+            UNVSDK.UNNetSDKCS.Devices.Add(new UNVSDK.UNNetSDKCS.SimulatedDevice { Address = Host, Port = 37031, User = "admin", Password = "uv" });
+            HCNetSDK.HCNetSDK.Devices.Add(new HCNetSDK.HCNetSDK.SimulatedDevice { Address = Host, Port = 37032, User = "admin", Password = "hk" });
+            SASMSDK.SASMSDKCS.Devices.Add(new SASMSDK.SASMSDKCS.SimulatedDevice { Address = Host, Port = 37033, User = "admin", Password = "fs" });
+            var manager = Manager(Global.UNIVIEW_STRING, Global.HIKVISION_STRING, Global.SAFIRESMART_STRING);
+            Device Found(int port, string password) => manager.CreateDevice(Host, port, "admin", password, 554, "auto", DeviceVendorEnum.UNKNOWN).Device;
+
+            Assert.True(Assert.IsType<UniviewDevice>(Found(37031, "uv")).IsOnline);
+            Assert.True(Assert.IsType<HikvisionDevice>(Found(37032, "hk")).IsOnline);
+            Assert.True(Assert.IsType<FendatorSmartDevice>(Found(37033, "fs")).IsOnline);
+
+            var refused = Found(37031, "wrong");
+            Assert.False(refused.IsOnline || refused.IsLoginOK);
+            Assert.Equal(ConnectivityLevel.None, refused.ConnLevel);
+            Assert.Equal(ConnectivityLevel.None, Found(37039, "uv").ConnLevel);
         }
 
         // The XSecurity service and wrapper make no connection (Connect returns false); a session

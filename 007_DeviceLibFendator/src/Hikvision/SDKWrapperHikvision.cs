@@ -107,7 +107,8 @@ namespace BRAVANIA.DeviceLib.Hikvision
         /// Logs in with the device's address and credentials. On success the session handle
         /// becomes LoginId, the device is kept for the alarm callback, Status is EVERYTHING_OK and
         /// the device is ONLINE. On failure Status is WRONG_CREDENTIALS when the SDK refused the
-        /// credentials and DEVICE_OFFLINE otherwise, and the device is OFFLINE. The keys are not used.
+        /// credentials, VendorNotSupported when no device answers the SDK there and DEVICE_OFFLINE
+        /// otherwise, and the device is OFFLINE. The keys are not used.
         /// </summary>
         /// <returns></returns>
         public override bool Connect(string anAppKey = null, string aSecretKey = null)
@@ -129,7 +130,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
                 }
 
                 BRAVANIALog("Connect: login failed", includeSDKLastError: true);
-                device.SetStatus(GetLastError() == ERROR_BAD_CREDENTIALS ? DeviceStatus.WRONG_CREDENTIALS : DeviceStatus.DEVICE_OFFLINE);
+                device.SetStatus(GetLastError() switch { ERROR_BAD_CREDENTIALS => DeviceStatus.WRONG_CREDENTIALS, ERROR_NO_DEVICE => DeviceStatus.VendorNotSupported, _ => DeviceStatus.DEVICE_OFFLINE });
             }
             catch (Exception e)
             {

@@ -48,8 +48,8 @@ namespace DeviceLib.FendatorSmart
         #region Overriden from base
         /// <summary>
         /// Logs in with the device's address and credentials. On success the handle is stored and
-        /// the device is OK and ONLINE; otherwise the status tells wrong credentials from an
-        /// unreachable device and the device is OFFLINE.
+        /// the device is OK and ONLINE; otherwise the status tells wrong credentials, an address
+        /// where no device answers the SDK and an unreachable device apart, and the device is OFFLINE.
         /// </summary>
         public override bool Connect(string anAppKey = null, string aSecretKey = null)
         {
@@ -69,7 +69,7 @@ namespace DeviceLib.FendatorSmart
                 }
                 else
                 {
-                    Device.SetStatus(NET_SDK_GetLastError() == ERROR_WRONG_PASSWORD ? DeviceStatus.WRONG_CREDENTIALS : DeviceStatus.DEVICE_OFFLINE);
+                    Device.SetStatus(NET_SDK_GetLastError() switch { ERROR_WRONG_PASSWORD => DeviceStatus.WRONG_CREDENTIALS, ERROR_NO_DEVICE => DeviceStatus.VendorNotSupported, _ => DeviceStatus.DEVICE_OFFLINE });
                     Device.ForceOffline();
                     BRAVANIALog("Connect failed.", true);
                 }

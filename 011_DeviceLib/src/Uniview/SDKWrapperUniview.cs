@@ -54,8 +54,8 @@ namespace DeviceLib.Uniview
         /// <summary>
         /// Logs in with the device's address, port and credentials. Success stores the session,
         /// sizes the status arrays that are still unset and sets EVERYTHING_OK and ONLINE; a
-        /// failure sets WRONG_CREDENTIALS for bad credentials (DEVICE_OFFLINE otherwise) and
-        /// OFFLINE. The keys are not used by the local SDK.
+        /// failure sets WRONG_CREDENTIALS for bad credentials, VendorNotSupported when no device
+        /// answers the SDK there (DEVICE_OFFLINE otherwise) and OFFLINE. The keys are not used by the local SDK.
         /// </summary>
         public override bool Connect(string anAppKey = null, string aSecretKey = null)
         {
@@ -89,7 +89,7 @@ namespace DeviceLib.Uniview
                 }
                 else
                 {
-                    Device.SetStatus(NETDEV_GetLastError() == ERROR_BAD_CREDENTIALS ? DeviceStatus.WRONG_CREDENTIALS : DeviceStatus.DEVICE_OFFLINE);
+                    Device.SetStatus(NETDEV_GetLastError() switch { ERROR_BAD_CREDENTIALS => DeviceStatus.WRONG_CREDENTIALS, ERROR_NO_DEVICE => DeviceStatus.VendorNotSupported, _ => DeviceStatus.DEVICE_OFFLINE });
                     Device.SetIsOnline(false);
                     Device.SetConnLevel(ConnectivityLevel.OFFLINE);
                     BRAVANIALog("Login failed.", includeSDKLastError: true);
