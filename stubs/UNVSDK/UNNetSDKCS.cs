@@ -438,7 +438,7 @@ namespace UNVSDK
 
         /// <summary>
         /// A session on the account's device of that name, as NETDEV_Login gives; IntPtr.Zero with
-        /// ERROR_NO_DEVICE when the account has no such device or it is offline.
+        /// ERROR_NO_DEVICE when the account has no such device, ERROR_DEVICE_OFFLINE when it is offline.
         /// </summary>
         public static IntPtr NETDEV_LoginCloudDev(IntPtr lpUserID, ref NETDEV_CLOUD_DEV_LOGIN_INFO_S pstCloudInfo, ref NETDEV_DEVICE_INFO_S pstDevInfo)
         {
@@ -451,7 +451,7 @@ namespace UNVSDK
             var device = account.Devices.FirstOrDefault(d => d.Name == name);
             if (device == null || !device.Online)
             {
-                LastError = ERROR_NO_DEVICE;
+                LastError = device == null ? ERROR_NO_DEVICE : ERROR_DEVICE_OFFLINE;
                 return IntPtr.Zero;
             }
             var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
