@@ -94,14 +94,7 @@ namespace DeviceLib.Uniview
 
                 if (isConnected)
                 {
-                    ((UniviewDevice)Device).theDevHandle = handle;
-                    ((UniviewDevice)Device).SetLoginId(handle.ToInt64());
-                    DevicesIdsStore.UniviewIntPtr[handle] = Device.DeviceId;
-
-                    Device.SetTheDeviceInfo(new DeviceInfo(deviceInfo.dwAlarmInNum, 0, deviceInfo.dwDiskNum, deviceInfo.dwChannelNum, 0, 0));
-                    Device.theAlarmInStatus ??= new byte[deviceInfo.dwAlarmInNum];
-                    Device.theDiskErrorStatus ??= new byte[deviceInfo.dwDiskNum];
-
+                    StoreSession(handle, deviceInfo);
                     Device.SetStatus(DeviceStatus.EVERYTHING_OK);
                     Device.SetIsOnline(true);
                     Device.SetConnLevel(ConnectivityLevel.ONLINE);
@@ -415,6 +408,15 @@ namespace DeviceLib.Uniview
                 return false;
             }
 
+            StoreSession(handle, deviceInfo);
+            return true;
+        }
+
+        /// <summary>
+        /// Keeps a login's session handle on the device and sizes the status arrays that are still unset.
+        /// </summary>
+        private void StoreSession(IntPtr handle, NETDEV_DEVICE_INFO_S deviceInfo)
+        {
             ((UniviewDevice)Device).theDevHandle = handle;
             ((UniviewDevice)Device).SetLoginId(handle.ToInt64());
             DevicesIdsStore.UniviewIntPtr[handle] = Device.DeviceId;
@@ -422,7 +424,6 @@ namespace DeviceLib.Uniview
             Device.SetTheDeviceInfo(new DeviceInfo(deviceInfo.dwAlarmInNum, 0, deviceInfo.dwDiskNum, deviceInfo.dwChannelNum, 0, 0));
             Device.theAlarmInStatus ??= new byte[deviceInfo.dwAlarmInNum];
             Device.theDiskErrorStatus ??= new byte[deviceInfo.dwDiskNum];
-            return true;
         }
 
         /// <summary>
