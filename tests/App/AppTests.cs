@@ -220,10 +220,7 @@ namespace TorraTra.Tests.App
         [Fact]
         public async Task ShellyScenarioRunsOnlyInDevAgainstTheConfiguredHost()
         {
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            var port = DatabaseTests.FreePort();
             using var listener = new System.Net.HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -237,13 +234,11 @@ namespace TorraTra.Tests.App
                     context.Response.Close();
                 }
             });
-            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
-            File.WriteAllText(dev, $"{{\"Shelly_Dev_Test_Enabled\": \"True\", \"Shelly_Dev_Test_Host\": \"127.0.0.1:{port}\", \"Shelly_Dev_Test_Switch_Id\": \"2\", " +
-                "\"Shelly_Dev_Test_Cycles\": \"1\", \"Shelly_Dev_Test_Off_Seconds\": \"1\", \"Shelly_Dev_Test_On_Seconds\": \"1\"}");
             var environment = Global.AppEnvironment;
             try
             {
-                Global.LoadGlobalConfigToDictionary();
+                DatabaseTests.DevConfig($"{{\"Shelly_Dev_Test_Enabled\": \"True\", \"Shelly_Dev_Test_Host\": \"127.0.0.1:{port}\", \"Shelly_Dev_Test_Switch_Id\": \"2\", " +
+                    "\"Shelly_Dev_Test_Cycles\": \"1\", \"Shelly_Dev_Test_Off_Seconds\": \"1\", \"Shelly_Dev_Test_On_Seconds\": \"1\"}");
                 var device = new DeviceLib.Uniview.UniviewDevice("127.0.0.1", 8000, "admin", "pw", 554, "D1");
                 Global.AppEnvironment = AppEnvironment.PROD;
                 await TorraTra.DevTools.ShellyDisconnectScenarioRunner.RunAsync(device, "test");
@@ -254,7 +249,7 @@ namespace TorraTra.Tests.App
                 lock (bodies) Assert.Equal(new[] { false, true, true }, bodies.Select(b => b.Contains("\"on\":true")));
                 Assert.All(bodies, b => Assert.Matches("^/rpc .*\"method\":\"Switch.Set\",\"params\":\\{\"id\":2,", b));
             }
-            finally { Global.AppEnvironment = environment; File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
+            finally { Global.AppEnvironment = environment; DatabaseTests.ClearDevConfig(); }
         }
     }
 }

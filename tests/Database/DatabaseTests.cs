@@ -33,6 +33,31 @@ namespace TorraTra.Tests.Database
             return DatabaseManager.DATABASE_FILE;
         }
 
+        // A loopback port that nothing listens on now.
+        internal static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        static readonly string DevConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
+
+        // Settings in Config/GlobalValuesDev.json, over the user file, as a run sets them; ClearDevConfig takes them away again.
+        internal static void DevConfig(string json)
+        {
+            File.WriteAllText(DevConfigFile, json);
+            Global.LoadGlobalConfigToDictionary();
+        }
+
+        internal static void ClearDevConfig()
+        {
+            File.Delete(DevConfigFile);
+            Global.LoadGlobalConfigToDictionary();
+        }
+
         [Fact]
         public void FreshDatabaseIsEncryptedAndKeepsDevicesLicenceAndServer()
         {
@@ -83,15 +108,13 @@ namespace TorraTra.Tests.Database
         [Fact]
         public void UserAndDevConfigFilesMerge()
         {
-            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
-            File.WriteAllText(dev, "{\"Enviroment\": \"DEV\"}");
             try
             {
-                Global.LoadGlobalConfigToDictionary();
+                DevConfig("{\"Enviroment\": \"DEV\"}");
                 Assert.Equal("DEV", Global.GetGlobalConfig("Enviroment"));
                 Assert.Equal("30", Global.GetGlobalConfig("Backup_Retention_Days"));
             }
-            finally { File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
+            finally { ClearDevConfig(); }
         }
     }
 }

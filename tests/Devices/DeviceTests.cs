@@ -12,6 +12,7 @@ using DeviceLib.Uniview;
 using DeviceLib.XSecurity;
 using Microsoft.Extensions.DependencyInjection;
 using TorraTra.Services;
+using TorraTra.Tests.Database;
 using Xunit;
 using static BRAVANIA.DeviceLib.DeviceDataStructure;
 
@@ -257,15 +258,9 @@ namespace TorraTra.Tests.Devices
             string token = HKNetSDKCS.EzvizNetSDKCS.AddApp("app-key-1", "secret-1");
             HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0001", "Door");
             var garden = HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0002", "Garden");
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            var dev = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GlobalValuesDev.json");
-            File.WriteAllText(dev, $"{{\"Ezviz_Token_Url\": \"http://127.0.0.1:{port}/api/lapp/token/get\"}}");
             try
             {
-                Global.LoadGlobalConfigToDictionary();
+                DatabaseTests.DevConfig($"{{\"Ezviz_Token_Url\": \"http://127.0.0.1:{DatabaseTests.FreePort()}/api/lapp/token/get\"}}");
                 var manager = Manager(Global.EZVIZ_STRING);
                 ViewModel.DeviceViewModel.SetUnitTestDeviceManager(manager);
                 var licensing = new ViewModel.LicensingViewModel { AppKey = "app-key-1", SecretKey = "secret-1" };
@@ -287,7 +282,7 @@ namespace TorraTra.Tests.Devices
                 Assert.False(session.EzvizSessionEnabled);
                 Assert.Null(session.RootEzvizDevice);
             }
-            finally { ViewModel.DeviceViewModel.ClearUnitTestDeviceManager(); File.Delete(dev); Global.LoadGlobalConfigToDictionary(); }
+            finally { ViewModel.DeviceViewModel.ClearUnitTestDeviceManager(); DatabaseTests.ClearDevConfig(); }
         }
     }
 }

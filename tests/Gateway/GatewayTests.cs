@@ -171,10 +171,7 @@ namespace TorraTra.Tests.Gateway
         [InlineData(ServerType.VDM)]
         public async Task RefusedArcLeavesTheServerDownUntilReconnectAndAClosedOneIsReportedOffline(ServerType type)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = DatabaseTests.FreePort();
             var server = Arc(type, port);
             var reported = new List<bool>();
             server.ServerConnectionEvent += (_, e) => reported.Add(e.IsOnline);
