@@ -173,6 +173,12 @@ namespace UNVSDK
                 LastError = ERROR_BAD_CREDENTIALS;
                 return IntPtr.Zero;
             }
+            return OpenSession(device, ref pstDevInfo);
+        }
+
+        /// <summary>A new session handle on the device, with its channel, alarm input and disk counts.</summary>
+        private static IntPtr OpenSession(SimulatedDevice device, ref NETDEV_DEVICE_INFO_S pstDevInfo)
+        {
             var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
             Sessions[handle] = device;
             pstDevInfo = new NETDEV_DEVICE_INFO_S { dwChannelNum = device.Channels, dwAlarmInNum = device.AlarmInputs.Length, dwDiskNum = device.DiskErrors.Length };
@@ -454,11 +460,7 @@ namespace UNVSDK
                 LastError = device == null ? ERROR_NO_DEVICE : ERROR_DEVICE_OFFLINE;
                 return IntPtr.Zero;
             }
-            var handle = new IntPtr(Interlocked.Increment(ref nextHandle));
-            Sessions[handle] = device;
-            pstDevInfo = new NETDEV_DEVICE_INFO_S { dwChannelNum = device.Channels, dwAlarmInNum = device.AlarmInputs.Length, dwDiskNum = device.DiskErrors.Length };
-            LastError = ERROR_NONE;
-            return handle;
+            return OpenSession(device, ref pstDevInfo);
         }
         #endregion
     }
