@@ -44,7 +44,8 @@ namespace BRAVANIA.Common.Database
                         context.Subscriptions.Add(new EFSubscriptionModel { SubscriptionName = name, Description = name });
                     context.SaveChanges();
                 }
-                // EnsureCreated leaves the file in WAL mode; the whole-database export copies the file alone.
+                // EnsureCreated leaves the file in WAL mode; in rollback journal mode every committed
+                // row is in the file itself, so the backups and exports can copy it alone.
                 context.Database.ExecuteSqlRaw("PRAGMA journal_mode=DELETE;");
             }
             Initialize();
@@ -110,9 +111,6 @@ namespace BRAVANIA.Common.Database
         {
             lock (DatabaseLock)
             {
-                // Writes the WAL back into the file first, so the copy holds every committed row.
-                using (var context = CreateContext())
-                    context.Database.ExecuteSqlRaw("PRAGMA wal_checkpoint(TRUNCATE);");
                 File.Copy(DATABASE_FILE, path, true);
             }
         }
