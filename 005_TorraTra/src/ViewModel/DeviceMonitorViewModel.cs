@@ -953,7 +953,9 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         }
 
         // A failed or declined probe returns before EndEdit, so the device stays in edit mode with
-        // the user's changes.
+        // the user's changes. The same holds when the selection changes while the probe runs,
+        // because EndEdit and the save below act on the selected device.
+        DeviceViewModel device = selectedDevice;
         if (!await ValidateDeviceConnectionAsync(
                 selectedDevice.IPAddr,
                 selectedDevice.Port,
@@ -961,7 +963,7 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
                 selectedDevice.Password,
                 selectedDevice.RTSPPort,
                 selectedDevice.DeviceID,
-                vendorEnumNull))
+                vendorEnumNull) || selectedDevice != device)
             return;
 
         // FIN VALIDACIÓN
@@ -1210,14 +1212,14 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
     {
         var draft = NewDeviceDraft;
         // All text fields except group, notes and secret key must be non-empty, and a vendor must
-        // be chosen. Port and RtspPort are only checked for being non-empty here.
+        // be chosen. Port and RtspPort must be whole numbers, since NewDevice_Execute parses them.
         return !string.IsNullOrEmpty(draft.FriendlyName)
                && !string.IsNullOrEmpty(draft.DeviceId)
                && !string.IsNullOrEmpty(draft.IpAddr)
-               && !string.IsNullOrEmpty(draft.Port)
+               && int.TryParse(draft.Port, out _)
                && !string.IsNullOrEmpty(draft.Username)
                && !string.IsNullOrEmpty(draft.Password)
-               && !string.IsNullOrEmpty(draft.RtspPort)
+               && int.TryParse(draft.RtspPort, out _)
                && draft.Vendor != null;
     }
 

@@ -1,7 +1,7 @@
 /*
  * Drives a settings window bound to the DeviceMonitorViewModel it is given. OK asks for a Yes/No
  * confirmation; on Yes it commits the edits through the view model's command, closes the window
- * and asks the application service to restart. A No answer, Cancel or the Enter key only closes
+ * and asks the application service to restart. A No answer, Cancel or the Escape key only closes
  * the window and leaves the edits uncommitted.
  */
 using BRAVANIA;
@@ -28,13 +28,13 @@ namespace TorraTra.Views
             InitializeComponent();
             DataContext = aViewModel;
 
-            // PreviewKeyDown tunnels down from the window, so Enter reaches this handler before a
+            // PreviewKeyDown tunnels down from the window, so Escape reaches this handler before a
             // focused text box can handle it.
             this.PreviewKeyDown += HandleEsc;
         }
         private void HandleEsc(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Escape)
                 Close();
         }
 

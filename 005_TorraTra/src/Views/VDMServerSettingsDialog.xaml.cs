@@ -1,7 +1,7 @@
 /*
  * Runs the same confirm, commit and restart sequence for a window with a single text box. OK
  * prompts for Yes/No; on Yes it commits through the view model's command, closes the window and
- * asks the application service to restart. No, Cancel or Enter close the window without
+ * asks the application service to restart. No, Cancel or Escape close the window without
  * committing.
  */
 using BRAVANIA;
@@ -34,7 +34,7 @@ namespace TorraTra.Views
         }
         private void HandleEsc(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Escape)
                 Close();
         }
 
