@@ -1357,10 +1357,11 @@ namespace TorraTra.ViewModel
                 // also leaves the current period in place.
                 if (value != null && value != this.assignedPeriod)
                 {
+                    this.assignedPeriod.PropertyChanged -= this.AssignedPeriodChanged;
                     this.assignedPeriod = value;
-                    // Forwards every change inside the period as an AssignedPeriod change. Each
-                    // new period assigned gets its own forwarding handler.
-                    this.assignedPeriod.PropertyChanged += (s, a) => OnPropertyChanged("AssignedPeriod");
+                    // Forwards every change inside the period as an AssignedPeriod change. The
+                    // replaced period loses its handler, so a period reassigned later forwards once.
+                    this.assignedPeriod.PropertyChanged += this.AssignedPeriodChanged;
                     OnPropertyChanged("AssignedPeriod");
                 }
             }
@@ -1694,6 +1695,11 @@ namespace TorraTra.ViewModel
         private void OnPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        private void AssignedPeriodChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            OnPropertyChanged("AssignedPeriod");
         }
 
         /// <summary>
@@ -2181,10 +2187,10 @@ namespace TorraTra.ViewModel
         /// </summary>
         private static readonly SemaphoreSlim connectivityGate = new SemaphoreSlim(maxConcurrentConnectivityOps, maxConcurrentConnectivityOps);
         /// <summary>
-        /// Shared by all instances. It names downloaded clip files and spreads out the first
-        /// connectivity check of each device.
+        /// Shared by all instances and safe to call from several threads at once. It names
+        /// downloaded clip files and spreads out the first connectivity check of each device.
         /// </summary>
-        private static Random theRandom = new Random();
+        private static Random theRandom = Random.Shared;
 
         /// <summary>
         /// Accepts only a positive integer from the config. Anything else, such as "0", "-3" or no

@@ -252,6 +252,7 @@ namespace TorraTra.ViewModel
                 this.serverSettings.localLogPath = this.backupSettings.localLogPath;
                 this.serverSettings.localRecPath = this.backupSettings.localRecPath;
                 this.serverSettings.syslogEnabled = this.backupSettings.syslogEnabled;
+                this.serverSettings.selectedServer = this.backupSettings.selectedServer;
 
                 // Resetting the backup to default values and clearing the flag lets the next
                 // BeginEdit take a fresh snapshot.
@@ -321,7 +322,7 @@ namespace TorraTra.ViewModel
                 if (this.serverSettings.localRecPath != value)
                 {
                     this.serverSettings.localRecPath = value;
-                    if (ServerType.S24 == this.SelectedServer)
+                    if (ServerType.S24 == this.SelectedServer && this.theArcServer != null)
                     {
                         this.theArcServer.LocalRecordingPath = this.serverSettings.localRecPath;
                     }
@@ -361,7 +362,7 @@ namespace TorraTra.ViewModel
                 if (this.serverSettings.localLogPath != value)
                 {
                     this.serverSettings.localLogPath = value;
-                    if (ServerType.S24 == this.SelectedServer)
+                    if (ServerType.S24 == this.SelectedServer && this.theArcServer != null)
                     {
                         this.theArcServer.LocalLogPath = this.serverSettings.localLogPath;
                     }
@@ -422,7 +423,7 @@ namespace TorraTra.ViewModel
         #region Port
 
         /// <summary>
-        /// ValidateData accepts values from 1 to 65536.
+        /// ValidateData accepts values from 1 to 65535.
         /// </summary>
         public int ServerPort
         {
@@ -997,7 +998,7 @@ namespace TorraTra.ViewModel
             // Line crossing follows the same attachment split as the other analytics events.
             if(args.AllMediaAttachments.Count == 0)
             {
-                this.theArcServer.handleLineCrossingEvent(theDeviceID, args.Changeset, args.AlarmUniqueId, args.Vendor.ToString());
+                this.theArcServer.handleLineCrossingEvent(theDeviceID, args.Changeset, args.AlarmUniqueId, args.Vendor.GetDescription());
                 return;
             }
 
@@ -1142,12 +1143,12 @@ namespace TorraTra.ViewModel
         {
             bool validInput = false;
 
-            // Manitou needs an address, a port from 1 to 65536 and a gateway ID above zero; for
+            // Manitou needs an address, a port from 1 to 65535 and a gateway ID above zero; for
             // example, an address with port 10001 and gateway 0 fails.
             if (this.SelectedServer == ServerType.Manitou)
             {
                 // ARC
-                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65536 && this.ServerGatewayID > 0;
+                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65535 && this.ServerGatewayID > 0;
 
                 // Discontinuous Manitou links also need a test ID and a test frequency above zero.
                 if (validInput && this.ServerCommType == ServerCommType.Discontinuous)
@@ -1158,17 +1159,17 @@ namespace TorraTra.ViewModel
             else if (ServerType.SBN == this.SelectedServer)
             {
                 // SBN and VDM, like the final branch, need only an address and a port from 1 to
-                // 65536.
-                validInput = !string.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65536;
+                // 65535.
+                validInput = !string.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65535;
             }
             else if (ServerType.VDM == this.SelectedServer)
             {
-                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65536;
+                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65535;
             }
             //Ademas de VDM esta Avante y Softguard, ambos usan IP y Puerto, validan asi.
             else
             {
-                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65536;
+                validInput = !string.IsNullOrEmpty(this.ServerAddress) && this.ServerPort > 0 && this.ServerPort <= 65535;
             }
 
             return validInput;
