@@ -197,10 +197,11 @@ namespace TorraTra
         }
 
         /// <summary>
-        /// Stops the started services one at a time, each with its own five-second token; an error
+        /// Stops the started services one at a time, each with its own five-second token, and waits
+        /// for each stop on a pool thread, so the UI thread does not return before it ends; an error
         /// from one service is logged and the next is still stopped before base.OnExit runs.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             if (_hostedServices != null)
             {
@@ -210,7 +211,7 @@ namespace TorraTra
                     try
                     {
                         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                        await service.StopAsync(cts.Token);
+                        Task.Run(() => service.StopAsync(cts.Token)).GetAwaiter().GetResult();
                     }
                     catch (Exception ex)
                     {
