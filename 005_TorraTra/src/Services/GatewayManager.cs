@@ -367,7 +367,7 @@ public sealed class GatewayManager : IGatewayManager
             {
                 // The retention setting is read on every tick, so a changed value applies from the
                 // next run.
-                int retentionDays = Convert.ToInt32(Global.GetGlobalConfig("Backup_Retention_Days"));
+                int retentionDays = Convert.ToInt32(Global.GetGlobalConfig("Backup_Retention_Days") ?? "30");
                 DateTime cutoff = DateTime.Now.AddDays(-retentionDays);
                 string backupsDir = Global.DATABASE_BASEDIR + "\\backups_db";
 
@@ -946,14 +946,13 @@ public sealed class GatewayManager : IGatewayManager
                 continue;
             }
 
-            DeviceViewModel? selectedDevice = host.SelectedDevice;
-            selectedDevice?.BuildDevice(false, true, null, null, null, null, null, null);
+            newDevice.BuildDevice(false, true, null, null, null, null, null, null);
             newDevice.IsConnecting = true;
             devicesCollection.Add(newDevice);
             host.Server?.SubscribeToEvents(newDevice);
-            if (selectedDevice?.deviceLibService != null)
+            if (newDevice.deviceLibService != null)
             {
-                host.SetAllCallbacks(selectedDevice.deviceLibService);
+                host.SetAllCallbacks(newDevice.deviceLibService);
             }
             // Each imported device is saved individually through the host as soon as it is added.
             host.SaveDeviceConfigSingle(newDevice);
