@@ -303,9 +303,9 @@ namespace TorraTra.Services
         /// </summary>
         public static void QueueReconnectAllEligible()
         {
-            // Walks the live shared collection with no try/catch, so an exception from one
-            // device's ForceReconnect ends the loop for the rest. Start and end are logged with
-            // local times.
+            // Walks a copy of the shared collection, so devices created or deleted meanwhile do not
+            // break the loop; there is no try/catch, so an exception from one device's
+            // ForceReconnect ends the loop for the rest. Start and end are logged with local times.
             TaskExtension.Run(
                 "ReconnectAllUnknownDevices",
                 () =>
@@ -318,7 +318,7 @@ namespace TorraTra.Services
                         x is not null
                         && !x.IsEzvizDevice()
                         && !x.IsDisconnected
-                        && AllowReconnectDevice(x)))
+                        && AllowReconnectDevice(x)).ToList())
                     {
                         dev.ForceReconnect();
                     }
