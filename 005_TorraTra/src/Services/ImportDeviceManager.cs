@@ -9,6 +9,7 @@ using TorraTra.Model.Devices;
 using TorraTra.Properties;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using System.Xml;
 
@@ -41,13 +42,13 @@ namespace TorraTra.Services
                         a_XMLDoc.Load(aCurrentFile);
 
 
-                        XmlTextReader textReader = new XmlTextReader(aCurrentFile);
+                        using XmlTextReader textReader = new XmlTextReader(aCurrentFile);
                         textReader.XmlResolver = null;
 
-                        // This is a case-sensitive substring test on the whole path, not only the
-                        // extension, so 'C:\xmlfiles\list.txt' passes while 'LIST.XML' is skipped
-                        // and gives an empty list with a true result.
-                        if (aCurrentFile.Contains("xml"))
+                        // Only the extension is tested, in any letter case, so 'LIST.XML' is read
+                        // while 'C:\xmlfiles\list.txt' is skipped and gives an empty list with a
+                        // true result.
+                        if (Path.GetExtension(aCurrentFile).Equals(".xml", StringComparison.OrdinalIgnoreCase))
                         {
                             while (textReader.Read())
                             {

@@ -1,7 +1,7 @@
 /*
  * Moves the device list between the application and files. It exports the encrypted device
- * configuration as a zip archive or copies the database file, and it imports either such an
- * archive or a semicolon-separated text file into DeviceViewModel objects. Every public method
+ * configuration as a zip archive or copies the database file, and it imports such an archive,
+ * such a database file or a semicolon-separated text file into DeviceViewModel objects. Every public method
  * catches and logs its own exceptions, so a failed export gives the caller no sign and a failed
  * import returns an empty or partly filled collection.
  */
@@ -28,14 +28,14 @@ namespace TorraTra.Services
         private static readonly String DEV_FILE_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.MANUFACTURER, Global.PRODUCT_NAME, "cfg");
 
         /// <summary>
-        /// Zips enc_device.cfg, which is already encrypted, as it currently is on disk. The archive
-        /// is opened in Create mode, so an existing file at aPath makes the call fail and only a
-        /// log entry is written.
+        /// Zips enc_device.cfg, which is already encrypted, as it currently is on disk. An existing
+        /// file at aPath is deleted first, because the archive is opened in Create mode.
         /// </summary>
         public static void DeviceListToBravaniaFile(String aPath)
         {
             try
             {
+                File.Delete(aPath);
                 using (ZipArchive zip = ZipFile.Open(aPath, ZipArchiveMode.Create))
                 {
                     zip.CreateEntryFromFile(Path.Combine(DEV_FILE_PATH, ENCRYPT_DEV_FILE_NAME), ENCRYPT_DEV_FILE_NAME);
@@ -61,7 +61,8 @@ namespace TorraTra.Services
         }
 
         /// <summary>
-        /// Only BRAVANIA selects the archive reader; CSV and DB both go to the text parser.
+        /// BRAVANIA selects the archive reader, DB reads the devices of the database file and CSV
+        /// goes to the text parser.
         /// </summary>
         public static SynchronizedObservableCollection<DeviceViewModel> FileToDeviceList(FILETYPE aFiletype, String aPath, IEncryptionService encryptionService)
         {
@@ -71,6 +72,15 @@ namespace TorraTra.Services
                 if (aFiletype == FILETYPE.BRAVANIA)
                 {
                     bravaniaDevicesList = BravaniaFileToDeviceList(aPath, encryptionService);
+                }
+                else if (aFiletype == FILETYPE.DB)
+                {
+                    foreach (var row in DatabaseManager.GetAllDevices(DatabaseManager.PrepareImportDatabase(aPath)))
+                    {
+                        bravaniaDevicesList.Add(new DeviceViewModel($"{row["FriendlyName"]}", $"{row["DeviceID"]}", $"{row["IPAddr"]}", Convert.ToInt32(row["Port"]),
+                            $"{row["Username"]}", $"{row["Password"]}", $"{row["Group"]}", $"{row["Notes"]}", Convert.ToInt32(row["RTSPPort"]), $"{row["SecretKey"]}", false, 0)
+                        { Vendor = $"{row["Vendor"]}" });
+                    }
                 }
                 else
                 {

@@ -4,7 +4,8 @@
  * commands fill the paths from standard file dialogs. Each path setter then re-evaluates the one
  * start command that depends on it, which becomes enabled once its path is non-blank. The start
  * commands pick a file type from the path's extension, pass the work to the application service,
- * and end by invoking the close callback supplied by the caller.
+ * and end by invoking the close callback supplied by the caller; a path whose extension none of
+ * them recognizes does nothing and leaves the dialog open.
  */
 using Microsoft.Win32;
 using System;
@@ -199,6 +200,11 @@ namespace TorraTra.ViewModel
             {
                 applicationService.ExportDevicesToFile(outputPath, Services.ImportExportManager.FILETYPE.DB);
             }
+            else
+            {
+                // Any other extension exports nothing, so the dialog stays open.
+                return;
+            }
 
             // Runs after either branch once the service call has returned.
             closeDialog();
@@ -239,6 +245,11 @@ namespace TorraTra.ViewModel
                 else if (extension.Equals(ExtDb, StringComparison.OrdinalIgnoreCase))
                 {
                     applicationService.ImportDevicesFromDatabaseFile(inputPath);
+                }
+                else
+                {
+                    // Any other extension imports nothing, so the dialog stays open.
+                    return;
                 }
                 closeDialog();
             }
