@@ -122,6 +122,8 @@ namespace TorraTra.Tests.App
             AssertSameDevices(new[] { a, b }, DatabaseManager.GetAllDevices());
             DatabaseManager.DATABASE_FILE = whole;
             Assert.Equal(new[] { "A", "B", "C" }, DatabaseManager.GetAllDevices().Select(r => r["FriendlyName"]));
+            var fromDb = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.DB, whole, Services.GetRequiredService<IEncryptionService>());
+            Assert.Equal(new[] { ("A", "1", "pw"), ("B", "2", "pw"), ("C", "3", "pw") }, fromDb.Select(d => (d.FriendlyName, d.DeviceID, d.Password)));
 
             var text = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
             File.WriteAllLines(text, new[] { "Nombre;ID;IP;Puerto;Usuario;Clave", "A;1;127.0.0.1;8000;admin;pw", "B;2;127.0.0.1;8000;admin;pw;554;;Uniview", "bad;row" });
@@ -146,6 +148,7 @@ namespace TorraTra.Tests.App
             encryption.EncryptFile(plain, Path.Combine(cfg, "enc_device.cfg"), Global.SHARED_KEY);
 
             var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bravania");
+            File.WriteAllText(zip, "an earlier export the user chose to overwrite");
             Services.GetRequiredService<IDeviceMonitorApplicationService>().ExportDevicesToFile(zip, ImportExportManager.FILETYPE.BRAVANIA);
             File.Delete(Path.Combine(cfg, "enc_device.cfg"));
             var imported = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.BRAVANIA, zip, encryption);
@@ -156,7 +159,7 @@ namespace TorraTra.Tests.App
         }
 
         [Fact]
-        public void MalformedPssXmlImportReportsFailure()
+        public void PssXmlImportReadsOnlyXmlFilesAndReportsMalformedOnes()
         {
             var xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             File.WriteAllText(xml, "<devices><device name=\"Cam\" ip=\"127.0.0.1\" port=\"37777\" username=\"admin\" password=\"pw\"/><group title=\"no address\"/></devices>");
@@ -164,6 +167,18 @@ namespace TorraTra.Tests.App
             Assert.True(new ImportDeviceManager().GetDevicesToImport(xml, ref list));
             var entity = Assert.Single(list);
             Assert.Equal(("Cam", "127.0.0.1", 37777u, "admin", "pw"), (entity.deviceName, entity.domain, entity.port, entity.username, entity.password));
+            // The file is no longer held open, so it can be opened for exclusive writing.
+            using (File.Open(xml, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+            // The extension decides, in any letter case, and not the folder name.
+            var upper = Path.ChangeExtension(xml, ".XML");
+            File.Copy(xml, upper);
+            Assert.True(new ImportDeviceManager().GetDevicesToImport(upper, ref list));
+            Assert.Single(list);
+            var text = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xml" + Guid.NewGuid())).FullName, "list.txt");
+            File.Copy(xml, text);
+            Assert.True(new ImportDeviceManager().GetDevicesToImport(text, ref list));
+            Assert.Empty(list);
 
             File.WriteAllText(xml, "<devices><device name=\"Cam\" ip=\"127.0.0.1\"></devices>");
             list = new List<DeviceEntity>();
