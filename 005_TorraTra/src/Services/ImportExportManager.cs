@@ -1,9 +1,9 @@
 /*
  * Moves the device list between the application and files. It exports the encrypted device
  * configuration as a zip archive or copies the database file, and it imports such an archive,
- * such a database file or a semicolon-separated text file into DeviceViewModel objects. Every public method
- * catches and logs its own exceptions, so a failed export gives the caller no sign and a failed
- * import returns an empty or partly filled collection.
+ * such a database file or a semicolon-separated text file into DeviceViewModel objects. Every
+ * public method catches and logs its own exceptions, so a failed export gives the caller no sign
+ * and a failed import returns an empty or partly filled collection.
  */
 using TorraTra.Helpers;
 using TorraTra.ViewModel;
