@@ -420,8 +420,9 @@ namespace BRAVANIA
                 SDKTimeoutSeconds * SDKConnectionRetries + EXTRA_SDK_TIMEOUT_SECONDS,
                 MIN_SDK_TIMEOUT_SECONDS_BY_RETRIES);
 
-            // Only the exact text "1" enables the queue; "true" does not.
-            IsSqsEnabled = GetGlobalConfig("Sqs_Queue") == "1";
+            // Only the exact text "1" enables the queue; "true" does not. The dictionary is read
+            // directly, as GetGlobalConfig would reload an empty one and land here again.
+            IsSqsEnabled = configDictionary.TryGetValue("Sqs_Queue", out var sqsQueue) && sqsQueue == "1";
         }
 
         private static int GetPositiveIntConfigOrDefault(string key, int defaultValue)
