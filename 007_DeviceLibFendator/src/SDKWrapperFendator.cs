@@ -375,6 +375,11 @@ namespace DeviceLib.Fendator
 
                             Device.theMissingDisks = 0;
                         }
+                        else
+                        {
+                            // As many disks are present as are tracked, so none is missing.
+                            Device.theMissingDisks = 0;
+                        }
 
                         // On any change, only the first theDiskErrorStatus.Length entries of the
                         // current status are copied into the tracked array.

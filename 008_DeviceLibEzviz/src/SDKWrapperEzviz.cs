@@ -106,14 +106,14 @@ namespace DeviceLib.Ezviz
                 EntrustedDeviceServerResponseRootObject anInstance = null;
                 try
                 {
-                    var client = new HttpClient();
-                    var content = new FormUrlEncodedContent(new[]
+                    using var client = new HttpClient();
+                    using var content = new FormUrlEncodedContent(new[]
                     {
                         new KeyValuePair<string, string>("appKey", anAppKey),
                         new KeyValuePair<string, string>("appSecret", aSecretKey)
                     });
 
-                    var response = await client.PostAsync(Global.GetGlobalConfig("Ezviz_Token_Url"), content);
+                    using var response = await client.PostAsync(Global.GetGlobalConfig("Ezviz_Token_Url"), content);
                     response.EnsureSuccessStatusCode();
 
                     var resultStr = await response.Content.ReadAsStringAsync();
@@ -147,9 +147,9 @@ namespace DeviceLib.Ezviz
                     {
                        return await GetEzvizToken();
                     });
-                    // Each pass waits up to five seconds. The loop ends once a token is present or
-                    // after ten passes. The null-conditional checks also cover the null that
-                    // GetEzvizToken returns on failure.
+                    // Each pass waits up to five seconds. The loop ends once the request has
+                    // finished, with or without a token, or after ten passes. The null-conditional
+                    // checks below also cover the null that GetEzvizToken returns on failure.
                     int times = 0;
                     do
                     {
@@ -159,11 +159,12 @@ namespace DeviceLib.Ezviz
                         {
                             break;
                         }
-                    } while (aTask.Result?.Data?.AccessToken == null);
+                    } while (!aTask.IsCompleted);
 
-                    // Without a new token, AccessTokenStr keeps its earlier value, and that value
-                    // is still handed to the SDK below.
-                    if (aTask.Result?.Data?.AccessToken != null)
+                    // Without a new token, including a request still running after the ten passes,
+                    // AccessTokenStr keeps its earlier value, and that value is still handed to the
+                    // SDK below.
+                    if (aTask.IsCompleted && aTask.Result?.Data?.AccessToken != null)
                     {
                         (this.Device as EzvizDevice).AccessTokenStr = aTask.Result.Data.AccessToken;
                     }
@@ -286,7 +287,7 @@ namespace DeviceLib.Ezviz
                             // and month are positive. Otherwise the local time set above stands.
                             if ((result == 0) && (stTime.iYear > 0 && stTime.iMonth > 0))
                             {
-                                dateNow = new DateTime((int)stTime.iYear  - 1900, (int)stTime.iMonth - 1, (int)stTime.iDay, 
+                                dateNow = new DateTime((int)stTime.iYear, (int)stTime.iMonth, (int)stTime.iDay, 
                                                        (int)stTime.iHour, (int)stTime.iMinute, (int)stTime.iSecond);
                             }
                         }

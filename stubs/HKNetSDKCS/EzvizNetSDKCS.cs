@@ -189,7 +189,7 @@ namespace HKNetSDKCS
             return 0;
         }
 
-        /// <summary>Year is stored plus 1900 and month plus 1, as the caller takes them off.</summary>
+        /// <summary>Year and month are stored as calendar values, e.g. 2026 and 1 for January.</summary>
         public static int OpenSDK_GetOSDTime(string szSessionId, out _STREAM_TIME pTime)
         {
             pTime = new _STREAM_TIME();
@@ -198,8 +198,8 @@ namespace HKNetSDKCS
                 return -1;
             }
             var now = Clock();
-            pTime.iYear = (uint)(now.Year + 1900);
-            pTime.iMonth = (uint)(now.Month + 1);
+            pTime.iYear = (uint)now.Year;
+            pTime.iMonth = (uint)now.Month;
             pTime.iDay = (uint)now.Day;
             pTime.iHour = (uint)now.Hour;
             pTime.iMinute = (uint)now.Minute;

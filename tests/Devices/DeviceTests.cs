@@ -7,6 +7,7 @@ using BRAVANIA.Services.Interfaces;
 using DeviceLib;
 using DeviceLib.Events;
 using DeviceLib.Ezviz;
+using DeviceLib.Fendator;
 using DeviceLib.FendatorSmart;
 using DeviceLib.Uniview;
 using DeviceLib.XSecurity;
@@ -241,6 +242,42 @@ namespace TorraTra.Tests.Devices
 
             Assert.True(wrapper.Disarm());
             Assert.False(DHNetSDK.SimulatedDHDevices.IsListening(device.LoginId));
+        }
+
+        // A poll that finds fewer disks than tracked counts the rest as missing; once all are back none is.
+        [Fact]
+        public void FendatorStatusPollCountsMissingDisksUntilTheyAreBack()
+        {
+            var sim = new HCNetSDK.HCNetSDK.SimulatedDevice { Address = Host, Port = 37005, User = "admin", Password = "pw" };
+            HCNetSDK.HCNetSDK.Devices.Add(sim);
+            var device = new FendatorDevice { LoginId = HCNetSDK.HCNetSDK.Login(Host, 37005, "admin", "pw") };
+            device.theDiskErrorStatus = new byte[HCNetSDK.HCNetSDK.DISK_SLOTS];
+            device.theChannelVLossStatus = new byte[HCNetSDK.HCNetSDK.CHANNEL_SLOTS];
+            device.SetConnLevel(ConnectivityLevel.SDKAndPingChannel);
+            var wrapper = new SDKWrapperFendator(device);
+            Array.Fill(sim.DiskVolumes, 1000u, 0, HCNetSDK.HCNetSDK.DISK_SLOTS - 2);
+
+            wrapper.CheckStatus();
+            Assert.Equal(2, device.theMissingDisks);
+            Array.Fill(sim.DiskVolumes, 1000u);
+            wrapper.CheckStatus();
+            Assert.Equal(0, device.theMissingDisks);
+        }
+
+        // The camera's on-screen time, here in January, is the time an online camera reports.
+        [Fact]
+        public void EzvizOnlineCameraReportsItsOnScreenTime()
+        {
+            string token = HKNetSDKCS.EzvizNetSDKCS.AddApp("app-key-osd", "secret-osd");
+            HKNetSDKCS.EzvizNetSDKCS.AddDevice(token, "EZ0100");
+            Assert.Equal(0, HKNetSDKCS.EzvizNetSDKCS.OpenSDK_SetAccessToken(token));
+            var device = new EzvizDevice("EZ0100", token, "osd-session", "ez-osd");
+            device.SetStatus(DeviceStatus.Online);
+            var cameraTime = new DateTime(2026, 1, 15, 8, 30, 5);
+            var clock = HKNetSDKCS.EzvizNetSDKCS.Clock;
+            HKNetSDKCS.EzvizNetSDKCS.Clock = () => cameraTime;
+            try { Assert.Equal(cameraTime, new SDKWrapperEzviz(device).GetCurrentTimeFromSDK()); }
+            finally { HKNetSDKCS.EzvizNetSDKCS.Clock = clock; HKNetSDKCS.EzvizNetSDKCS.OpenSDK_Logout(); }
         }
 
         sealed class EzvizSession : EzvizCloudCoordinator.IEzvizSessionHost
