@@ -71,10 +71,15 @@ namespace BRAVANIA
 
         private static void Republish()
         {
-            int reg = s_registered.Count;
-            int cap = Volatile.Read(ref s_publishCap);
-            // With 15 registered sessions and a cap of 10, the value 10 is published.
-            Global.DevicesConnected = Math.Max(0, Math.Min(reg, cap));
+            // Counting and publishing run under one lock, so a count read before a later change
+            // cannot be published after that change's own count.
+            lock (s_registered)
+            {
+                int reg = s_registered.Count;
+                int cap = Volatile.Read(ref s_publishCap);
+                // With 15 registered sessions and a cap of 10, the value 10 is published.
+                Global.DevicesConnected = Math.Max(0, Math.Min(reg, cap));
+            }
         }
 
         /// <summary>
@@ -103,9 +108,12 @@ namespace BRAVANIA
 
         public static void Clear()
         {
-            s_registered.Clear();
-            // The publish cap is left as it was.
-            Global.DevicesConnected = 0;
+            lock (s_registered)
+            {
+                s_registered.Clear();
+                // The publish cap is left as it was.
+                Global.DevicesConnected = 0;
+            }
         }
     }
 }

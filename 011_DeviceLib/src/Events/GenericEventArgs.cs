@@ -32,6 +32,7 @@ namespace DeviceLib.Events {
         public DeviceVendorEnum Vendor { get; private set; }
         public object LoginId { get; private set; }
         public string AlarmUniqueId { get; private set; }
+        private readonly object attachmentsLock = new object();
         public GenericEventArgs(List<Tuple<int, bool, int>> changeset, DeviceVendorEnum vendor, object loginId, string alarmUniqueId) {
             Changeset = changeset;
             Vendor = vendor;
@@ -40,13 +41,15 @@ namespace DeviceLib.Events {
         }
 
         /// <summary>
-        /// The list is created on the first attachment, so VideoAttachments and ImageAttachments
-        /// read as null until something is attached. Each Add then runs under a lock on its own
-        /// list.
+        /// The list is created on the first attachment, under a lock so that two first
+        /// attachments share one list, and VideoAttachments and ImageAttachments read as null until
+        /// something is attached. Each Add then runs under a lock on its own list.
         /// </summary>
         public void AttachVideo(Tuple<int, string> videoAttachment) {
-            if (VideoAttachments == null) {
-                VideoAttachments = new List<Tuple<int, string>>();
+            lock (attachmentsLock) {
+                if (VideoAttachments == null) {
+                    VideoAttachments = new List<Tuple<int, string>>();
+                }
             }
 
             lock (VideoAttachments) {
@@ -58,8 +61,10 @@ namespace DeviceLib.Events {
         /// Follows the same pattern as AttachVideo, for the image list.
         /// </summary>
         public void AttachImage(Tuple<int, string> imageAttachment) {
-            if (ImageAttachments == null) {
-                ImageAttachments = new List<Tuple<int, string>>();
+            lock (attachmentsLock) {
+                if (ImageAttachments == null) {
+                    ImageAttachments = new List<Tuple<int, string>>();
+                }
             }
 
             lock (ImageAttachments) {

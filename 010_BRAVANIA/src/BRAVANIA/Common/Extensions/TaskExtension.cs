@@ -132,41 +132,47 @@ namespace BRAVANIA.Common.Extensions
 
         public static object? RunWithTimeout<T>(Func<T> action, int timeoutSeconds, string key = null)
         {
-            // A keyed call whose earlier task is still running returns null without starting
-            // anything.
-            if (!string.IsNullOrEmpty(key) && _runningTimedTasks.TryGetValue(key, out var existingTask) && !existingTask.IsCompleted)
+            // The check and the start run under one lock, so two calls with the same key cannot
+            // both find no running task and start the job twice.
+            Task<object?> task;
+            lock (_runningTimedTasks)
             {
-                return null;
-            }
-
-            var task = Task.Run(() =>
-            {
-                try
+                // A keyed call whose earlier task is still running returns null without starting
+                // anything.
+                if (!string.IsNullOrEmpty(key) && _runningTimedTasks.TryGetValue(key, out var existingTask) && !existingTask.IsCompleted)
                 {
-                    if (!string.IsNullOrEmpty(key))
-                    {
-                        RegisterOpen($"TimedTask_{key}");
-                    }
-                    return (object?)action();
+                    return null;
                 }
-                finally
+
+                task = Task.Run(() =>
                 {
-                    if (!string.IsNullOrEmpty(key))
+                    try
                     {
-                        RegisterClose($"TimedTask_{key}");
+                        if (!string.IsNullOrEmpty(key))
+                        {
+                            RegisterOpen($"TimedTask_{key}");
+                        }
+                        return (object?)action();
+                    }
+                    finally
+                    {
+                        if (!string.IsNullOrEmpty(key))
+                        {
+                            RegisterClose($"TimedTask_{key}");
+                            _runningTimedTasks.TryRemove(key, out _);
+                        }
+                    }
+                });
+
+                // The task can finish and remove its own key before this line stores it, so the
+                // IsCompleted check removes the entry again instead of leaving a finished task
+                // registered.
+                if (!string.IsNullOrEmpty(key))
+                {
+                    _runningTimedTasks[key] = task;
+                    if (task.IsCompleted)
                         _runningTimedTasks.TryRemove(key, out _);
-                    }
                 }
-            });
-
-            // The task can finish and remove its own key before this line stores it, so the
-            // IsCompleted check removes the entry again instead of leaving a finished task
-            // registered.
-            if (!string.IsNullOrEmpty(key))
-            {
-                _runningTimedTasks[key] = task;
-                if (task.IsCompleted)
-                    _runningTimedTasks.TryRemove(key, out _);
             }
 
             try

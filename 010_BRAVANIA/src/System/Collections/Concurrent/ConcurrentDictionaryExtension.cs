@@ -17,10 +17,10 @@ namespace System.Collections.Concurrent
         {
             if (keyValues == null) return;
 
-            if (keyValues.ContainsKey(key))
+            if (keyValues.TryGetValue(key, out var oldValue))
             {
                 // Handle keys print in hexadecimal, so a key of 6699 shows as 1A2B.
-                BRAVANIA.BRAVANIALogger.Info($"Dictionary update", $"key: {key.ToString("X")} :: oldvalue: {keyValues[key]} :: newValue {value}");
+                BRAVANIA.BRAVANIALogger.Info($"Dictionary update", $"key: {key.ToString("X")} :: oldvalue: {oldValue} :: newValue {value}");
             }
 
             keyValues.AddOrUpdate(key, value, (a, currentValue) =>
@@ -36,9 +36,9 @@ namespace System.Collections.Concurrent
         {
             if (keyValues == null) return;
 
-            if (keyValues.ContainsKey(key))
+            if (keyValues.TryGetValue(key, out var oldValue))
             {
-                BRAVANIA.BRAVANIALogger.Info($"Dictionary update", $"key: {key.ToString()} :: oldvalue: {keyValues[key]} :: newValue {value}");
+                BRAVANIA.BRAVANIALogger.Info($"Dictionary update", $"key: {key.ToString()} :: oldvalue: {oldValue} :: newValue {value}");
 
             }
 
