@@ -38,10 +38,14 @@ namespace BRAVANIA
                     registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
 
                 // A missing key or value keeps the fallback id. Braces are trimmed, so "{ABC-123}"
-                // becomes "ABC-123".
-                var machine_id_object = registry_key.OpenSubKey(soft_reg_key)?.GetValue("MachineId");
-                if (machine_id_object != null)
-                    guid = machine_id_object.ToString().Trim(new char[] { '{', '}' }); // replace arround "{" and "}" caracters
+                // becomes "ABC-123". Both keys are closed when done.
+                using (registry_key)
+                using (var sub_key = registry_key.OpenSubKey(soft_reg_key))
+                {
+                    var machine_id_object = sub_key?.GetValue("MachineId");
+                    if (machine_id_object != null)
+                        guid = machine_id_object.ToString().Trim(new char[] { '{', '}' }); // replace arround "{" and "}" caracters
+                }
             }
             catch (Exception ex)
             {
@@ -83,11 +87,12 @@ namespace BRAVANIA
                     var maxPortsAlowed = (18 + (PORTS_PER_DEVICE_APROX * Global.DevicesConnected)) * 2; // Fuzz at 2 is enough
 
                     // Ejecutar la query específica para el proceso BRAVANIA
-                    string query = $"-Command netstat -ano | Select-String ((Get-Process | Where-Object {{ $_.ProcessName -eq '{process.ProcessName.Replace("'", "''")}' }}).Id)";
+                    string query = $"-Command netstat -ano | Select-String ((Get-Process | Where-Object {{ $_.ProcessName -eq '{process.ProcessName.Replace("'", "''")}' }}).Id | ForEach-Object {{ '\\s' + $_ + '\\s*$' }})";
                     // The threshold doubles a base of 18 plus 8 per connected device: 5 devices
                     // give (18 + 40) × 2 = 116 lines, and none gives 36. The query keeps the
-                    // netstat -ano lines containing ids of processes with this process's name,
-                    // with single quotes doubled for PowerShell.
+                    // netstat -ano lines whose last column, the owning process id, is the id of a
+                    // process with this process's name, so ports or other ids containing those
+                    // digits do not count. Single quotes are doubled for PowerShell.
                     portsBravania = PerformLogPorts(Global.LOG_BASEDIR_PORTS, $"{Global.ReleaseLogName}_{Global.LicenseId}", maxPortsAlowed, query, Global.ForcePortsLog);
 
                     string portsWindows = string.Empty;

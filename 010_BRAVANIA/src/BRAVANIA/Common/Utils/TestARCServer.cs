@@ -87,7 +87,7 @@ public class TestARCServer : IDisposable
         }
 
         // The next accept is queued before this client is served, so several clients are handled
-        // at once; if queueing fails, this client is not served.
+        // at once; if queueing fails, this client is not served and is closed.
         try
         {
             // Seguimos escuchando en paralelo antes de ponernos a procesar el cliente
@@ -95,6 +95,7 @@ public class TestARCServer : IDisposable
         }
         catch
         {
+            client.Dispose();
             return;
         }
 
