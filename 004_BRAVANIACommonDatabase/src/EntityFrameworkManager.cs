@@ -427,7 +427,10 @@ namespace BRAVANIA.Common.Database
                                         Dictionary<string, bool> subscriptions = null,
                                         object videoMatrix = null)
         {
-            return SaveDeviceInfoCore(device, subscriptions, videoMatrix);
+            lock (DatabaseManager.DatabaseLock)
+            {
+                return SaveDeviceInfoCore(device, subscriptions, videoMatrix);
+            }
         }
 
         /// <summary>

@@ -90,6 +90,21 @@ namespace TorraTra.Tests.Database
             Assert.Equal("secret", licence["Secret"]);
         }
 
+        // A device save waits while another database call holds the shared lock, such as a backup copying the file.
+        [Fact]
+        public void DeviceSaveWaitsForTheDatabaseLock()
+        {
+            NewDb();
+            Task save;
+            lock (DatabaseManager.DatabaseLock)
+            {
+                save = Task.Run(() => DatabaseManager.SaveDeviceComplete(new Dev { FriendlyName = "A", DeviceID = "1" }));
+                Assert.False(save.Wait(2000));
+            }
+            Assert.True(save.Wait(30000));
+            Assert.Equal("A", Assert.Single(DatabaseManager.GetAllDevices())["FriendlyName"]);
+        }
+
         [Fact]
         public void WrongKeyCannotOpenTheDatabase()
         {
