@@ -132,7 +132,11 @@ namespace BRAVANIA.Services.Files
             }
         }
 
-        public void CopyFile(string source, string destination)
+        /// <summary>
+        /// True only when the source existed and was copied; a missing source or any error, such
+        /// as a locked destination, gives false.
+        /// </summary>
+        public bool CopyFile(string source, string destination)
         {
             try
             {
@@ -142,14 +146,21 @@ namespace BRAVANIA.Services.Files
                     // delete first; deleting a missing file is not an error.
                     File.Delete(destination);
                     File.Copy(source, destination);
+                    return true;
                 }
             }
             catch
             {
             }
+
+            return false;
         }
 
-        public void BackupFile(string source, string destPath)
+        /// <summary>
+        /// True only when the dated copy was made; a missing source or a failure to create the
+        /// folder or copy gives false.
+        /// </summary>
+        public bool BackupFile(string source, string destPath)
         {
             try
             {
@@ -163,11 +174,13 @@ namespace BRAVANIA.Services.Files
                 // followed by eight year-month-day digits; a second backup on the same day
                 // replaces the first.
                 string destination = $"{Path.Combine(destPath, Path.GetFileName(source))}_{DateTime.Now.ToString("yyyyMMdd")}";
-                CopyFile(source, destination);
+                return CopyFile(source, destination);
             }
             catch
             {
             }
+
+            return false;
         }
     }
 }

@@ -14,7 +14,7 @@ public interface IFilesService
 
     bool IsFileInUse(string filePath);
 
-    void CopyFile(string source, string destination);
+    bool CopyFile(string source, string destination);
 
-    void BackupFile(string source, string destPath);
+    bool BackupFile(string source, string destPath);
 }

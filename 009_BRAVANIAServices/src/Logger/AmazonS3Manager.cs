@@ -97,7 +97,6 @@ namespace BRAVANIA.Services.Logger
                         isUploaded = false;
                     }
                 }
-                isUploaded = true;
             }
             catch (Exception ex)
             {
