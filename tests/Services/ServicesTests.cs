@@ -1,8 +1,11 @@
 using BRAVANIA;
 using BRAVANIA.Common.Logger;
 using BRAVANIA.Services;
+using BRAVANIA.Services.Devices;
 using BRAVANIA.Services.Interfaces;
 using BRAVANIA.Services.Logger;
+using DeviceLib;
+using DeviceLib.Fendator;
 using Microsoft.Extensions.DependencyInjection;
 using Stubs.S3;
 using Xunit;
@@ -62,6 +65,42 @@ namespace TorraTra.Tests.Services
             var model = new AmazonS3Model();
             enc.DecryptAppSettings(Global._ENC_APP_SETTINGS_FILE, model);
             Assert.Null(model.AwsSecretKey);
+        }
+
+        [Fact]
+        public void CopyAndBackupReportWhetherTheCopyWasMade()
+        {
+            var files = Services.GetRequiredService<IFilesService>();
+            var dir = NewFolder();
+            string source = Path.Combine(dir, "settings.json"), blocker = Path.Combine(dir, "blocker");
+            File.WriteAllText(source, "{}");
+            File.WriteAllText(blocker, "");
+
+            Assert.True(files.CopyFile(source, Path.Combine(dir, "copy.json")));
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(dir, "copy.json")));
+            Assert.False(files.CopyFile(source, Path.Combine(dir, "missing", "copy.json")));
+
+            Assert.True(files.BackupFile(source, Path.Combine(dir, "backup")));
+            Assert.Single(Directory.GetFiles(Path.Combine(dir, "backup"), "settings.json_*"));
+            Assert.False(files.BackupFile(Path.Combine(dir, "missing.json"), Path.Combine(dir, "backup")));
+            // A file where the backup folder should go cannot become that folder.
+            Assert.False(files.BackupFile(source, blocker));
+        }
+
+        [Fact]
+        public async Task DeviceServicesAnswerDownloadsAndTimeWithoutAnotherSdk()
+        {
+            var now = DateTime.Now;
+            // An unrecognised brand has no recording to give; a clip without an event or device ends quietly.
+            Assert.Null(await new DeviceLibServiceUnknown(new UnknownDevice()).DownloadVideoAsync(1, now, now, "clip", false, 0, 554, 0, "id", "test"));
+            await new DeviceLibServiceUnknown(new UnknownDevice()).DownloadVideoAndAttachAsync("clip", 1, now, now, "id", "test");
+            await new DeviceLibServiceUnknown().DownloadVideoAndAttachAsync("clip", 1, now, now, "id", "test");
+
+            // A Fendator login handle means nothing to the smart-device SDK, even when it holds a session with the same number.
+            SASMSDK.SASMSDKCS.Devices.Add(new SASMSDK.SASMSDKCS.SimulatedDevice { Address = "127.0.0.1", Port = 37041, User = "admin", Password = "pw" });
+            int smartSession = SASMSDK.SASMSDKCS.NET_SDK_Login("127.0.0.1", 37041, "admin", "pw");
+            Assert.Equal(DateTime.MinValue, new DeviceLibServiceFendator(new FendatorDevice { LoginId = smartSession }).GetCurrentTime(true));
+            SASMSDK.SASMSDKCS.NET_SDK_Logout(smartSession);
         }
 
         [Fact]

@@ -71,9 +71,10 @@ namespace BRAVANIA.Services.Devices
             Tuple<long, string> aVideoDownloadDetails = Tuple.Create(-1L, $"{aFilePath}{".mp4"}");
 
             // Pre-alarm seconds come from DeviceDataStructure, and the page value comes from the
-            // third item of the first changeset entry. A null result is treated below as a failed
-            // download, and a handle of -1 as no recording in the alarm's range.
-            aVideoDownloadDetails = await DownloadVideoAsync(aChannelNumber, aStartTime, aStopTime, aFilePath, false, DeviceDataStructure.PRE_ALARM_SECS, Device.RtspPort, args.Changeset[0].Item3, alarmUniqueID, logPrefix, true);
+            // third item of the first changeset entry, or is 0 without an event. A null result is
+            // treated below as a failed download, and a handle of -1 as no recording in the
+            // alarm's range.
+            aVideoDownloadDetails = await DownloadVideoAsync(aChannelNumber, aStartTime, aStopTime, aFilePath, false, DeviceDataStructure.PRE_ALARM_SECS, Device?.RtspPort ?? 0, args?.Changeset[0].Item3 ?? 0, alarmUniqueID, logPrefix, true);
 
             if (aVideoDownloadDetails != null && Device != null)
             {
@@ -116,7 +117,7 @@ namespace BRAVANIA.Services.Devices
                     // that left enough data on disk is still attached.
                     if (System.IO.File.Exists(mp4Path) && new System.IO.FileInfo(mp4Path).Length >= 4096)
                     {
-                        args.AttachVideo(Tuple.Create(aChannelNumber, mp4Path));
+                        args?.AttachVideo(Tuple.Create(aChannelNumber, mp4Path));
                     }
                     else
                     {

@@ -106,7 +106,7 @@ namespace BRAVANIA.Services.Devices
         {
             using (var SDK = new SDKWrapperEzviz(Device))
             {
-                return SDK.GetCurrentTimeFromSDK();
+                return SDK.GetCurrentTimeFromSDK(UTC_DST);
             }
         }
 

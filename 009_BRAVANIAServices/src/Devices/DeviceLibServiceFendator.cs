@@ -165,7 +165,7 @@ namespace BRAVANIA.Services.Devices
 
         public override DateTime GetCurrentTime(bool UTC_DST)
         {
-            using (SDKWrapperFendatorSmart wrapper = new SDKWrapperFendatorSmart(Device))
+            using (SDKWrapperFendator wrapper = new SDKWrapperFendator(Device))
             {
                 return wrapper.GetCurrentTime(UTC_DST);
             }
