@@ -38,9 +38,11 @@ namespace TorraTra.Model.Servers.Helpers
                     byte[] data = await DownloadImageAttachmentAsync(logPrefix, path, alarmUniqueID);
                     if (data != null && data.Length > 0)
                     {
-                        // Downloaded data is always labelled by byte sniffing, so it is tagged png
-                        // or jpg even when the URL names a video.
-                        return (data, DetectImageExtension(data));
+                        // A URL naming a video takes its extension from the path without the
+                        // query, e.g. /cam/clip.MP4?t=1 gives mp4; other downloads are sniffed.
+                        return (data, IsVideoPath(path)
+                            ? Path.GetExtension(path.Split('?')[0]).TrimStart('.').ToLowerInvariant()
+                            : DetectImageExtension(data));
                     }
                 }
                 else if (File.Exists(path))

@@ -251,16 +251,17 @@ namespace TorraTra.Model.Servers.Manitou
 
                     // At this point commType is TIMEOUT and auxCommType holds the saved mode, so
                     // the values differ and the setter performs a complete reconnect, including
-                    // CleanTimers.
+                    // CleanTimers. A failed reconnect leaves TIMEOUT and a new checker timer,
+                    // which is kept so probing goes on.
                     this.CommType = this.auxCommType;
 
-                    if(theTcpClientConnectionServerCheckerTimer != null)
+                    if(theTcpClientConnectionServerCheckerTimer != null && this.commType != CommType.TIMEOUT)
                     {
                         theTcpClientConnectionServerCheckerTimer.Dispose();
                     }
                 }
 
-                Connected = true;
+                Connected = this.commType != CommType.TIMEOUT;
             }
             catch (SocketException e)
             {
@@ -935,8 +936,9 @@ namespace TorraTra.Model.Servers.Manitou
                                     await TcpClientContinuous.GetStream().WriteAsync(aMessageData, 0, aMessageData.Length);
 
                                     // A single read collects the reply, up to 512 bytes, on the
-                                    // persistent stream.
-                                    bytesRead = await TcpClientContinuous.GetStream().ReadAsync(recvBuffer, 0, recvBuffer.Length);
+                                    // persistent stream. The read is synchronous so that
+                                    // ReceiveTimeout bounds it with an IOException.
+                                    bytesRead = TcpClientContinuous.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
                                 }
                                 else
                                 {
@@ -948,7 +950,7 @@ namespace TorraTra.Model.Servers.Manitou
 
                                         await tcpClient.GetStream().WriteAsync(aMessageData, 0, aMessageData.Length);
 
-                                        bytesRead = await tcpClient.GetStream().ReadAsync(recvBuffer, 0, recvBuffer.Length);
+                                        bytesRead = tcpClient.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
                                     }
                                 }
 
@@ -1012,9 +1014,9 @@ namespace TorraTra.Model.Servers.Manitou
                     }
                     catch (SocketException sockExc)
                     {
-                        // Any socket error ends the send. A refused connection also marks TIMEOUT
-                        // and Connected false; other codes leave isRejected false, which exits the
-                        // loop as well.
+                        // Any socket error ends the send. A refused connection also marks the link
+                        // down and sets TIMEOUT, whose reconnect then decides Connected; other codes
+                        // leave isRejected false, which exits the loop as well.
                         isRejected = sockExc.ErrorCode == WSAECONNREFUSED;
 
                         string logPrefix = "CRA Manitou | " + deviceId;
@@ -1022,9 +1024,9 @@ namespace TorraTra.Model.Servers.Manitou
                             $"sender: sendToServerAsync :: socket_error_code {sockExc.SocketErrorCode.ToString()} :: Server {Address}:{Port} not connected :: UUID {alarmUniqueID}");
                         if (isRejected)
                         {
+                            Connected = false;
                             this.CommType = CommType.TIMEOUT;
                             isTimeout = true;
-                            Connected = false;
                         }
                     }
                     catch (IOException ioExc)
@@ -1041,9 +1043,12 @@ namespace TorraTra.Model.Servers.Manitou
                     }
                     finally
                     {
-                        // After every pass, Connected follows isRejected, whatever state the
-                        // CommType setter left it in.
-                        Connected = !isRejected;
+                        // After every pass, Connected follows isRejected, unless the pass ended
+                        // in TIMEOUT, where the CommType setter's reconnect decides it.
+                        if (!isTimeout)
+                        {
+                            Connected = !isRejected;
+                        }
 
                     }
                 }
@@ -1125,7 +1130,7 @@ namespace TorraTra.Model.Servers.Manitou
 
         /// <summary>
         /// Deletes the media file and a sibling whose name ends in ".temp", cut at the first '.' in
-        /// the path; for example "/data/cam1.mp4" also removes "/data/cam1.temp".
+        /// the file name; for example "/data/cam1.mp4" also removes "/data/cam1.temp".
         /// </summary>
         private void DeleteVideo(string path)
         {
@@ -1136,7 +1141,7 @@ namespace TorraTra.Model.Servers.Manitou
                     FilesService.DeleteFile(path);
                     // A path with no '.' makes Substring throw after the main file is already
                     // deleted; the catch below only logs it.
-                    string pathTemp = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.')));
+                    string pathTemp = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.', path.Length - Path.GetFileName(path).Length)));
                     FilesService.DeleteFile(pathTemp);
                 }
             }

@@ -21,10 +21,10 @@ namespace TorraTra.Model.Servers.Manitou.XML
             var x = new XmlSerializer(GetType());
             using (var stream = new MemoryStream())
             {
-                // Uses the standard XmlTextWriter rather than the full-end-tag writer from
-                // Message. A null encoding means UTF-8 output with no encoding attribute in the
-                // declaration.
-                using (var xtw = new XmlTextWriter(stream, null))
+                // Uses the full-end-tag writer from Message, so the empty root is written as
+                // <Heartbeat></Heartbeat>. A null encoding means UTF-8 output with no encoding
+                // attribute in the declaration.
+                using (var xtw = new ManitouXMLTextWriter(stream, null))
                 {
                     x.Serialize(xtw, this, Namespaces);
                     return stream.ToArray();
