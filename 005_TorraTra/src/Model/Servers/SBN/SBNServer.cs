@@ -220,10 +220,10 @@ namespace TorraTra.Model.Servers.SBN
                         // assigning it through the property runs the setter, which disposes this
                         // checker timer, reopens the continuous session and restarts the
                         // keep-alive; if that reconnect fails the setter returns to TIMEOUT and
-                        // schedules a new checker.
+                        // schedules a new checker, which is kept.
                         Connected = true;
                         CommType = auxCommType;
-                        if (theTcpClientConnectionServerCheckerTimer != null)
+                        if (theTcpClientConnectionServerCheckerTimer != null && commType != Servers.CommType.TIMEOUT)
                         {
                             theTcpClientConnectionServerCheckerTimer.Dispose();
                         }
@@ -1003,8 +1003,9 @@ namespace TorraTra.Model.Servers.SBN
                             bool sent = false;
                             int failedAttempts = 0;
 
-                            // Up to MAX_RETRIES attempts; only ack timeouts, cancellations and
-                            // InvalidOperationException count as failed attempts.
+                            // Up to MAX_RETRIES attempts; only ack timeouts, cancellations,
+                            // InvalidOperationException and write IOExceptions count as failed
+                            // attempts.
                             while (!sent && failedAttempts < MAX_RETRIES)
                             {
                                 if (CommType == Servers.CommType.CONTINOUS)
@@ -1053,8 +1054,8 @@ namespace TorraTra.Model.Servers.SBN
                                         }
 
                                         NetworkStream? stream = client.GetStream();
-                                        // An IOException from the write is not caught by the inner
-                                        // handlers and reaches the outer IOException catch.
+                                        // An IOException from the write, such as a reset session,
+                                        // counts as a failed attempt, and the next one reconnects.
                                         await stream.WriteAsync(deviceInfo, 0, deviceInfo.Length);
 
                                         // Every attempt writes the message again, so MAX_RETRIES
@@ -1139,6 +1140,12 @@ namespace TorraTra.Model.Servers.SBN
                                     sendFailed = true;
                                     failedAttempts++;
                                     BRAVANIALogger.Error($"CRA SBN | {deviceId}", $"sender: sendToServerAsync :: invalid_operation_exception :: Server {Address}:{Port} not connected :: UUID {alarmUniqueID}");
+                                }
+                                catch (IOException ioEx)
+                                {
+                                    sendFailed = true;
+                                    failedAttempts++;
+                                    BRAVANIALogger.Error($"CRA SBN | {deviceId}", $"sender: sendToServerAsync :: io_exception :: UUID {alarmUniqueID}", ioEx);
                                 }
                             }
 
@@ -1381,14 +1388,15 @@ namespace TorraTra.Model.Servers.SBN
             private void DeleteVideo(string path)
             {
                 // Deletes the clip and a companion .temp file named from the text before the first
-                // dot; for example "clip_7.mp4" also removes "clip_7.temp". A failure is logged
-                // without its exception and swallowed, so attachment processing carries on.
+                // dot of the file name; for example "clip_7.mp4" also removes "clip_7.temp". A
+                // failure is logged without its exception and swallowed, so attachment processing
+                // carries on.
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                     {
                         FilesService.DeleteFile(path);
-                        string interpolatedStirng = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.')));
+                        string interpolatedStirng = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.', path.Length - Path.GetFileName(path).Length)));
                         FilesService.DeleteFile(interpolatedStirng);
                     }
                 }
