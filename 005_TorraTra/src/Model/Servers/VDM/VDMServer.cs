@@ -188,10 +188,11 @@ namespace TorraTra.Model.Servers.VDM
                     Connected = true;
                     // Assigning the property runs the setter. Because the field is still TIMEOUT,
                     // the setter treats this as a change, disposes the checker timer and reopens
-                    // the latched mode.
+                    // the latched mode. A failed reopen leaves TIMEOUT and a new checker timer,
+                    // which is kept.
                     CommType = auxCommType;
 
-                    if (theTcpClientConnectionServerCheckerTimer != null)
+                    if (theTcpClientConnectionServerCheckerTimer != null && commType != CommType.TIMEOUT)
                         theTcpClientConnectionServerCheckerTimer.Dispose();
                 }
             }
@@ -872,6 +873,10 @@ namespace TorraTra.Model.Servers.VDM
             // The message is serialized once, before taking the semaphore, so every retry resends
             // identical bytes.
             byte[] messageBytes = message.serialize();
+            // While the link is down there is no client to send on; the message is dropped and
+            // only the checker timer brings the link back.
+            if (commType == CommType.TIMEOUT)
+                return;
             try
             {
                 // theNetSem lets only one send, keep-alives included, run at a time, so writes and
@@ -909,13 +914,14 @@ namespace TorraTra.Model.Servers.VDM
                             try
                             {
                                 // Write and read share one stream, and the read waits for the
-                                // server's reply, bounded by ReceiveTimeout.
+                                // server's reply, bounded by ReceiveTimeout because it is
+                                // synchronous.
                                 await TcpClient.GetStream().WriteAsync(messageBytes, 0, messageBytes.Length);
 
                                 Byte[] recvBuffer = new Byte[512];
 
                                 // Número de bytes leídos desde el servidor VDM
-                                int vdmServerRespnse = await TcpClient.GetStream().ReadAsync(recvBuffer, 0, recvBuffer.Length);
+                                int vdmServerRespnse = TcpClient.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
                                 // Any completed read counts as a reply, including one that returns
                                 // 0 bytes; the attempt is then not retried.
                                 anIsResponseReceived = true;
@@ -966,7 +972,7 @@ namespace TorraTra.Model.Servers.VDM
                                     // opens a new client.
                                     try
                                     {
-                                        if (TcpClient.Connected) TcpClient.Dispose();
+                                        TcpClient.Dispose();
                                     }
                                     catch (Exception ignore) { BRAVANIALogger.Debug("CRA VDM | sendToServerAsync | finally", "Error al cerrar TcpClient", ignore); }
                                     finally { TcpClient = null; }
@@ -992,8 +998,10 @@ namespace TorraTra.Model.Servers.VDM
                     catch (SocketException e)
                     {
                         // A SocketException, such as one from opening the per-message client, is
-                        // logged, and the outer loop starts a fresh round of attempts.
+                        // logged and ends the send in TIMEOUT, like running out of retries.
                         BRAVANIALogger.Error($"{nameof(VDMServer)} | {nameof(sendToServerAsync)}", e);
+                        CommType = CommType.TIMEOUT;
+                        anIsTimeout = true;
                     }
                     catch (IOException e)
                     {
@@ -1002,8 +1010,10 @@ namespace TorraTra.Model.Servers.VDM
                     finally
                     {
                         // This runs after every outer pass, so Connected ends up reflecting the
-                        // outcome of the last attempt.
-                        Connected = !anIsRejected;
+                        // outcome of the last attempt, unless the pass ended in TIMEOUT, where the
+                        // CommType setter's reconnect decides it.
+                        if (!anIsTimeout)
+                            Connected = !anIsRejected;
                     }
                 }
             }
