@@ -38,7 +38,8 @@ namespace TorraTra.Tests.Gateway
             readonly StringBuilder sent = new(), acks = new();
             bool disposed;
             public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-            public ArcTap(int port = 0)
+            /// <param name="silentFirst">The first client is read but never forwarded or answered.</param>
+            public ArcTap(int port = 0, bool silentFirst = false)
             {
                 listener = new(IPAddress.Loopback, port);
                 listener.Start();
@@ -50,6 +51,7 @@ namespace TorraTra.Tests.Gateway
                         try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
                         // A client accepted while the tap is disposed is closed, never left open.
                         lock (clients) { if (disposed) { client.Dispose(); return; } clients.Add(client); }
+                        if (silentFirst) { silentFirst = false; _ = Pump(client.GetStream(), Stream.Null, sent); continue; }
                         try
                         {
                             var upstream = new TcpClient("127.0.0.1", 1111);
@@ -246,6 +248,141 @@ namespace TorraTra.Tests.Gateway
             var input = new UNVSDK.UNNetSDKCS.NETDEV_REPORT_INFO_S { dwReportType = UNVSDK.UNNetSDKCS.REPORT_TYPE_ALARM, stAlarmInfo = new UNVSDK.UNNetSDKCS.NETDEV_ALARM_INFO_S { dwAlarmType = UNVSDK.UNNetSDKCS.ALARM_TYPE_INPUT, dwChannelID = 2, dwActive = 1 } };
             Assert.True(UNVSDK.UNNetSDKCS.RaiseAlarm(handle, input));
             Assert.True(tap.WaitFor(() => tap.Sent, "DEV-U1"), tap.Sent);
+            server.Dispose();
+        }
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.VDM)]
+        public async Task AnArcThatNeverAnswersTimesOutAndTheLinkIsReopenedForLaterEvents(ServerType type)
+        {
+            using var tap = new ArcTap(silentFirst: true);
+            var server = Arc(type, tap.Port);
+            server.CommType = CommType.CONTINOUS;
+            // The first heartbeat waits three times for an answer that never comes; the send then
+            // ends in TIMEOUT, whose reconnect opens a second connection that the ARC answers.
+            Assert.True(tap.WaitFor(() => tap.Sent, End[type]), tap.Sent);
+            await server.handleAlarmEvent("DEV-Q", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision").WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Contains("DEV-Q", tap.Sent);
+            Assert.True(server.Connected);
+            server.Dispose();
+        }
+
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.SBN)]
+        public async Task AfterTheArcDropsTheLinkAndComesBackLaterEventsReachIt(ServerType type)
+        {
+            int port = DatabaseTests.FreePort();
+            var tap = new ArcTap(port);
+            var server = Arc(type, port);
+            server.CommType = CommType.CONTINOUS;
+            Assert.True(tap.WaitFor(() => tap.Acks, End[type]), tap.Acks);
+            tap.Dispose();
+            using var back = new ArcTap(port);
+            // The old session is dead, so a write on it fails; the server reconnects to the ARC.
+            for (int i = 0; i < 4 && !back.Sent.Contains("DEV-R"); i++)
+                await server.handleAlarmEvent("DEV-R", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision");
+            Assert.Contains("DEV-R", back.Sent);
+            Assert.True(server.Connected);
+            server.Dispose();
+        }
+
+        [Fact]
+        public async Task PerMessageVdmClosesUnansweredClientsAndStopsInTimeoutWhenTheArcIsGone()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = Arc(ServerType.VDM, ((IPEndPoint)listener.LocalEndpoint).Port);
+            server.CommType = CommType.DISCONTINOUS;
+            using var probe = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            using var keepAlive = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            // The keep-alive's client gives up waiting for an answer after 5 s and is closed,
+            // which ends the stream here.
+            keepAlive.ReceiveTimeout = 10000;
+            var buf = new byte[4096];
+            while (keepAlive.GetStream().Read(buf) > 0) { }
+            // Its next attempt and the reconnect are refused, so the send ends in TIMEOUT, where
+            // an event is dropped.
+            listener.Stop();
+            for (int i = 0; i < 50 && server.Connected; i++) Thread.Sleep(100);
+            Assert.False(server.Connected);
+            Assert.Equal(CommType.TIMEOUT, server.CommType);
+            await server.handleAlarmEvent("DEV-T", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision").WaitAsync(TimeSpan.FromSeconds(5));
+            Thread.Sleep(500);
+            server.Dispose();
+        }
+
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.SBN)]
+        [InlineData(ServerType.VDM)]
+        public async Task AProbeAnsweredBeforeARefusedReconnectKeepsTheCheckerRunning(ServerType type)
+        {
+            int port = DatabaseTests.FreePort();
+            var server = Arc(type, port);
+            server.CommType = CommType.CONTINOUS;
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            var check = Task.Run(() => typeof(ARCServer).GetMethod("ServerConnectionCheckerTimerCallback", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(server, new object?[] { null }));
+            using (var probe = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5)))
+            {
+                // The reconnect that follows the answered probe is refused.
+                listener.Stop();
+                await probe.GetStream().ReadAsync(new byte[4096]);
+                await probe.GetStream().WriteAsync(Encoding.ASCII.GetBytes("\u0002<Ack/>\u0003"));
+                await check.WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            Assert.Equal(CommType.TIMEOUT, server.CommType);
+            Assert.False(server.Connected);
+            var checker = (Timer)typeof(ARCServer).GetField("theTcpClientConnectionServerCheckerTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server)!;
+            Assert.True(checker.Change(Timeout.Infinite, Timeout.Infinite));
+            server.Dispose();
+        }
+
+        [Fact]
+        public async Task AVideoDownloadedForAnAlarmIsSentWithItsOwnExtension()
+        {
+            int port = DatabaseTests.FreePort();
+            using var http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            _ = Task.Run(async () =>
+            {
+                var ctx = await http.GetContextAsync();
+                ctx.Response.OutputStream.Write(Encoding.ASCII.GetBytes("\0\0\0\u0018ftypmp42"));
+                ctx.Response.Close();
+            });
+            using var tap = new ArcTap();
+            var server = Arc(ServerType.Manitou, tap.Port);
+            server.CommType = CommType.CONTINOUS;
+            await server.handleAlarmEvent("DEV-H", Tuple.Create(1, true, 0), new() { Tuple.Create(1, $"http://127.0.0.1:{port}/clips/clip.mp4") }, Guid.NewGuid().ToString(), "Hikvision");
+            Assert.True(tap.WaitFor(() => tap.Sent, "DEV-H"), tap.Sent);
+            Assert.Contains("Ext=\"mp4\"", tap.Sent);
+            server.Dispose();
+        }
+
+        [Fact]
+        public void TheManitouHeartbeatIsWrittenWithAFullEndTag()
+        {
+            Assert.EndsWith("></Heartbeat>", Encoding.UTF8.GetString(new TorraTra.Model.Servers.Manitou.XML.Heartbeat().serialize()));
+        }
+
+        [Theory]
+        [InlineData(ServerType.Manitou)]
+        [InlineData(ServerType.SBN)]
+        public async Task AClipInADottedFolderTakesItsOwnTempCompanionAlong(ServerType type)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "arc." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string clip = Path.Combine(dir, "clip.mp4"), temp = Path.Combine(dir, "clip.temp");
+            File.WriteAllBytes(clip, new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(temp, new byte[] { 1 });
+            // Not connected, so nothing is sent, but the clip is still cleaned up.
+            var server = Arc(type, DatabaseTests.FreePort());
+            await server.handleAlarmEvent("DEV-C", Tuple.Create(1, true, 0), new() { Tuple.Create(1, clip) }, Guid.NewGuid().ToString(), "Hikvision");
+            Assert.False(File.Exists(clip));
+            Assert.False(File.Exists(temp));
+            Directory.Delete(dir, true);
             server.Dispose();
         }
     }
