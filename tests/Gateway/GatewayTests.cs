@@ -258,9 +258,11 @@ namespace TorraTra.Tests.Gateway
             using var tap = new ArcTap(silentFirst: true);
             var server = Arc(type, tap.Port);
             server.CommType = CommType.CONTINOUS;
-            // The first heartbeat waits three times for an answer that never comes; the send then
-            // ends in TIMEOUT, whose reconnect opens a second connection that the ARC answers.
+            // The first heartbeat waits three times 5 s for an answer that never comes; the send
+            // then ends in TIMEOUT, whose reconnect opens a second connection that the ARC answers.
             Assert.True(tap.WaitFor(() => tap.Sent, End[type]), tap.Sent);
+            await Task.Delay(17000);
+            Assert.True(server.Connected);
             await server.handleAlarmEvent("DEV-Q", new() { Tuple.Create(1, true, 0) }, Guid.NewGuid().ToString(), "Hikvision").WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Contains("DEV-Q", tap.Sent);
             Assert.True(server.Connected);
@@ -288,7 +290,7 @@ namespace TorraTra.Tests.Gateway
         }
 
         [Fact]
-        public async Task PerMessageVdmClosesUnansweredClientsAndStopsInTimeoutWhenTheArcIsGone()
+        public async Task PerMessageVdmStopsInTimeoutWhenTheArcIsGoneAndDropsLaterEvents()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -296,8 +298,7 @@ namespace TorraTra.Tests.Gateway
             server.CommType = CommType.DISCONTINOUS;
             using var probe = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
             using var keepAlive = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
-            // The keep-alive's client gives up waiting for an answer after 5 s and is closed,
-            // which ends the stream here.
+            // The keep-alive's client gives up waiting for an answer after 5 s and is closed.
             keepAlive.ReceiveTimeout = 10000;
             var buf = new byte[4096];
             while (keepAlive.GetStream().Read(buf) > 0) { }
