@@ -1139,8 +1139,8 @@ namespace TorraTra.Model.Servers.Manitou
                 if (!string.IsNullOrWhiteSpace(path))
                 {
                     FilesService.DeleteFile(path);
-                    // A path with no '.' makes Substring throw after the main file is already
-                    // deleted; the catch below only logs it.
+                    // A file name with no '.' makes Substring throw after the main file is
+                    // already deleted; the catch below only logs it.
                     string pathTemp = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.', path.Length - Path.GetFileName(path).Length)));
                     FilesService.DeleteFile(pathTemp);
                 }
