@@ -79,7 +79,7 @@ namespace TorraTra.Model.Servers.Manitou
                     {
                         auxCommType = commType;
                     }
-                    else if (commType == TorraTra.Model.Servers.CommType.TIMEOUT)
+                    else if (commType == CommType.TIMEOUT)
                     {
                         commType = auxCommType;
                     }
@@ -301,23 +301,23 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
                 switch (aConnectivityLevel)
                 {
                     case ConnectivityLevel.ONLINE:
-                        testMessage.addSignal(new Signal(Signal.EVCODE_DEVICE_ONLINE));
+                        packet.addSignal(new Signal(Signal.EVCODE_DEVICE_ONLINE));
                         break;
 
                     case ConnectivityLevel.OFFLINE:
                     case ConnectivityLevel.UNKNOWN:
                     default:
-                        testMessage.addSignal(new Signal(Signal.EVCODE_DEVICE_OFFLINE));
+                        packet.addSignal(new Signal(Signal.EVCODE_DEVICE_OFFLINE));
                         break;
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-               await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+               await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -330,18 +330,18 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
                 foreach (var c in changeset)
                 {
                     if (c.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_DEVICE_UNREC, c.Item1.ToString(), null));
+                        packet.addSignal(new Signal(Signal.EVCODE_DEVICE_UNREC, c.Item1.ToString(), null));
                     }  
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
                 
-               await sendToServerAsync(testMessage, deviceId, null);
+               await sendToServerAsync(packet, deviceId, null);
             }
         }
 
@@ -353,20 +353,20 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 if (armed)
                 {
-                    testMessage.addSignal(new Signal(Signal.EVCODE_ARMED_ON, armed.ToString(), alarmUniqueID));
+                    packet.addSignal(new Signal(Signal.EVCODE_ARMED_ON, armed.ToString(), alarmUniqueID));
                 }
                 else
                 {
-                    testMessage.addSignal(new Signal(Signal.EVCODE_ARMED_OFF, armed.ToString(), alarmUniqueID));
+                    packet.addSignal(new Signal(Signal.EVCODE_ARMED_OFF, armed.ToString(), alarmUniqueID));
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
                 
-               await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+               await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -378,24 +378,24 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 foreach (var change in aChangeset)
                 {
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ALARM_ON, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ALARM_ON, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ALARM_OFF, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ALARM_OFF, change.Item1.ToString(), alarmUniqueID));
                     }
                     
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
         /// <summary>
@@ -409,17 +409,17 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ALARM_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ALARM_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ALARM_OFF, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ALARM_OFF, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleAlarmEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleAlarmEvent");
                 }
             }
         }
@@ -432,23 +432,23 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {                
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 foreach (var change in aChangeset)
                 {
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_HDD_ERROR_ON, change.Item1.ToString()));
+                        packet.addSignal(new Signal(Signal.EVCODE_HDD_ERROR_ON, change.Item1.ToString()));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_HDD_ERROR_OFF, change.Item1.ToString()));
+                        packet.addSignal(new Signal(Signal.EVCODE_HDD_ERROR_OFF, change.Item1.ToString()));
                     }
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -460,24 +460,24 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 for (int i = 0; i < aChangeset.Count; i++)
                 {
                     var change = aChangeset[i];
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_LOSS_ON, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_LOSS_ON, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_LOSS_OFF, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_LOSS_OFF, change.Item1.ToString(), alarmUniqueID));
                     }
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -489,24 +489,24 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 for (int i=0;i<aChangeset.Count;i++)
                 {
                     var change = aChangeset[i];
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), alarmUniqueID));
                     }
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
         /// <summary>
@@ -519,17 +519,17 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_OFF, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_VIDEO_MASK_OFF, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleVideoMaskingEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleVideoMaskingEvent");
                 }
             }
         }
@@ -541,18 +541,18 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 for (int i = 0; i < aChangeset.Count; i++)
                 {
                     var change = aChangeset[i];
 
-                    testMessage.addSignal(new Signal(Signal.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), alarmUniqueID));
+                    packet.addSignal(new Signal(Signal.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), alarmUniqueID));
                 }
 
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
         /// <summary>
@@ -565,11 +565,11 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
 
-                    testMessage.addSignal(new Signal(Signal.EVCODE_MOVEMENT_DETECTED_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
+                    packet.addSignal(new Signal(Signal.EVCODE_MOVEMENT_DETECTED_ON, videoAttachment.Item1.ToString(), alarmUniqueID));
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleMotionDetectionEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleMotionDetectionEvent");
                 }
             }
         }
@@ -582,7 +582,7 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 for (int i = 0; i < aChangeset.Count; i++)
                 {
@@ -590,17 +590,17 @@ namespace TorraTra.Model.Servers.Manitou
 
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, change.Item1.ToString(), alarmUniqueID));
                     }
 
                 }
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -614,18 +614,18 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
 
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_LINE_CROSSING, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleLineCrossingEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleLineCrossingEvent");
                 }
             }
         }
@@ -638,7 +638,7 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
                 for (int i = 0; i < aChangeset.Count; i++)
                 {
@@ -646,17 +646,17 @@ namespace TorraTra.Model.Servers.Manitou
 
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, change.Item1.ToString(), alarmUniqueID));
                     }
 
                 }
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -669,17 +669,17 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_EXIT_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleExitRegionEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleExitRegionEvent");
                 }
             }
         }
@@ -694,7 +694,7 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
 
                 for (int i = 0; i < aChangeset.Count; i++)
@@ -703,17 +703,17 @@ namespace TorraTra.Model.Servers.Manitou
 
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, change.Item1.ToString(), alarmUniqueID));
                     }
 
                 }
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -727,17 +727,17 @@ namespace TorraTra.Model.Servers.Manitou
                 foreach (var videoAttachment in aVideoAttachments)
                 {
 
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_ENTER_REGION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleEnterRegionEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleEnterRegionEvent");
                 }
             }
         }
@@ -750,7 +750,7 @@ namespace TorraTra.Model.Servers.Manitou
         {
             if (Enabled)
             {
-                Packet testMessage = new Packet(deviceId, GatewayID);
+                Packet packet = new Packet(deviceId, GatewayID);
 
 
                 for (int i = 0; i < aChangeset.Count; i++)
@@ -759,17 +759,17 @@ namespace TorraTra.Model.Servers.Manitou
 
                     if (change.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_INTRUSION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_INTRUSION, change.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_INTRUSION, change.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_INTRUSION, change.Item1.ToString(), alarmUniqueID));
                     }
 
                 }
-                logEvents(testMessage, null, vendor);
+                logEvents(packet, null, vendor);
 
-                await sendToServerAsync(testMessage, deviceId, alarmUniqueID);
+                await sendToServerAsync(packet, deviceId, alarmUniqueID);
             }
         }
 
@@ -782,17 +782,17 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 foreach (var videoAttachment in aVideoAttachments)
                 {
-                    Packet testMessage = new Packet(deviceId, GatewayID);
+                    Packet packet = new Packet(deviceId, GatewayID);
                     if (aChange.Item2)
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_INTRUSION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_INTRUSION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
                     else
                     {
-                        testMessage.addSignal(new Signal(Signal.EVCODE_INTRUSION, videoAttachment.Item1.ToString(), alarmUniqueID));
+                        packet.addSignal(new Signal(Signal.EVCODE_INTRUSION, videoAttachment.Item1.ToString(), alarmUniqueID));
                     }
 
-                    await ProcessAndSendMediaAttachmentAsync(testMessage, deviceId, videoAttachment, alarmUniqueID, vendor, "handleIntrusionEvent");
+                    await ProcessAndSendMediaAttachmentAsync(packet, deviceId, videoAttachment, alarmUniqueID, vendor, "handleIntrusionEvent");
                 }
             }
         }
@@ -1095,16 +1095,16 @@ namespace TorraTra.Model.Servers.Manitou
         /// tags for non-blank tags, and for media the type (VIDEO or IMAGEN) and whether base64
         /// data was attached (SI or NO).
         /// </summary>
-        private void logEvents(Packet packets, string? videoPath = null, string? vendor = null)
+        private void logEvents(Packet packet, string? videoPath = null, string? vendor = null)
         {
-            var signals = packets.Signals;
+            var signals = packet.Signals;
             string eventos = string.Join(" | ", signals.Select(s => s.Event + " Zone: " + s.Zone));
-            string zonas = string.Join(" | ", signals.Where(s => !string.IsNullOrWhiteSpace(s.Tag)).Select(s => "UUID: " + s.Tag));
+            string uuids = string.Join(" | ", signals.Where(s => !string.IsNullOrWhiteSpace(s.Tag)).Select(s => "UUID: " + s.Tag));
 
             var videoInfo = string.Empty;
             if (!string.IsNullOrWhiteSpace(videoPath))
             {
-                var included = packets.Binary?.DataElement != null && !string.IsNullOrWhiteSpace(packets.Binary.DataElement.Base64Data);
+                var included = packet.Binary?.DataElement != null && !string.IsNullOrWhiteSpace(packet.Binary.DataElement.Base64Data);
                 var mediaType = Helpers.MediaAttachmentHelper.IsVideoPath(videoPath) ? "VIDEO" : "IMAGEN";
                 videoInfo = $" {mediaType}: {(included ? "SI" : "NO")}";
 
@@ -1120,10 +1120,10 @@ namespace TorraTra.Model.Servers.Manitou
                 }
             }
 
-            string zonasStr = string.IsNullOrWhiteSpace(zonas) ? "" : $" {zonas}";
+            string uuidsStr = string.IsNullOrWhiteSpace(uuids) ? "" : $" {uuids}";
 
-            BRAVANIALogger.InfoStatus("CRA Manitou | " + vendor + " | " + packets.ID
-                , "Enviando Evento :: " + eventos + videoInfo + zonasStr);
+            BRAVANIALogger.InfoStatus("CRA Manitou | " + vendor + " | " + packet.ID
+                , "Enviando Evento :: " + eventos + videoInfo + uuidsStr);
         }
 
 
@@ -1159,11 +1159,11 @@ namespace TorraTra.Model.Servers.Manitou
         private async Task ProcessAndSendMediaAttachmentAsync(Packet packet, string deviceId, Tuple<int, string> videoAttachment, string? alarmUniqueID, string? vendor, [CallerMemberName] string methodName = "")
         {
             var logPrefix = "CRA Manitou | " + deviceId;
-            var (mediaData, finalPath) = await Helpers.MediaAttachmentHelper.GetMediaAttachmentDataAsync(logPrefix, videoAttachment.Item2, alarmUniqueID);
+            var (mediaData, extension) = await Helpers.MediaAttachmentHelper.GetMediaAttachmentDataAsync(logPrefix, videoAttachment.Item2, alarmUniqueID);
             
             if (mediaData != null)
             {
-                packet.addBinaryData(new Binary(finalPath, mediaData));
+                packet.addBinaryData(new Binary(extension, mediaData));
             }
             else if (Helpers.MediaAttachmentHelper.IsVideoPath(videoAttachment.Item2))
             {
