@@ -199,21 +199,21 @@ namespace TorraTra.Model.Servers.SBN
                 try
                 {
                     XML.AliveDocument? doc = new();
-                    byte[] deviceInfo = doc.serialize();
+                    byte[] docBytes = doc.serialize();
 
 
                     using (TcpClient? cli = new TcpClient(Address, Port))
                     {
                         cli.ReceiveTimeout = 3000;
-                        using (NetworkStream? str = cli.GetStream())
+                        using (NetworkStream? stream = cli.GetStream())
                         {
-                            str.Write(deviceInfo, 0, deviceInfo.Length);
+                            stream.Write(docBytes, 0, docBytes.Length);
 
                             byte[] ackResponse = new byte[256];
                             // Read returns when data arrives or the peer closes; a timeout
                             // surfaces as an IOException, which falls into the generic catch and
                             // marks the server disconnected.
-                            str.Read(ackResponse, 0, ackResponse.Length);
+                            stream.Read(ackResponse, 0, ackResponse.Length);
                         }
                         // Getting here only needs the write to succeed and the read to return,
                         // even with zero bytes. When auxCommType differs from the current mode,
@@ -266,11 +266,11 @@ namespace TorraTra.Model.Servers.SBN
                     switch (connectivityLevel)
                     {
                         case ConnectivityLevel.Connected:
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, TorraTra.Model.Servers.SBN.XML.Event.EVCODE_DEVICE_ONLINE, "0", "0"));
+                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_DEVICE_ONLINE, "0", "0"));
 
                             break;
                         default:
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, TorraTra.Model.Servers.SBN.XML.Event.EVCODE_DEVICE_OFFLINE, "0", "0"));
+                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_DEVICE_OFFLINE, "0", "0"));
                             break;
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -967,10 +967,10 @@ namespace TorraTra.Model.Servers.SBN
                 // how many are queued, and every exit path lowers it again.
                 int parallelSendCount = Interlocked.Increment(ref _parallelSendCount);
                 // Serialized once and reused, so every retry writes identical bytes.
-                byte[] deviceInfo = doc.serialize();
+                byte[] docBytes = doc.serialize();
                 // Derived from the payload size; used only as the receive timeout when this send
                 // has to open a new session.
-                int ackTimeoutMs = GetAckTimeoutMs(deviceInfo.Length);
+                int ackTimeoutMs = GetAckTimeoutMs(docBytes.Length);
                 // Read once into a local so the same instance is waited on and released even if
                 // theNetSem is replaced meanwhile; with no semaphore the send is skipped.
                 SemaphoreSlim sendSemaphore = theNetSem;
@@ -1056,7 +1056,7 @@ namespace TorraTra.Model.Servers.SBN
                                         NetworkStream? stream = client.GetStream();
                                         // An IOException from the write, such as a reset session,
                                         // counts as a failed attempt, and the next one reconnects.
-                                        await stream.WriteAsync(deviceInfo, 0, deviceInfo.Length);
+                                        await stream.WriteAsync(docBytes, 0, docBytes.Length);
 
                                         // Every attempt writes the message again, so MAX_RETRIES
                                         // unanswered attempts deliver it MAX_RETRIES times before
@@ -1341,19 +1341,19 @@ namespace TorraTra.Model.Servers.SBN
             /// <summary>
             /// Log de eventos
             /// </summary>
-            /// <param name="docs"></param>
-            private void logEvents(Document docs, int pendingRequests = 0, string? videoPath = null, string? vendor = null, string? alarmUniqueID = null)
+            /// <param name="doc"></param>
+            private void logEvents(Document doc, int pendingRequests = 0, string? videoPath = null, string? vendor = null, string? alarmUniqueID = null)
             {
                 // Builds one status line per document: each event as code, id, zone and area
                 // joined by " | ", a media marker when Objects holds attachments, and the UUID
                 // when given; the log source uses the first event's account. A document without
                 // events logs nothing except the queue warning.
-                if (docs.Events != null && docs.Events.Count > 0)
+                if (doc.Events != null && doc.Events.Count > 0)
                 {
-                    string evSummary = string.Join(" | ", docs.Events.Select(e => $"{e.code} Id: {e.id} Zone: {e.zone} Area: {e.area}"));
+                    string evSummary = string.Join(" | ", doc.Events.Select(e => $"{e.code} Id: {e.id} Zone: {e.zone} Area: {e.area}"));
                     string videoStatus = string.Empty;
 
-                    if (docs.Objects != null && docs.Objects.Count > 0)
+                    if (doc.Objects != null && doc.Objects.Count > 0)
                     {
                         string mediaKind = MediaAttachmentHelper.IsVideoPath(videoPath) ? "VIDEO" : "IMAGEN";
                         videoStatus = $" {mediaKind}: SI";
@@ -1371,7 +1371,7 @@ namespace TorraTra.Model.Servers.SBN
                     }
 
                     string uuidSegment = string.IsNullOrWhiteSpace(alarmUniqueID) ? "" : $" UUID: {alarmUniqueID}";
-                    BRAVANIALogger.InfoStatus($"CRA SBN | {vendor} | {docs.Events[0].account}", $"Enviando Evento :: {evSummary}{videoStatus}{uuidSegment}");
+                    BRAVANIALogger.InfoStatus($"CRA SBN | {vendor} | {doc.Events[0].account}", $"Enviando Evento :: {evSummary}{videoStatus}{uuidSegment}");
                 }
                 // pendingRequests includes the current send, so a value above 1 means other sends,
                 // from any instance, are queued or running at the same time.
@@ -1396,8 +1396,8 @@ namespace TorraTra.Model.Servers.SBN
                     if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                     {
                         FilesService.DeleteFile(path);
-                        string interpolatedStirng = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.', path.Length - Path.GetFileName(path).Length)));
-                        FilesService.DeleteFile(interpolatedStirng);
+                        string pathTemp = string.Format("{0}.temp", path.Substring(0, path.IndexOf('.', path.Length - Path.GetFileName(path).Length)));
+                        FilesService.DeleteFile(pathTemp);
                     }
                 }
                 catch
@@ -1409,7 +1409,7 @@ namespace TorraTra.Model.Servers.SBN
             /// <summary>
             /// Attaches one clip to doc. A path MediaAttachmentHelper does not treat as video is
             /// never attached, and is deleted if it is an existing local file. For a video path the
-            /// helper returns the bytes and file name, added as a Media object tied to eventID and
+            /// helper returns the bytes and extension, added as a Media object tied to eventID and
             /// the Item1 channel; a null result is logged together with whether the file exists.
             /// The local file is then deleted either way, before the document is sent, so a failed
             /// send cannot re-read it.
@@ -1425,14 +1425,14 @@ namespace TorraTra.Model.Servers.SBN
                     return;
                 }
                 string logPrefix = $"CRA SBN | {deviceID}";
-                var (imageData, filename) = await MediaAttachmentHelper.GetMediaAttachmentDataAsync(
+                var (mediaData, extension) = await MediaAttachmentHelper.GetMediaAttachmentDataAsync(
                     logPrefix,
                     videoAttachment.Item2,
                     alarmUniqueID);
 
-                if (imageData != null)
+                if (mediaData != null)
                 {
-                    doc.addObject(new Media(0, filename, eventID, deviceID, videoAttachment.Item1.ToString(), "", imageData, false));
+                    doc.addObject(new Media(0, extension, eventID, deviceID, videoAttachment.Item1.ToString(), "", mediaData, false));
                 }
                 else
                 {
