@@ -921,7 +921,7 @@ namespace TorraTra.Model.Servers.VDM
                                 Byte[] recvBuffer = new Byte[512];
 
                                 // Número de bytes leídos desde el servidor VDM
-                                int vdmServerRespnse = TcpClient.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
+                                int bytesRead = TcpClient.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
                                 // Any completed read counts as a reply, including one that returns
                                 // 0 bytes; the attempt is then not retried.
                                 anIsResponseReceived = true;
@@ -929,8 +929,8 @@ namespace TorraTra.Model.Servers.VDM
 
                                 // The reply is trimmed to the bytes actually read. Anything beyond
                                 // 512 bytes is not read by this call.
-                                Byte[] finalvdmServerResponse = new Byte[vdmServerRespnse];
-                                Buffer.BlockCopy(recvBuffer, 0, finalvdmServerResponse, 0, vdmServerRespnse);
+                                Byte[] finalvdmServerResponse = new Byte[bytesRead];
+                                Buffer.BlockCopy(recvBuffer, 0, finalvdmServerResponse, 0, bytesRead);
 
                                 // El Parse es computacionalmente costoso...
                                 // ... comprueba que la respuesta desde el cliente sea un XML válido
@@ -938,7 +938,7 @@ namespace TorraTra.Model.Servers.VDM
                                 {
                                     // The parsed document is discarded. An invalid reply is only
                                     // logged and does not count as a rejection or trigger a retry.
-                                    XDocument xResponse = XDocument.Parse(System.Text.Encoding.ASCII.GetString(finalvdmServerResponse));
+                                    XDocument.Parse(System.Text.Encoding.ASCII.GetString(finalvdmServerResponse));
                                 }
                                 catch (XmlException xe)
                                 {

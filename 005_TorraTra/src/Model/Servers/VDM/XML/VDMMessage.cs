@@ -50,7 +50,6 @@ namespace TorraTra.Model.Servers.VDM.XML
         {
             byte[] response;
 
-            var   nameSpaces = Namespaces;
             // GetType() is used instead of the base type so the serializer sees the subclass's own
             // fields, such as the keepalive element of KeepAliveMessage. The second argument sets
             // the default namespace for those elements.
@@ -62,7 +61,7 @@ namespace TorraTra.Model.Servers.VDM.XML
                 using (var xmlWriter = new XmlTextWriter(ms, null))
                 {
   
-                    serializer.Serialize(xmlWriter, this , nameSpaces);
+                    serializer.Serialize(xmlWriter, this, Namespaces);
                     // ToArray copies every byte written to the stream so far into a new array.
                     response = ms.ToArray();
                 }
