@@ -57,12 +57,12 @@ public static class ApplicationDiagnosticsService
 
             var winEvent = FindLatestEvent("System", entry =>
             {
-                var isVpnSource = entry.Source == "EventLog" || entry.Source == "USER32";
+                var isShutdownSource = entry.Source == "EventLog" || entry.Source == "USER32";
                 // Only the low 16 bits of InstanceId are the event ID, so higher bits set in
                 // InstanceId don't stop a match on 6006 or 6008.
-                var isVpnEventId = rebootEventIds.Contains((int)(entry.InstanceId & 0xFFFF));
+                var isShutdownEventId = rebootEventIds.Contains((int)(entry.InstanceId & 0xFFFF));
 
-                return isVpnSource && isVpnEventId;
+                return isShutdownSource && isShutdownEventId;
             });
             if (winEvent != null)
             {
