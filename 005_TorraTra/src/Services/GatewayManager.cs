@@ -270,8 +270,8 @@ public sealed class GatewayManager : IGatewayManager
 
         DateTime now = DateTime.Now;
         // The target is 22:00 today in local time, so the delay shrinks as the day goes on.
-        DateTime today20 = new(now.Year, now.Month, now.Day, 22, 0, 0);
-        TimeSpan delay = today20 - now;
+        DateTime today22 = new(now.Year, now.Month, now.Day, 22, 0, 0);
+        TimeSpan delay = today22 - now;
         if (delay < TimeSpan.Zero)
         {
             // Once 22:00 has passed, the first backup runs one hour from now and then every 24
