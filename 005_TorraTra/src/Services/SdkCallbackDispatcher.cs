@@ -199,16 +199,16 @@ namespace TorraTra.Services
                     // Fallback is the first online Uniview device in registry order, whatever its
                     // handle. The log line records both the searched handle and the substituted
                     // one.
-                    Device? DeviceX = Devs
+                    Device? onlineDevice = Devs
                     .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.UNIVIEW)
                     .Where(x => x.deviceLibService?.Device?.IsOnline == true)
                     .FirstOrDefault()?
                     .deviceLibService?.Device;
 
-                    if (DeviceX != null)
+                    if (onlineDevice != null)
                     {
-                        BRAVANIALogger.Info("SearchUniviewDevice | deviceFromCallback_not_found_in_devices", $" buscando device_HEXA: {lpUserID:X}. Utilizando device_HEXA: {((UniviewDevice)DeviceX).theDevHandle:X} | {Global.UUID_STRING}: {uuid}");
-                        deviceFromCallback = DeviceX;
+                        BRAVANIALogger.Info("SearchUniviewDevice | deviceFromCallback_not_found_in_devices", $" buscando device_HEXA: {lpUserID:X}. Utilizando device_HEXA: {((UniviewDevice)onlineDevice).theDevHandle:X} | {Global.UUID_STRING}: {uuid}");
+                        deviceFromCallback = onlineDevice;
                     }
                 }
 
@@ -285,7 +285,7 @@ namespace TorraTra.Services
                 var deviceLibIdFromCallback = DevicesIdsStore.FendatorSmart.ContainsKey(lUserID) ? DevicesIdsStore.FendatorSmart[lUserID] : null;
                 var deviceFromCallback = Devs
                 .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.T_SASM)
-                .Where(x => x?.deviceLibService?.Device is FendatorSmartDevice device && ((DeviceLib.DeviceX32)device).LoginId == lUserID)
+                .Where(x => x?.deviceLibService?.Device is FendatorSmartDevice device && device.LoginId == lUserID)
                 .FirstOrDefault()?
                 .deviceLibService?.Device;
 
@@ -304,11 +304,11 @@ namespace TorraTra.Services
                     .deviceLibService?.Device;
 
                     if (deviceFromCallback != null)
-                        BRAVANIALogger.Info("SearchFendatorSmartDevice | deviceFromCallback_not_found_in_devices", $" buscando device_HEXA: {lUserID}. Utilizando device_HEXA: {((DeviceLib.DeviceX32)(FendatorSmartDevice)deviceFromCallback).LoginId}{uuidPart}");
+                        BRAVANIALogger.Info("SearchFendatorSmartDevice | deviceFromCallback_not_found_in_devices", $" buscando device_HEXA: {lUserID}. Utilizando device_HEXA: {((FendatorSmartDevice)deviceFromCallback).LoginId}{uuidPart}");
                 }
 
                 if (deviceLibIdFromCallback == null && deviceFromCallback != null)
-                    BRAVANIALogger.Info("SearchFendatorSmartDevice | deviceFromCallback_not_found_in_dictionary", $" buscando device_HEXA: {lUserID}. Utilizando device_HEXA: {((DeviceLib.DeviceX32)(FendatorSmartDevice)deviceFromCallback).LoginId}{uuidPart}");
+                    BRAVANIALogger.Info("SearchFendatorSmartDevice | deviceFromCallback_not_found_in_dictionary", $" buscando device_HEXA: {lUserID}. Utilizando device_HEXA: {((FendatorSmartDevice)deviceFromCallback).LoginId}{uuidPart}");
 
                 // Se usa el LPUserID para obtener el objeto device
                 return deviceFromCallback;
