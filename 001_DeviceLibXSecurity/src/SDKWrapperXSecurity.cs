@@ -39,7 +39,7 @@ namespace DeviceLib.XSecurity
             bool dwReturnFlag = false;
 
             // A LoginId of -1 skips all SDK calls and the method returns false.
-            if (((XSecurityDevice)Device).LoginId != -1)
+            if (((XSecurityDevice)Device).LoginId != UNINITIALIZED)
             {
                 // The buffer holds one int for the protocol version and is freed after the
                 // try/catch, so it is released whether or not an exception was logged.
@@ -50,7 +50,7 @@ namespace DeviceLib.XSecurity
                 {
                     // If the version query fails, neither listen call is made and false is
                     // returned.
-                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, (int)DHClient.DH_DEVSTATE_PROTOCAL_VER, protoVerPtr, Marshal.SizeOf(typeof(int)), ref retLen, 1000))
+                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, DHClient.DH_DEVSTATE_PROTOCAL_VER, protoVerPtr, Marshal.SizeOf(typeof(int)), ref retLen, 1000))
                     {
                         var protoVerNum = (int)Marshal.PtrToStructure(protoVerPtr, typeof(int));
                         // A reported version of 5 or more selects the extended listen call, so
@@ -124,7 +124,7 @@ namespace DeviceLib.XSecurity
 
                 try
                 {
-                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, (int)DHClient.DH_DEVSTATE_COMM_ALARM, ptrClientState, nClientStateSize, ref retLen, 1000))
+                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, DHClient.DH_DEVSTATE_COMM_ALARM, ptrClientState, nClientStateSize, ref retLen, 1000))
                     {
                         // The struct is read only when the SDK filled exactly its size, and any
                         // other length leaves the stored status untouched.
@@ -158,7 +158,7 @@ namespace DeviceLib.XSecurity
                 IntPtr maskingIntPtr = Marshal.AllocHGlobal(16);
                 try
                 {
-                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, (int)DHClient.DH_DEVSTATE_SHELTER_ALARM, maskingIntPtr, 16, ref retLen, 1000))
+                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, DHClient.DH_DEVSTATE_SHELTER_ALARM, maskingIntPtr, 16, ref retLen, 1000))
                     {
                         if (retLen == 16)
                         {
@@ -184,7 +184,7 @@ namespace DeviceLib.XSecurity
 
                 try
                 {
-                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, (int)DHClient.DH_DEVSTATE_DISK, ptrDiskState, nDiskStateSize, ref retLen, 1000))
+                    if (DHClient.DHQueryDevState(((XSecurityDevice)Device).LoginId, DHClient.DH_DEVSTATE_DISK, ptrDiskState, nDiskStateSize, ref retLen, 1000))
                     {
                         if (retLen == nDiskStateSize)
                         {
