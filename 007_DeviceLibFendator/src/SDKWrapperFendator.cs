@@ -59,9 +59,9 @@ namespace DeviceLib.Fendator
 
             // The result starts as "logged in", so if a channel is already open, Arm returns true
             // without opening a second channel or replacing the timers.
-            bool isArmedSuccessfully = ((FendatorDevice)Device).LoginId != -1;
+            bool isArmedSuccessfully = ((FendatorDevice)Device).LoginId != UNINITIALIZED;
 
-            if (((FendatorDevice)Device).LoginId != -1 && ((FendatorDevice)Device).alarmChannelID == -1)
+            if (((FendatorDevice)Device).LoginId != UNINITIALIZED && ((FendatorDevice)Device).alarmChannelID == -1)
             {
                 try
                 {
@@ -328,8 +328,7 @@ namespace DeviceLib.Fendator
                 {
                     if (NET_DVR_GetDVRWorkState_V30(((DeviceX32)Device).LoginId, wkstatePnt))
                     {
-                        var wkstateObject = Marshal.PtrToStructure(wkstatePnt, typeof(NET_DVR_WORKSTATE_V30));
-                        var wkstate = (NET_DVR_WORKSTATE_V30)wkstateObject;
+                        var wkstate = (NET_DVR_WORKSTATE_V30)Marshal.PtrToStructure(wkstatePnt, typeof(NET_DVR_WORKSTATE_V30));
 
                         // A disk slot counts as present when its volume is non-zero.
                         int numDisks = wkstate.struHardDiskStatic

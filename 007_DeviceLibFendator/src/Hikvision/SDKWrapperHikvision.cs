@@ -51,9 +51,9 @@ namespace BRAVANIA.DeviceLib.Hikvision
             // as armed.
             Device.IsArmed = true;
 
-            bool isArmedSuccessfully = ((HikvisionDevice)Device).LoginId != -1;
+            bool isArmedSuccessfully = ((HikvisionDevice)Device).LoginId != UNINITIALIZED;
 
-            if (((HikvisionDevice)Device).LoginId != -1 && ((HikvisionDevice)Device).alarmChannelID == -1)
+            if (((HikvisionDevice)Device).LoginId != UNINITIALIZED && ((HikvisionDevice)Device).alarmChannelID == -1)
             {
                 try
                 {
@@ -119,7 +119,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
             {
                 device.LoginId = Login(device.Address, device.Port, device.Username, device.Password);
 
-                if (device.LoginId != -1)
+                if (device.LoginId != UNINITIALIZED)
                 {
                     HikvisionDevice.LoggedIn[device.LoginId] = device;
                     device.IsAlarmCallbackRegistered = SetAlarmCallback(HikvisionDevice.OnAlarm);
@@ -165,7 +165,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
             var device = (HikvisionDevice)Device;
 
             // Not logged in: there is no session to end.
-            if (device.LoginId == -1) return false;
+            if (device.LoginId == UNINITIALIZED) return false;
 
             var success = false;
 
@@ -220,7 +220,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
 
             try
             {
-                online = ((HikvisionDevice)Device).LoginId != -1 && GetDeviceTime(((HikvisionDevice)Device).LoginId, out _);
+                online = ((HikvisionDevice)Device).LoginId != UNINITIALIZED && GetDeviceTime(((HikvisionDevice)Device).LoginId, out _);
             }
             catch (Exception e)
             {
@@ -267,7 +267,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
 
             try
             {
-                if (((HikvisionDevice)Device).LoginId != -1 && GetDeviceTime(((HikvisionDevice)Device).LoginId, out deviceTime))
+                if (((HikvisionDevice)Device).LoginId != UNINITIALIZED && GetDeviceTime(((HikvisionDevice)Device).LoginId, out deviceTime))
                 {
                     Device.DateTimeFromSDK = deviceTime;
                 }
@@ -301,7 +301,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
         public override void CheckDiskStatus()
         {
             var device = (HikvisionDevice)Device;
-            if (device.LoginId == -1) return;
+            if (device.LoginId == UNINITIALIZED) return;
 
             IntPtr wkstatePnt = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NET_DVR_WORKSTATE_V30)));
 
@@ -388,7 +388,7 @@ namespace BRAVANIA.DeviceLib.Hikvision
         public void InformOfChangeAlarmInputs(Device aDevice, string alarmUniqueId)
         {
             var device = (HikvisionDevice)aDevice;
-            if (device.LoginId == -1) return;
+            if (device.LoginId == UNINITIALIZED) return;
 
             IntPtr wkstatePnt = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NET_DVR_WORKSTATE_V30)));
 
