@@ -45,8 +45,7 @@ namespace DeviceLib.Ezviz
             // An exception leaves resultStr empty, so this check returns false. Otherwise the
             // device counts as reachable when the raw text has a status of 1 or holds the literal
             // code 20018.
-            var result = resultStr.Contains("\"status\":1") || resultStr.Contains("\"code\":\"20018\"") ;
-            return result;
+            return resultStr.Contains("\"status\":1") || resultStr.Contains("\"code\":\"20018\"") ;
         }
     }
 }
