@@ -22,7 +22,7 @@ using static DeviceLib.Common.EntrustedDeviceServerResponse;
 
 namespace DeviceLib.Ezviz
 {
-    internal class MySessionContext
+    internal class SessionContext
     {
         public string DeviceSerial { get; set; }
 
@@ -44,7 +44,7 @@ namespace DeviceLib.Ezviz
             Device = device;
         }
 
-        #region Yesyes
+        #region Overriden from base
         /// <summary>
         /// Connect uses this result to choose between the CheckDevice and Cloud connectivity
         /// levels.
@@ -66,7 +66,7 @@ namespace DeviceLib.Ezviz
             // whether Connect has moved LoginId away from -1.
             this.Device.IsArmed = true;
 
-            return (this.Device as EzvizDevice).LoginId != -1;
+            return (this.Device as EzvizDevice).LoginId != UNINITIALIZED;
         }
 
         public override bool Disarm()
@@ -127,11 +127,11 @@ namespace DeviceLib.Ezviz
                 return anInstance;
             }
 
-            bool retry = false;
+            bool isConnected = false;
 
             // A LoginId of -1 marks a device with no login. Any other value means an earlier
             // Connect succeeded, so the else branch returns true without contacting the cloud.
-            if ((this.Device as EzvizDevice).LoginId == -1)
+            if ((this.Device as EzvizDevice).LoginId == UNINITIALIZED)
             {
                 // An app key already stored on the device is kept, and the argument fills the key
                 // only when it is empty.
@@ -198,7 +198,7 @@ namespace DeviceLib.Ezviz
                         {
                             (this.Device as EzvizDevice).SetConnLevel(ConnectivityLevel.Cloud);
                         }
-                        retry = true;
+                        isConnected = true;
                     }
 
                     (this.Device as EzvizDevice).AllocSession();
@@ -206,16 +206,16 @@ namespace DeviceLib.Ezviz
                 catch (Exception anException)
                 {
                     // Exceptions from the wait, the SDK calls or the session allocation are
-                    // logged, and Connect returns whatever value retry held at that point.
+                    // logged, and Connect returns whatever value isConnected held at that point.
                     BRAVANIALogger.Debug((this.Device as EzvizDevice).LogPrefix, anException);
                 }
             }
             else
             {
-                retry = true;
+                isConnected = true;
             }
 
-            return retry;
+            return isConnected;
         }
 
         //
@@ -226,16 +226,16 @@ namespace DeviceLib.Ezviz
         //     True if the device was successfully disconnected. False otherwise.
         public override bool Disconnect()
         {
-            bool retry = true;
+            bool success = true;
 
             // Only a device that has logged in has an allocation to close, so otherwise
             // disconnecting counts as success.
-            if ((this.Device as EzvizDevice).LoginId != -1)
+            if ((this.Device as EzvizDevice).LoginId != UNINITIALIZED)
             {
-                retry = (this.Device as EzvizDevice).CloseAllocation();
+                success = (this.Device as EzvizDevice).CloseAllocation();
             }
 
-            return retry;
+            return success;
         }
 
         public override async Task<Tuple<long, string>> DownloadVideoAsync(int aChannel, DateTime aStartTime, DateTime aStopTime, string aFilePath, bool anAddExtension, int aDownloadAsyncWaiting, int aRtspPort, int aPageBit, string alarmUniqueID, string logPrefix, bool aWaitForVideo = false)
@@ -272,7 +272,7 @@ namespace DeviceLib.Ezviz
                     if (EzvizNetSDKCS.OpenSDK_StartRealPlayEx(this.Device.SessionIdStr,
                                         IntPtr.Zero,
                                         (this.Device as EzvizDevice).theSelectedSerialDevice,
-                                        (int)1,
+                                        1,
                                         (this.Device as EzvizDevice).StreamKey) > -1)
                     {
                         try
