@@ -90,7 +90,7 @@ namespace DeviceLib.FendatorSmart
         {
             bool success = false;
 
-            if (((FendatorSmartDevice)Device).LoginId != -1)
+            if (((FendatorSmartDevice)Device).LoginId != UNINITIALIZED)
             {
                 try
                 {
@@ -143,9 +143,9 @@ namespace DeviceLib.FendatorSmart
             // as armed.
             Device.IsArmed = true;
 
-            bool isArmedSuccessfully = ((FendatorSmartDevice)Device).LoginId != -1;
+            bool isArmedSuccessfully = ((FendatorSmartDevice)Device).LoginId != UNINITIALIZED;
 
-            if (((FendatorSmartDevice)Device).LoginId != -1 && ((FendatorSmartDevice)Device).alarmChannelID == -1)
+            if (((FendatorSmartDevice)Device).LoginId != UNINITIALIZED && ((FendatorSmartDevice)Device).alarmChannelID == -1)
             {
                 try
                 {

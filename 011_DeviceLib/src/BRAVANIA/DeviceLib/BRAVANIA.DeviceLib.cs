@@ -50,13 +50,13 @@ namespace BRAVANIA.DeviceLib
         /// Matches only strings of one or more ASCII letters or digits, so an empty string, or one
         /// with spaces, dashes or dots, fails.
         /// </summary>
-        public static Regex theP2PRegex = MyRegex();
+        public static Regex theP2PRegex = P2PRegex();
 
         /// <summary>
         /// The regex source generator supplies the body of this partial method.
         /// </summary>
         [GeneratedRegex("^[a-zA-Z0-9]+$")]
-        private static partial Regex MyRegex();
+        private static partial Regex P2PRegex();
 
         /// <summary>
         /// URL of the EZViz OpenAuthorise server
@@ -91,9 +91,9 @@ namespace BRAVANIA.DeviceLib
         public enum ConnectivityLevel
         {
             UNKNOWN, ONLINE, OFFLINE, LAST,
-            // Added after LAST so the first four keep the positions 005's ConnectivityLevels matches.
+            // Added after LAST so the first four keep the positions DeviceViewModel.ConnectivityLevels matches.
             Cloud, None,
-            // Other names that the device libraries and 005 give the same levels.
+            // Other names that the device libraries and the program give the same levels.
             Normal = ONLINE, SDKAndPingChannel = ONLINE, CheckDevice = ONLINE, Connected = ONLINE,
             TRY_CONNECTION_OK = ONLINE, CONNECTIVITY_PING_OK = ONLINE, EVERYTHING_OK = ONLINE, PING_OK = OFFLINE, SEARCHING_ARC = UNKNOWN
         }
@@ -102,7 +102,7 @@ namespace BRAVANIA.DeviceLib
         {
             EVERYTHING_OK, WRONG_CREDENTIALS, ACCOUNT_BLOCKED, DEVICE_OFFLINE, MAX_USERS, UNKNOWN_DEVICE,
             VendorNotSupported, Unreachable,
-            // Other names that the device libraries and 005 give the same statuses.
+            // Other names that the device libraries and the program give the same statuses.
             EverythingOk = EVERYTHING_OK, Ok = EVERYTHING_OK, Online = EVERYTHING_OK, ONLINE = EVERYTHING_OK,
             WrongCredentials = WRONG_CREDENTIALS, Fail = WRONG_CREDENTIALS, AuthFailed = WRONG_CREDENTIALS,
             AccountBlocked = ACCOUNT_BLOCKED, DeviceOffline = DEVICE_OFFLINE, Offline = DEVICE_OFFLINE,
