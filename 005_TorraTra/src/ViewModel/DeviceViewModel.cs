@@ -2407,11 +2407,11 @@ namespace TorraTra.ViewModel
             try
             {
                 // The SDK's cached time is preferred. Only when it is MinValue is the device asked
-                // directly, with the cloud lookup disabled.
+                // directly, with UTC_DST off.
                 DateTime currentTime = deviceLibService!.Device?.DateTimeFromSDK ?? DateTime.MinValue;
                 if (currentTime == DateTime.MinValue)
                 {
-                    currentTime = deviceLibService!.GetCurrentTime(useCloudIfAvailable: false);
+                    currentTime = deviceLibService!.GetCurrentTime(UTC_DST: false);
                 }
                 if (currentTime != DateTime.MinValue)
                 {
@@ -2512,7 +2512,7 @@ namespace TorraTra.ViewModel
                 DateTime currentTime = deviceLibService?.Device?.DateTimeFromSDK ?? DateTime.MinValue;
                 if (currentTime == DateTime.MinValue)
                 {
-                    currentTime = deviceLibService!.GetCurrentTime(useCloudIfAvailable: false);
+                    currentTime = deviceLibService!.GetCurrentTime(UTC_DST: false);
                 }
                 if (currentTime != DateTime.MinValue)
                 {

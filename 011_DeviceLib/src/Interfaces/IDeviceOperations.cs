@@ -28,7 +28,7 @@ namespace DeviceLib.Interfaces {
         bool Disarm();
         void Reset(string anAddress, int aPort, string anUser, string aPassword, int aRtspPort, string deviceId, bool isManually);
         bool SetStreamKey(string aStreamKey);
-        DateTime GetCurrentTime(bool useCloudIfAvailable);
+        DateTime GetCurrentTime(bool UTC_DST);
         Task<Tuple<long, string>> DownloadVideoAsync(int aChannel, DateTime aStartTime, DateTime aStopTime, string aFilePath, bool anAddExtension, int aDownloadAsyncWaiting, int aRtspPort, int aPageBit, string alarmUniqueID, string logPrefix, bool aWaitForVideo = false);
         int GetDownloadProgress(long aDownloadId, DateTime startTime, DateTime endTime,string logPrefix, string alarmUniqueID = "");
         void CheckDiskStatus();
