@@ -56,5 +56,5 @@ namespace TorraTra.ViewModel
             deviceVM.Port == existing.Port)));
         }
 
-    }//S
+    }
 }

@@ -58,5 +58,5 @@ namespace TorraTra.Views
         {
             Close(); //Cancel
         }
-    }//S
+    }
 }
