@@ -229,21 +229,21 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         // therefore gets a fresh view with no grouping, sorting or filter yet.
         DevicesCollectionView = CollectionViewSource.GetDefaultView(devices);
 
-        if (DevicesCollectionView is ListCollectionView m)
+        if (DevicesCollectionView is ListCollectionView listView)
         {
             // The count checks keep a second call on the same collection from adding duplicate
             // group or sort descriptions to the shared default view.
-            if (m.GroupDescriptions.Count == 0)
+            if (listView.GroupDescriptions.Count == 0)
             {
-                m.GroupDescriptions.Add(new PropertyGroupDescription(nameof(DeviceViewModel.Group)));
+                listView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(DeviceViewModel.Group)));
             }
 
-            if (m.SortDescriptions.Count == 0)
+            if (listView.SortDescriptions.Count == 0)
             {
                 // Sorting by Group first keeps items in the same order as the groups, then by
                 // FriendlyName within each group.
-                m.SortDescriptions.Add(new SortDescription(nameof(DeviceViewModel.Group), ListSortDirection.Ascending));
-                m.SortDescriptions.Add(new SortDescription(nameof(DeviceViewModel.FriendlyName), ListSortDirection.Ascending));
+                listView.SortDescriptions.Add(new SortDescription(nameof(DeviceViewModel.Group), ListSortDirection.Ascending));
+                listView.SortDescriptions.Add(new SortDescription(nameof(DeviceViewModel.FriendlyName), ListSortDirection.Ascending));
             }
         }
 
