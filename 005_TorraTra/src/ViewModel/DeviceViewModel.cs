@@ -632,7 +632,7 @@ namespace TorraTra.ViewModel
             IsCloud = true;
             IsShared = (aShared != 0);
             Notes = string.Empty;
-            AssignedPeriod = new PeriodViewModel(0, PeriodType.Always); ;
+            AssignedPeriod = new PeriodViewModel(0, PeriodType.Always);
             Group = BRAVANIA.Global.EZVIZ_STRING;
             this.DeviceVendor = DeviceLib.DeviceVendor.EZVIZ;
             Vendor = BRAVANIA.Global.EZVIZ_STRING;
@@ -2623,10 +2623,7 @@ namespace TorraTra.ViewModel
                 this.ConnectivityLevel = ConnectivityLevels.UNKNOWN;
                 this.Status = DeviceStatus.UNKNOWN_DEVICE;
 
-#pragma warning disable CS0219
-                int currentAttempts;
-                BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out currentAttempts);
-#pragma warning restore CS0219
+                BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out _);
             }
             this.IsShared = false;
         }
@@ -3060,12 +3057,9 @@ namespace TorraTra.ViewModel
                             // which SyncDeviceEventHandlers requires anyway.
                             SyncDeviceEventHandlers(); // Subscribe to events only when device is fully ready
 
-#pragma warning disable CS0219
-                            int currentAttempts1;
                             // A successful online connect clears the counter, so the next outage
                             // gets the full number of attempts again.
-                            BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out currentAttempts1);
-#pragma warning restore CS0219
+                            BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out _);
                         }
 
                         // RestartSDK
@@ -3338,8 +3332,7 @@ namespace TorraTra.ViewModel
         /// </summary>
         public void ForceReconnect()
         {
-            int attemps;
-            BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out attemps);
+            BRAVANIA.Global.DeviceReconnectAttempts.TryRemove(this.DeviceID, out _);
 
             // SQS-based Uniview devices have no SDK session to rebuild. A successful SetOnline is
             // shown directly as ONLINE.
