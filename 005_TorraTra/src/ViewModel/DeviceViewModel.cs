@@ -2850,7 +2850,7 @@ namespace TorraTra.ViewModel
 
             // True when an unforced call finds the device already OK and ONLINE with no offline
             // timing in progress, which means there is nothing to rebuild.
-            bool isUnknownDueOfflineTimeElapsed = !forceReinit &&
+            bool isAlreadyOnline = !forceReinit &&
                 deviceLibService?.Device is not null &&
                 deviceLibService.Device.Status == BRAVANIA.DeviceLib.DeviceDataStructure.DeviceStatus.EVERYTHING_OK &&
                 deviceLibService.Device.ConnLevel == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.ONLINE &&
@@ -2868,12 +2868,12 @@ namespace TorraTra.ViewModel
 
             // Stops when a build is already running, when the device is healthy with all callbacks
             // in place, or when a non-Ezviz device's settings fail validation.
-            if (IsConnecting || (isUnknownDueOfflineTimeElapsed && eventHandlersMissing == false) ||
+            if (IsConnecting || (isAlreadyOnline && eventHandlersMissing == false) ||
                 (!IsEzvizDevice() && !DeviceViewModelValidation.IsValid(this, showMessage: false)))
             {
                 // The healthy shortcut still makes sure the handlers match the flags before
                 // returning.
-                if (isUnknownDueOfflineTimeElapsed && eventHandlersMissing == false)
+                if (isAlreadyOnline && eventHandlersMissing == false)
                 {
                     SyncDeviceEventHandlers(); // Ensure handlers are attached when elapsed the time and the device is connected
                 }
