@@ -333,7 +333,7 @@ namespace TorraTra.ViewModel
 
         #endregion ServerLocalRecPath
 
-        #region ServerLocalRecPath
+        #region ServerLocalLogPath
 
         public string ServerLocalLogPath
         {
@@ -371,7 +371,7 @@ namespace TorraTra.ViewModel
             }
         }
 
-        #endregion ServerLocalRecPath
+        #endregion ServerLocalLogPath
 
         #region SyslogEnabled
 
