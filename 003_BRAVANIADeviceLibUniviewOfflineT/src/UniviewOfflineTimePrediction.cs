@@ -95,7 +95,7 @@ public sealed class UniviewOfflinePredictionResult
 
 /// <summary>
 /// <para>
-/// <b>Stap 1 — alleen Offline.</b> Lineaire schatting van <c>t_upgrade</c> (reboot + SDK-verbinding + optionele keep-alive),
+/// <b>Alleen offline.</b> Lineaire schatting van <c>t_upgrade</c> (reboot + SDK-verbinding + optionele keep-alive),
 /// met een interval dat groeit met het aantal Sdk-retries en de Rev-timeout boven een drempel.
 /// </para>
 /// <para>
