@@ -8,7 +8,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using SQLitePCL;
-using SQLite3Provider_e_sqlcipher = SQLitePCL.SQLite3Provider_sqlite3mc;
 
 namespace BRAVANIA.Common.Database
 {
@@ -60,9 +59,9 @@ namespace BRAVANIA.Common.Database
                 {
 
                     SQLitePCL.Batteries_V2.Init();
-                    // Replaces the provider chosen by Init with the SQLCipher build, so database
-                    // files are opened through the encrypting engine.
-                    SQLitePCL.raw.SetProvider(new SQLite3Provider_e_sqlcipher());
+                    // Replaces the provider chosen by Init with the SQLite3 Multiple Ciphers build,
+                    // so database files are opened through the encrypting engine.
+                    SQLitePCL.raw.SetProvider(new SQLite3Provider_sqlite3mc());
 
                     _isConfigured = true;
                 }
