@@ -75,9 +75,6 @@ namespace BRAVANIA.Common.Database
             // is used.
             if (!optionsBuilder.IsConfigured)
             {
-                var connStr = DatabaseManager.connectionString;
-                var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(connStr);
-
                 optionsBuilder
                     .UseSqlite(DatabaseManager.connectionString, options =>
                     {
