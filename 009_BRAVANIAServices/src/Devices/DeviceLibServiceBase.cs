@@ -31,8 +31,7 @@ namespace BRAVANIA.Services.Devices
         /// </summary>
         public bool ConnectAndUpdateCounter(string appKey = null, string secretKey = null)
         {
-            bool result = Connect(appKey, secretKey);
-            return result;
+            return Connect(appKey, secretKey);
         }
 
 
@@ -68,7 +67,7 @@ namespace BRAVANIA.Services.Devices
                                                       global::DeviceLib.Events.GenericEventArgs args = null)
         {
             string aFilePath = Path.Combine(Global.VIDEO_TEMP_FOLDER, aFileName);
-            Tuple<long, string> aVideoDownloadDetails = Tuple.Create(-1L, $"{aFilePath}{".mp4"}");
+            Tuple<long, string> aVideoDownloadDetails = Tuple.Create(-1L, $"{aFilePath}.mp4");
 
             // Pre-alarm seconds come from DeviceDataStructure, and the page value comes from the
             // third item of the first changeset entry, or is 0 without an event. A null result is
