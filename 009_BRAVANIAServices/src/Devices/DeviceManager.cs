@@ -1,7 +1,6 @@
 using System.IO;
 using DeviceLib;
 using DeviceLib.Ezviz;
-using DeviceLib.Interfaces;
 using DeviceLib.FendatorSmart;
 using DeviceLib.Uniview;
 using System.Net;
@@ -99,7 +98,7 @@ public class DeviceManager : IDeviceManager, IDisposable
                 {
                     DeviceLibServiceUniview deviceUniview = new DeviceLibServiceUniview(
                         new UniviewDevice(address, port, user, password, rtspPort, deviceID));
-                    ((IDeviceLibServiceBase)deviceUniview).ConnectAndUpdateCounter();
+                    deviceUniview.ConnectAndUpdateCounter();
                     return deviceUniview;
                 });
 
@@ -114,7 +113,7 @@ public class DeviceManager : IDeviceManager, IDisposable
                 Task<IDeviceLibServiceBase> taskHikvision = TaskExtension.Run<IDeviceLibServiceBase>(Global.HIKVISION_STRING, () =>
                 {
                     DeviceLibServiceHikvision deviceHikvision = new DeviceLibServiceHikvision(new DeviceLib.Hikvision.HikvisionDevice(address, port, user, password, rtspPort, deviceID));
-                    ((IDeviceOperations)deviceHikvision).Connect(null, null);
+                    deviceHikvision.Connect(null, null);
                     return deviceHikvision;
                 });
 
@@ -130,7 +129,7 @@ public class DeviceManager : IDeviceManager, IDisposable
                 {
                     DeviceLibServiceFendatorSmart deviceFendatorSmart = new DeviceLibServiceFendatorSmart(
                         new FendatorSmartDevice(address, port, user, password, rtspPort, deviceID));
-                    ((IDeviceLibServiceBase)deviceFendatorSmart).ConnectAndUpdateCounter();
+                    deviceFendatorSmart.ConnectAndUpdateCounter();
                     return deviceFendatorSmart;
                 });
 
@@ -171,14 +170,14 @@ public class DeviceManager : IDeviceManager, IDisposable
     public IDeviceLibServiceBase CreateDevice(string appKey, string secretKey)
     {
         DeviceLibServiceEzviz sDevice = new DeviceLibServiceEzviz(new EzvizDevice());
-        ((IDeviceOperations)sDevice).Connect(appKey, secretKey);
+        sDevice.Connect(appKey, secretKey);
         return sDevice;
     }
 
     public IDeviceLibServiceBase CreateDevice(string aSerial, string anAccessTokenStr, string aSessionIdStr, string deviceId, string appKey, string secretKey)
     {
         DeviceLibServiceEzviz sDevice = new DeviceLibServiceEzviz(new EzvizDevice(aSerial, anAccessTokenStr, aSessionIdStr, deviceId));
-        ((IDeviceLibServiceBase)sDevice).ConnectAndUpdateCounter(appKey, secretKey);
+        sDevice.ConnectAndUpdateCounter(appKey, secretKey);
         return sDevice;
     }
 
