@@ -114,13 +114,13 @@ public static class NTPHelper
         socket.Receive(ntpData);
 
         // Transmit Timestamp (campos seconds y fraction, big endian)
-        var secondsSinceUnixEpoch = SwapEndianness(BitConverter.ToUInt32(ntpData, 40));
+        var secondsSinceNtpEpoch = SwapEndianness(BitConverter.ToUInt32(ntpData, 40));
         // Both words are read in machine byte order and then reversed to undo the big-endian
         // layout; the first counts whole seconds from the 1900 epoch below.
         var fraction = SwapEndianness(BitConverter.ToUInt32(ntpData, 44));
 
         // Milisegundos y submilisegundos
-        var milliseconds = (ulong)secondsSinceUnixEpoch * 1000 + (ulong)(fraction * 1000L / 0x100000000L);
+        var milliseconds = (ulong)secondsSinceNtpEpoch * 1000 + (ulong)(fraction * 1000L / 0x100000000L);
 
         // NTP epoch: 1 Jan 1900 UTC
         var ntpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
