@@ -58,8 +58,7 @@ public static class NTPHelper
             }
 
             // Siempre calcula la hora NTP estimada basándose en el desfase (sincronizado o cacheado)
-            var estimatedUtcNow = DateTimeOffset.UtcNow.AddSeconds(-ntpSkewSeconds);
-            return estimatedUtcNow;
+            return DateTimeOffset.UtcNow.AddSeconds(-ntpSkewSeconds);
         }
     }
 
@@ -126,9 +125,7 @@ public static class NTPHelper
         var ntpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         // fraction * 1000 / 2^32 turns the 32-bit fraction of a second into milliseconds, so
         // 0x80000000 adds 500 ms.
-        var ntpTime = new DateTimeOffset(ntpEpoch.AddMilliseconds(milliseconds));
-
-        return ntpTime;
+        return new DateTimeOffset(ntpEpoch.AddMilliseconds(milliseconds));
     }
 
     /// <summary>
