@@ -106,10 +106,9 @@ namespace BRAVANIA
                         portsWindows = $" | PortsBRAVANIA/PortsWindows {portsBravania}/{portsWindows_count}";
                     }
 
-                    string senderLog = sender;
                     // Private memory is printed in MB; the PC and CPU values each take about 200
                     // ms to sample.
-                    BRAVANIALogger.InfoStatus(senderLog, $"Private {(memory / MB):F5} | Ports {portsBravania} | Threads {process.Threads?.Count} | PC {CalculateMemoryForPC(process.ProcessName)} | CPU {CalculateCPUUsageForPC(process.ProcessName)}{portsWindows}");
+                    BRAVANIALogger.InfoStatus(sender, $"Private {(memory / MB):F5} | Ports {portsBravania} | Threads {process.Threads?.Count} | PC {CalculateMemoryForPC(process.ProcessName)} | CPU {CalculateCPUUsageForPC(process.ProcessName)}{portsWindows}");
                 }
             }
             catch (Exception exception)
