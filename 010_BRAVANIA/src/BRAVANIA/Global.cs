@@ -94,7 +94,7 @@ namespace BRAVANIA
             // Rolls files daily. Serilog inserts the period into the name before the extension,
             // starts a numbered file once one passes 5,000,000 bytes and keeps at most 100 files.
             // shared lets several processes write the same file.
-            var loggerConfiguration2 = loggerConfiguration
+            var fileLoggerConfiguration = loggerConfiguration
                .WriteTo.File(Path.Combine(storagePath, $"{releaseLogName}_{license}_.log"),
                  outputTemplate: DefaultOutputTemplateGood,
                  fileSizeLimitBytes: 5000000,
@@ -111,7 +111,7 @@ namespace BRAVANIA
             // and events use the same text template as the console and file sinks.
             if (appEnvironment == AppEnvironment.PROD || log_to_datadog == "1")
             {
-                loggerConfiguration2 = loggerConfiguration2
+                fileLoggerConfiguration = fileLoggerConfiguration
                 .WriteTo.DatadogLogs(
                     Global.GetGlobalConfig("Datadog_Api_Key"),
                     appName,
@@ -133,7 +133,7 @@ namespace BRAVANIA
                     );
             }
 
-            Serilog.Log.Logger = loggerConfiguration2.CreateLogger();
+            Serilog.Log.Logger = fileLoggerConfiguration.CreateLogger();
         }
 
         public static void Fatal(string sender, string message)
