@@ -81,11 +81,11 @@ public static class OfflinePredictionTelemetryStore
         if (Path.IsPathRooted(fileOrPath))
             return fileOrPath;
 
-        string bas = BRAVANIA.Global.LOG_BASEDIR_ML;
-        if (string.IsNullOrWhiteSpace(bas))
-            bas = AppDomain.CurrentDomain.BaseDirectory;
+        string baseDir = BRAVANIA.Global.LOG_BASEDIR_ML;
+        if (string.IsNullOrWhiteSpace(baseDir))
+            baseDir = AppDomain.CurrentDomain.BaseDirectory;
 
-        return Path.Combine(bas, fileOrPath);
+        return Path.Combine(baseDir, fileOrPath);
     }
 
     private static void MaybeRotate(string path)
