@@ -29,9 +29,7 @@ namespace BRAVANIA.Services.Security
         /// </summary>
         public EncryptionService()
         {
-            string keyString = kString;
-
-            _key = System.Text.Encoding.UTF8.GetBytes(keyString);
+            _key = System.Text.Encoding.UTF8.GetBytes(kString);
             if (_key.Length != 32)
             {
                 throw new ArgumentException("[EncryptionHelper] Key must be 32 bytes (256 bits) for AES-256.");
