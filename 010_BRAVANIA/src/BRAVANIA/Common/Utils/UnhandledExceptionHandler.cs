@@ -41,8 +41,7 @@ public class UnhandledExceptionHandler
             BRAVANIALogger.Dispose();
 
             // A new copy of the same executable starts before the current process kills itself.
-            var processPath = Environment.ProcessPath;
-            Process.Start(processPath);
+            Process.Start(Environment.ProcessPath);
             var pid = Environment.ProcessId;
             if (pid == 0) return;
             Process.GetProcessById(pid)?.Kill();
