@@ -1,7 +1,7 @@
 /*
- * Device model for FendatorSmart (SASM) recorders: a 32-bit login handle, as the callback lookup
- * reads it through DeviceX32, and the alarm channel SDKWrapperFendatorSmart.Arm opens (-1 while
- * none is open).
+ * Device model for FendatorSmart (SASM) recorders: the 32-bit login handle of DeviceX32, which the
+ * callback lookup reads, and the alarm channel SDKWrapperFendatorSmart.Arm opens (-1 while none is
+ * open).
  */
 namespace DeviceLib.FendatorSmart
 {
