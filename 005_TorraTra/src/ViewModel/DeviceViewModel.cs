@@ -1038,7 +1038,7 @@ namespace TorraTra.ViewModel
                     connectivityLevel = value;
                     if (connectivityLevel != ConnectivityLevels.ONLINE)
                     {
-                        LastUpdateDatetime = System.DateTime.Now.ToString();
+                        LastUpdateDatetime = DateTime.Now.ToString();
                         DeviceDate = DateTime.MinValue;
                         DeviceTime = "0:00";
                     }
@@ -1927,7 +1927,7 @@ namespace TorraTra.ViewModel
             }
         }
 
-        private void LogDeviceStatus(DeviceViewModel.ConnectivityLevels connLevelBefore, DeviceViewModel.ConnectivityLevels connLevelAfter)
+        private void LogDeviceStatus(ConnectivityLevels connLevelBefore, ConnectivityLevels connLevelAfter)
         {
             // Normally logs the real previous level. When the level did not change but a recovery
             // is being reported, it logs OFFLINE as the starting level. Example: before and after
@@ -1996,7 +1996,7 @@ namespace TorraTra.ViewModel
         /// Raises HardDiskEvent directly, whatever the HDD subscription flag or the device's
         /// connectivity.
         /// </summary>
-        public void RaisePushApiHardDisk(DeviceLib.Events.HardDiskEventArgs args)
+        public void RaisePushApiHardDisk(HardDiskEventArgs args)
         {
             if (args is null) return;
             BRAVANIALogger.Debug(this.LogPrefix, $"RaisePushApiHardDisk: Inyectando error de disco desde fuente externa.");
