@@ -3149,18 +3149,18 @@ namespace TorraTra.ViewModel
                 {
                     // The level before the SDK check is kept so a change in either direction can
                     // trigger notification.
-                    BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel connectivityLevelBG = deviceLibService.Device.ConnLevel;
+                    BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel sdkLevelBeforeCheck = deviceLibService.Device.ConnLevel;
                     deviceLibService.CheckConnectivity();
 
                     // Requests the notifying path when the device was or is OFFLINE, or when an
                     // offline timer is running. Example: ONLINE before and after with no stamp →
                     // plain mirroring only.
                     bool notifyStatus = deviceLibService.Device.ConnLevel == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.OFFLINE ||
-                                        connectivityLevelBG == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.OFFLINE ||
+                                        sdkLevelBeforeCheck == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.OFFLINE ||
                                         !deviceLibService.Device.IsOfflineStampUnset(deviceLibService.Device.OfflineSince);
                     // A forced call skips BuildDevice's healthy shortcut and its reconnect limit.
                     bool allowForce = forceReinit ||
-                                      (IsEzvizDevice() && connectivityLevelBG == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.OFFLINE &&
+                                      (IsEzvizDevice() && sdkLevelBeforeCheck == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.OFFLINE &&
                                        deviceLibService.Device.ConnLevel == BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel.ONLINE);
                     BuildDevice(notifyStatus, allowForce, IPAddr!, deviceLibService.Device.AccessTokenStr, deviceLibService.Device.SessionIdStr, DeviceID!, appKey, secretKey);
                 }
