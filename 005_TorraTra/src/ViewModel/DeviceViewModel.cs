@@ -288,7 +288,7 @@ namespace TorraTra.ViewModel
 
         // ******************************** MEMBERS ********************************
 
-        private async Task<GenericEventArgs> RiseNotificationEventVideo(GenericEventArgs args)
+        private async Task<GenericEventArgs> SaveTriggeredVideosToDiskAsync(GenericEventArgs args)
         {
             // Keeps only the changeset entries whose flag is true. When any exist and the device
             // is armed, it downloads clips for each entry separately, giving each download its own
@@ -2312,7 +2312,7 @@ namespace TorraTra.ViewModel
             // The queue receives the alarm's unique id, the vendor and the device id together with
             // the download job and the original args. What it returns replaces args for the event
             // below.
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "VideoMaskingEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "VideoMaskingEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             // Raised only after the queue's await completes. When clips were downloaded, args may
             // hold only the last triggered entry.
             VideoMaskingEvent?.Invoke(this, args);
@@ -2329,7 +2329,7 @@ namespace TorraTra.ViewModel
                 ReportVideoSkippedWhenDeviceUnavailable(args, args?.Changeset?.FirstOrDefault()?.Item1);
                 return;
             }
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "MotionDetectionEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "MotionDetectionEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             MotionDetectionEvent?.Invoke(this, args);
         }
 
@@ -2344,7 +2344,7 @@ namespace TorraTra.ViewModel
                 ReportVideoSkippedWhenDeviceUnavailable(args, args?.Changeset?.FirstOrDefault()?.Item1);
                 return;
             }
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "LineCrossingEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "LineCrossingEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             LineCrossingEvent?.Invoke(this, args);
         }
 
@@ -2359,7 +2359,7 @@ namespace TorraTra.ViewModel
                 ReportVideoSkippedWhenDeviceUnavailable(args, args?.Changeset?.FirstOrDefault()?.Item1);
                 return;
             }
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "EnterRegionEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "EnterRegionEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             EnterRegionEvent?.Invoke(this, args);
         }
 
@@ -2374,7 +2374,7 @@ namespace TorraTra.ViewModel
                 ReportVideoSkippedWhenDeviceUnavailable(args, args?.Changeset?.FirstOrDefault()?.Item1);
                 return;
             }
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "ExitRegionEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "ExitRegionEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             ExitRegionEvent?.Invoke(this, args);
         }
 
@@ -2389,7 +2389,7 @@ namespace TorraTra.ViewModel
                 ReportVideoSkippedWhenDeviceUnavailable(args, args?.Changeset?.FirstOrDefault()?.Item1);
                 return;
             }
-            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "IntrusionEventHandler " + this.deviceID, () => RiseNotificationEventVideo(args), args);
+            args = await _eventQueue.EnqueueOrIgnoreAsync<GenericEventArgs>(args.AlarmUniqueId, this.vendor, this.deviceID, "IntrusionEventHandler " + this.deviceID, () => SaveTriggeredVideosToDiskAsync(args), args);
             IntrusionEvent?.Invoke(this, args);
         }
 
