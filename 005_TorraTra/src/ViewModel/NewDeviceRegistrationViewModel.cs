@@ -108,9 +108,9 @@ namespace TorraTra.ViewModel
         public DeviceVendor Vendor
         {
             get => this.vendor;
-            // The cast makes this a reference comparison: only the same vendor instance, or null
-            // on both sides, counts as unchanged.
-            set { if ((object)this.vendor == (object)value) return; this.vendor = value; this.RaisePropertyChanged("Vendor"); }
+            // DeviceVendor defines no == operator, so this is a reference comparison: only the
+            // same vendor instance, or null on both sides, counts as unchanged.
+            set { if (this.vendor == value) return; this.vendor = value; this.RaisePropertyChanged("Vendor"); }
         }
 
         /// <summary>
