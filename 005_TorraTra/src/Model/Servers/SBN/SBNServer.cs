@@ -198,7 +198,7 @@ namespace TorraTra.Model.Servers.SBN
             {
                 try
                 {
-                    XML.AliveDocument? doc = new();
+                    AliveDocument? doc = new();
                     byte[] docBytes = doc.serialize();
 
 
@@ -253,7 +253,7 @@ namespace TorraTra.Model.Servers.SBN
             /// EVCODE_DEVICE_OFFLINE for every other level. Nothing is built or sent while Enabled
             /// is false.
             /// </summary>
-            public async override Task deviceOnlineStatusChange(string deviceID, BRAVANIA.DeviceLib.DeviceDataStructure.ConnectivityLevel connectivityLevel, string? alarmUniqueID = null, string? vendor = null)
+            public async override Task deviceOnlineStatusChange(string deviceID, ConnectivityLevel connectivityLevel, string? alarmUniqueID = null, string? vendor = null)
             {
 
                 if (Enabled)
@@ -266,11 +266,11 @@ namespace TorraTra.Model.Servers.SBN
                     switch (connectivityLevel)
                     {
                         case ConnectivityLevel.Connected:
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_DEVICE_ONLINE, "0", "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_DEVICE_ONLINE, "0", "0"));
 
                             break;
                         default:
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_DEVICE_OFFLINE, "0", "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_DEVICE_OFFLINE, "0", "0"));
                             break;
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -303,7 +303,7 @@ namespace TorraTra.Model.Servers.SBN
                         {
                             // Item1 travels as text in the fourth argument; Item3 of the tuple is
                             // not read by any handler in this class.
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_DEVICE_UNREC, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_DEVICE_UNREC, change.Item1.ToString(), "0"));
                         }
                     }
                     // alarmUniqueID is null here, so the send's log line has no UUID segment.
@@ -331,11 +331,11 @@ namespace TorraTra.Model.Servers.SBN
                     // itself also sent as text, so true goes out as "True" and false as "False".
                     if (armed)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_ARMED_ON, armed.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_ARMED_ON, armed.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_ARMED_OFF, armed.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_ARMED_OFF, armed.ToString(), "0"));
                     }
 
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -364,11 +364,11 @@ namespace TorraTra.Model.Servers.SBN
                     {
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ALARM_ON, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ALARM_ON, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ALARM_OFF, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ALARM_OFF, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -388,11 +388,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ALARM_ON, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ALARM_ON, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ALARM_OFF, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ALARM_OFF, change.Item1.ToString(), "0"));
                     }
 
 
@@ -432,11 +432,11 @@ namespace TorraTra.Model.Servers.SBN
                     {
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_HDD_ERROR_ON, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_HDD_ERROR_ON, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_HDD_ERROR_OFF, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_HDD_ERROR_OFF, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -468,11 +468,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_LOSS_ON, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_LOSS_ON, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_LOSS_OFF, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_LOSS_OFF, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -506,11 +506,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceID, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -532,11 +532,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_ON, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_VIDEO_MASK_OFF, change.Item1.ToString(), "0"));
                     }
 
 
@@ -576,7 +576,7 @@ namespace TorraTra.Model.Servers.SBN
                         var change = aChangeset[cont];
 
 
-                        doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), "0"));
                     }
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
                 }
@@ -596,7 +596,7 @@ namespace TorraTra.Model.Servers.SBN
                     uint eventNumber = SumOfGUIDCharacters(alarmUniqueID);
 
 
-                    doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), "0"));
+                    doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_MOVEMENT_DETECTED_ON, change.Item1.ToString(), "0"));
 
 
                     foreach (var videoAttachment in videoAttachments)
@@ -637,11 +637,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -663,11 +663,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_LINE_CROSSING, change.Item1.ToString(), "0"));
                     }
 
 
@@ -707,11 +707,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -733,11 +733,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_EXIT_REGION, change.Item1.ToString(), "0"));
                     }
 
 
@@ -777,11 +777,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -802,11 +802,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_ENTER_REGION, change.Item1.ToString(), "0"));
                     }
 
 
@@ -845,11 +845,11 @@ namespace TorraTra.Model.Servers.SBN
 
                         if (change.Item2)
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
                         }
                         else
                         {
-                            doc.addEvent(new XML.Event(eventNumber, deviceId, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
+                            doc.addEvent(new Event(eventNumber, deviceId, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
                         }
                     }
                     await sendToServerAsync(doc, deviceId, alarmUniqueID: alarmUniqueID, vendor: vendor);
@@ -871,11 +871,11 @@ namespace TorraTra.Model.Servers.SBN
 
                     if (change.Item2)
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
                     }
                     else
                     {
-                        doc.addEvent(new XML.Event(eventNumber, deviceID, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
+                        doc.addEvent(new Event(eventNumber, deviceID, Event.EVCODE_INTRUSION, change.Item1.ToString(), "0"));
                     }
 
 
