@@ -32,7 +32,7 @@ namespace TorraTra.Model.Servers.VDM
         /// <summary>
         /// The timer of the connection checker
         /// </summary>
-        private System.Threading.Timer keepAliveTimer = null;
+        private Timer keepAliveTimer = null;
 
         /// <summary>
         /// The communication type.
@@ -100,7 +100,7 @@ namespace TorraTra.Model.Servers.VDM
                                 // A due time of 0 fires the first keep-alive at once, then every
                                 // KEEPALIVE_PERIOD ms. Overlapping ticks are filtered inside
                                 // sendKeepAliveAsync, not by the timer.
-                                keepAliveTimer = new System.Threading.Timer(async (s) => await sendKeepAliveAsync(), null, 0, KEEPALIVE_PERIOD);
+                                keepAliveTimer = new Timer(async (s) => await sendKeepAliveAsync(), null, 0, KEEPALIVE_PERIOD);
                             }
 
                             Connected = true;
@@ -114,7 +114,7 @@ namespace TorraTra.Model.Servers.VDM
                             {
                                 if (TcpClient != null && keepAliveTimer == null)
                                 {
-                                    keepAliveTimer = new System.Threading.Timer(async (s) => await sendKeepAliveAsync(), null, 0, KEEPALIVE_PERIOD);
+                                    keepAliveTimer = new Timer(async (s) => await sendKeepAliveAsync(), null, 0, KEEPALIVE_PERIOD);
                                 }
 
                                 Connected = true;
