@@ -1112,7 +1112,7 @@ namespace TorraTra.Model.Servers.Manitou
                 {
                     // For local files that were attached, the file name is appended after dropping
                     // any query string; for example "/clips/cam1.mp4?x=1" logs "cam1".
-                    var fileName = System.IO.Path.GetFileNameWithoutExtension(videoPath.Split('?')[0]);
+                    var fileName = Path.GetFileNameWithoutExtension(videoPath.Split('?')[0]);
                     if (!string.IsNullOrWhiteSpace(fileName))
                     {
                         videoInfo += $" -> {fileName}";

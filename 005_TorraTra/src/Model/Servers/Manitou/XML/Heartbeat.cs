@@ -18,7 +18,7 @@ namespace TorraTra.Model.Servers.Manitou.XML
 
         public override byte[] serialize()
         {
-            var x = new XmlSerializer(GetType());
+            var serializer = new XmlSerializer(GetType());
             using (var stream = new MemoryStream())
             {
                 // Uses the full-end-tag writer from Message, so the empty root is written as
@@ -26,7 +26,7 @@ namespace TorraTra.Model.Servers.Manitou.XML
                 // attribute in the declaration.
                 using (var xtw = new ManitouXMLTextWriter(stream, null))
                 {
-                    x.Serialize(xtw, this, Namespaces);
+                    serializer.Serialize(xtw, this, Namespaces);
                     return stream.ToArray();
                 }
             }

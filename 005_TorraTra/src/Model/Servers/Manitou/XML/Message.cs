@@ -56,12 +56,12 @@ namespace TorraTra.Model.Servers.Manitou.XML
         {
             // GetType() builds the serializer for the derived class, so the root element comes
             // from its XmlRoot, e.g. Packet.
-            var x = new XmlSerializer(GetType());
+            var serializer = new XmlSerializer(GetType());
             using (var stream = new MemoryStream())
             {
                 using (var xtw = new ManitouXMLTextWriter(stream, null))
                 {
-                    x.Serialize(xtw, this, Namespaces);
+                    serializer.Serialize(xtw, this, Namespaces);
                     return stream.ToArray();
                 }
             }
