@@ -59,7 +59,7 @@ namespace DeviceLib.FendatorSmart
             {
                 int loginId = NET_SDK_Login(Device.Address, Device.Port, Device.Username, Device.Password);
                 ((FendatorSmartDevice)Device).LoginId = loginId;
-                isConnected = loginId != -1;
+                isConnected = loginId != UNINITIALIZED;
 
                 if (isConnected)
                 {
