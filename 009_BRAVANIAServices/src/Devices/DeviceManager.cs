@@ -88,7 +88,7 @@ public class DeviceManager : IDeviceManager, IDisposable
     {
         IDeviceLibServiceBase forced = new DeviceLibServiceUnknown(new UnknownDevice(address, port, user, password, rtspPort));
         HashSet<Task<IDeviceLibServiceBase>> brandTasks = new HashSet<Task<IDeviceLibServiceBase>>();
-        IDeviceLibServiceBase firstAttempt = default;
+        IDeviceLibServiceBase lastAttempt = default;
 
         if (vendor == DeviceVendorEnum.UNKNOWN || vendor == DeviceVendorEnum.UNIVIEW)
         {
@@ -143,15 +143,15 @@ public class DeviceManager : IDeviceManager, IDisposable
 
             try
             {
-                IDeviceLibServiceBase lastAttempt = firstCompleted.Result;
+                IDeviceLibServiceBase attempt = firstCompleted.Result;
                 brandTasks.Remove(firstCompleted);
 
-                if (SDKFounded(lastAttempt))
+                if (SDKFounded(attempt))
                 {
-                    return lastAttempt;
+                    return attempt;
                 }
 
-                firstAttempt = lastAttempt;
+                lastAttempt = attempt;
             }
             catch
             {
@@ -159,12 +159,12 @@ public class DeviceManager : IDeviceManager, IDisposable
             }
         }
 
-        if (firstAttempt?.Device != null)
+        if (lastAttempt?.Device != null)
         {
-            firstAttempt.Device.SetConnLevel(ConnectivityLevel.None);
+            lastAttempt.Device.SetConnLevel(ConnectivityLevel.None);
         }
 
-        return firstAttempt ?? forced;
+        return lastAttempt ?? forced;
     }
 
     public IDeviceLibServiceBase CreateDevice(string appKey, string secretKey)
