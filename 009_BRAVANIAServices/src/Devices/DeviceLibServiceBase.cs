@@ -97,7 +97,7 @@ namespace BRAVANIA.Services.Devices
                         progressDone = aDownloadProgress == 100;
                         // A file of 4096 bytes or more counts as finished even if progress never
                         // reports 100.
-                        fileLooksDone = System.IO.File.Exists(destPath) && new System.IO.FileInfo(destPath).Length >= 4096;
+                        fileLooksDone = File.Exists(destPath) && new FileInfo(destPath).Length >= 4096;
                         if (!progressDone && !fileLooksDone && tries < maxAttempts)
                         {
                             await Task.Delay(5_000);
@@ -114,7 +114,7 @@ namespace BRAVANIA.Services.Devices
                     string mp4Path = aVideoDownloadDetails.Item2;
                     // The same 4096-byte threshold decides attachment, so a timed-out download
                     // that left enough data on disk is still attached.
-                    if (System.IO.File.Exists(mp4Path) && new System.IO.FileInfo(mp4Path).Length >= 4096)
+                    if (File.Exists(mp4Path) && new FileInfo(mp4Path).Length >= 4096)
                     {
                         args?.AttachVideo(Tuple.Create(aChannelNumber, mp4Path));
                     }
