@@ -137,8 +137,7 @@ namespace TorraTra.Model.Servers.Manitou
                     }
                     catch (SocketException e)
                     {
-                        string logPrefix = "CRA Manitou";
-                        BRAVANIALogger.ErrorStatus(logPrefix,
+                        BRAVANIALogger.ErrorStatus("CRA Manitou",
                             $"sender: CommType :: socket_error_code {e.SocketErrorCode.ToString()} :: Server {Address}:{Port} not connected :: Check the IP and Port");
                         // Socket failures log the socket error code; any other exception is logged
                         // with its details. Both set isFaulted for the cleanup in finally.
@@ -267,8 +266,7 @@ namespace TorraTra.Model.Servers.Manitou
             {
                 // A refused or unreachable server only logs here and leaves Connected unchanged.
                 // The timer keeps its one-minute period and tries again.
-                string logPrefix = "CRA Manitou | " + Signal.EVCODE_TEST;
-                BRAVANIALogger.ErrorStatus(logPrefix,
+                BRAVANIALogger.ErrorStatus("CRA Manitou | " + Signal.EVCODE_TEST,
                     $"sender: ServerConnectionCheckerTimerCallback :: socket_error_code {e.SocketErrorCode.ToString()} :: Server {Address}:{Port} not connected");
             }
             catch (Exception e)
@@ -1019,8 +1017,7 @@ namespace TorraTra.Model.Servers.Manitou
                         // leave isRejected false, which exits the loop as well.
                         isRejected = sockExc.ErrorCode == WSAECONNREFUSED;
 
-                        string logPrefix = "CRA Manitou | " + deviceId;
-                        BRAVANIALogger.ErrorStatus(logPrefix,
+                        BRAVANIALogger.ErrorStatus("CRA Manitou | " + deviceId,
                             $"sender: sendToServerAsync :: socket_error_code {sockExc.SocketErrorCode.ToString()} :: Server {Address}:{Port} not connected :: UUID {alarmUniqueID}");
                         if (isRejected)
                         {
