@@ -150,7 +150,7 @@ public sealed class GatewayManager : IGatewayManager
                 // allowed by the device manager, and both licensing keys present. A missing device
                 // manager counts as not allowed.
                 if (!isRunningCheckEzvizDevice
-                    && (ctx.DeviceManager?.AllowedBrands[BRAVANIA.Global.EZVIZ_STRING] ?? false)
+                    && (ctx.DeviceManager?.AllowedBrands[Global.EZVIZ_STRING] ?? false)
                     && !string.IsNullOrEmpty(ctx.LicensingViewModel?.AppKey)
                     && !string.IsNullOrEmpty(ctx.LicensingViewModel?.SecretKey))
                 {
@@ -188,7 +188,7 @@ public sealed class GatewayManager : IGatewayManager
         // none.
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | InitTimerChecks",
+            BRAVANIALogger.Error("GatewayManager | InitTimerChecks",
                 new InvalidOperationException("GatewayManager.Initialize must be called before InitTimerChecks."));
             return;
         }
@@ -199,9 +199,9 @@ public sealed class GatewayManager : IGatewayManager
             const int panelsDirectiveStartSeconds = 60;
             // All three settings are parsed before any timer is created. A non-numeric value
             // throws FormatException, the catch below logs it, and no timer starts.
-            int serverStatusMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Server_Status_Minutes"));
-            int healthMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Health_Minutes"));
-            int checkDiskMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Check_Disk_Status_Minutes"));
+            int serverStatusMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Server_Status_Minutes"));
+            int healthMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Health_Minutes"));
+            int checkDiskMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Check_Disk_Status_Minutes"));
 
             // This helper parses its own interval setting. If that throws, the catch skips every
             // timer scheduled after it.
@@ -222,12 +222,12 @@ public sealed class GatewayManager : IGatewayManager
             // the same setting again for the period.
             SetCheckDiskStatusTimer(host, checkDiskMinutes);
             // The thread dump timer starts only when the setting is exactly "1".
-            SetDevicesThreadsTimer(BRAVANIA.Global.GetGlobalConfig("Bool_Log_Threads") == "1");
+            SetDevicesThreadsTimer(Global.GetGlobalConfig("Bool_Log_Threads") == "1");
         }
         catch (Exception ex)
         {
             // Timers created before the failure keep running, and those after it are not created.
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | InitTimerChecks", ex);
+            BRAVANIALogger.Error("GatewayManager | InitTimerChecks", ex);
         }
     }
 
@@ -334,7 +334,7 @@ public sealed class GatewayManager : IGatewayManager
                 {
                     // This inner catch does its own logging because the runner is given the Silent
                     // policy for this callback.
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | SetDevicesThreadsTimer", ex);
+                    BRAVANIALogger.Error("GatewayManager | SetDevicesThreadsTimer", ex);
                 }
             }, TimerErrorPolicy.Silent, null),
             delay: TimeSpan.FromSeconds(30),
@@ -501,7 +501,7 @@ public sealed class GatewayManager : IGatewayManager
                         {
                             // Errors inside the background task are logged here, because the
                             // runner only sees errors raised before the task is started.
-                            BRAVANIA.BRAVANIALogger.Error("CheckOfflineDevicesTimer", ex);
+                            BRAVANIALogger.Error("CheckOfflineDevicesTimer", ex);
                         }
                     });
                 },
@@ -631,8 +631,8 @@ public sealed class GatewayManager : IGatewayManager
                 });
 
                 // The globals are overwritten on each tick with the fresh counts, not added to.
-                BRAVANIA.Global.AlarmsCallbackRegistered = alarmsCallbackRegistered;
-                BRAVANIA.Global.ExceptionsCallbackRegistered = exceptionsCallbackRegistered;
+                Global.AlarmsCallbackRegistered = alarmsCallbackRegistered;
+                Global.ExceptionsCallbackRegistered = exceptionsCallbackRegistered;
                 BRAVANIALogger.InfoStatus("AlarmsRegistered", $"alarms_callback_registered: {alarmsCallbackRegistered}");
                 BRAVANIALogger.InfoStatus("ExceptionsRegistered", $"exceptions_callback_registered: {exceptionsCallbackRegistered}");
 
@@ -741,7 +741,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices",
+            BRAVANIALogger.Error("GatewayManager | LoadInitialDevices",
                 new InvalidOperationException("GatewayManager.Initialize must be called before LoadInitialDevices."));
             return;
         }
@@ -751,7 +751,7 @@ public sealed class GatewayManager : IGatewayManager
             // A null collection is logged and no load task is started.
             if (host.Devices == null)
             {
-                BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", new InvalidOperationException("Devices returned null."));
+                BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", new InvalidOperationException("Devices returned null."));
                 return;
             }
 
@@ -764,7 +764,7 @@ public sealed class GatewayManager : IGatewayManager
             // Reached only for exceptions raised while starting the load, after which the host
             // resets its collection.
             host.ResetDevicesCollectionOnLoadFailure();
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", ex);
+            BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", ex);
         }
     }
 
@@ -788,7 +788,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | AddImportedDeviceList",
+            BRAVANIALogger.Error("GatewayManager | AddImportedDeviceList",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -827,7 +827,7 @@ public sealed class GatewayManager : IGatewayManager
                 // user message.
                 if (DeviceViewModelValidation.CheckDuplicity(device, target))
                 {
-                    BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
+                    BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
                     Interlocked.Increment(ref devicesWrongConfiguration);
                     duplicatesCount++;
                     continue;
@@ -904,7 +904,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | ImportFromSmartPSS",
+            BRAVANIALogger.Error("GatewayManager | ImportFromSmartPSS",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return 0;
         }
@@ -941,7 +941,7 @@ public sealed class GatewayManager : IGatewayManager
             // Duplicates are logged, counted for the user message and skipped.
             if (DeviceViewModelValidation.CheckDuplicity(newDevice, devicesCollection))
             {
-                BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{newDevice.FriendlyName}' (ID: {newDevice.DeviceID}) is already present. Skipping import.");
+                BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{newDevice.FriendlyName}' (ID: {newDevice.DeviceID}) is already present. Skipping import.");
                 duplicatesCount++;
                 continue;
             }
@@ -985,7 +985,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase",
+            BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -1089,7 +1089,7 @@ public sealed class GatewayManager : IGatewayManager
                             // user.
                             if (!string.IsNullOrEmpty(connectionStringTemp))
                             {
-                                BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
+                                BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
                                 duplicatesCount++;
                             }
                             Interlocked.Increment(ref devicesWrongConfiguration);
@@ -1133,7 +1133,7 @@ public sealed class GatewayManager : IGatewayManager
                 catch (Exception ex)
                 {
                     // A failing row is logged and the loop moves on to the next row.
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase", ex);
+                    BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase", ex);
                 }
             }
 
@@ -1171,7 +1171,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices",
+            BRAVANIALogger.Error("GatewayManager | BuildDevices",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -1230,7 +1230,7 @@ public sealed class GatewayManager : IGatewayManager
                             {
                                 // A failed save is logged, but the device is still counted as
                                 // initialized below.
-                                BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices", "Error al almacenar el device en la base de datos.", ex);
+                                BRAVANIALogger.Error("GatewayManager | BuildDevices", "Error al almacenar el device en la base de datos.", ex);
                             }
                         }
 
@@ -1245,7 +1245,7 @@ public sealed class GatewayManager : IGatewayManager
                     // Makes sure an unexpected error does not leave the device showing as
                     // connecting.
                     device.IsConnecting = false;
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices", "Comprobar que no se haya cerrado la aplicación mientras se creaban los dispositivos.", ex);
+                    BRAVANIALogger.Error("GatewayManager | BuildDevices", "Comprobar que no se haya cerrado la aplicación mientras se creaban los dispositivos.", ex);
                 }
             }).ConfigureAwait(false);
         }
@@ -1314,7 +1314,7 @@ public sealed class GatewayManager : IGatewayManager
                 // row is skipped with a warning.
                 if (alarmInVideo is null)
                 {
-                    BRAVANIA.BRAVANIALogger.Warning(device.LogPrefix, "Can not get the alarmInVideo because the VideoMatrix is not configured during import.");
+                    BRAVANIALogger.Warning(device.LogPrefix, "Can not get the alarmInVideo because the VideoMatrix is not configured during import.");
                     continue;
                 }
 
@@ -1336,12 +1336,12 @@ public sealed class GatewayManager : IGatewayManager
             // device is handled on this thread.
             device.VideoMatrix = videoMatrix;
             DevicePersistenceService.SaveDeviceVideoMatrixSync(device);
-            BRAVANIA.BRAVANIALogger.Info(device.LogPrefix, $"VideoMatrix imported from database for device ID {originalDeviceID}.");
+            BRAVANIALogger.Info(device.LogPrefix, $"VideoMatrix imported from database for device ID {originalDeviceID}.");
         }
         catch (Exception ex)
         {
             // Any error is logged, and the build of the device goes on without the import.
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | ImportVideoMatrixFromDatabase", $"Error importing VideoMatrix for device {device?.DeviceID}", ex);
+            BRAVANIALogger.Error("GatewayManager | ImportVideoMatrixFromDatabase", $"Error importing VideoMatrix for device {device?.DeviceID}", ex);
         }
     }
 
@@ -1366,7 +1366,7 @@ public sealed class GatewayManager : IGatewayManager
     /// </summary>
     private static void LogReadDevicesOK(int total, int disconnected, string source)
     {
-        BRAVANIA.BRAVANIALogger.InfoStatus("[ReadDevices_OK]", $"Total {total} :: Source {source} :: disconnected_by_default {disconnected}");
+        BRAVANIALogger.InfoStatus("[ReadDevices_OK]", $"Total {total} :: Source {source} :: disconnected_by_default {disconnected}");
     }
 
     private static void LogReadDevicesNoOK(int total, string source)
@@ -1374,7 +1374,7 @@ public sealed class GatewayManager : IGatewayManager
         // Logs only when at least one device was rejected.
         if (total > 0)
         {
-            BRAVANIA.BRAVANIALogger.InfoStatus("[ReadDevices_NoOK]", $"Total {total} :: Source {source} :: Devices with wrong configuration.");
+            BRAVANIALogger.InfoStatus("[ReadDevices_NoOK]", $"Total {total} :: Source {source} :: Devices with wrong configuration.");
         }
     }
     #endregion
