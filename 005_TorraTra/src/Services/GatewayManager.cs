@@ -710,8 +710,8 @@ public sealed class GatewayManager : IGatewayManager
         checkArcServerTimer = scheduler.Schedule(() =>
             TimerCallbackRunner.Run("arc_server_exception", () =>
             {
-                ServerViewModel? createdServerSaved = ctx.Server;
-                if (createdServerSaved is null)
+                ServerViewModel? server = ctx.Server;
+                if (server is null)
                 {
                     BRAVANIALogger.Info("arcserver_status", "server is null :: Server no creado, no existe conexión con el ARC Server porque desde BRAVANIA no se ha creado la instancia. Creando e iniciando...");
                     // When no server exists, the tick creates one and returns, so its connection
@@ -720,7 +720,7 @@ public sealed class GatewayManager : IGatewayManager
                     return;
                 }
 
-                if (!createdServerSaved.Connected)
+                if (!server.Connected)
                 {
                     // A server that exists but is not connected is reinitialized on this tick.
                     ctx.ReinitServer();
@@ -1163,11 +1163,11 @@ public sealed class GatewayManager : IGatewayManager
     /// Prepares the devices, optionally stores them in the database, then sets up their
     /// self-monitoring and starts the check timers.
     /// </summary>
-    /// <param name="grouped">Device collection to build.</param>
+    /// <param name="devices">Device collection to build.</param>
     /// <param name="storeInDb">Whether the devices should be stored in SQLite.</param>
     /// <param name="connectionStringTemp">Temporary connection string for backups.</param>
     /// <param name="devicesOriginalIdMap">Map of new device instances to original database IDs.</param>
-    private async Task BuildDevicesInternal(DeviceViewModel[] grouped, bool storeInDb, string? connectionStringTemp = null, Dictionary<DeviceViewModel, int>? devicesOriginalIdMap = null)
+    private async Task BuildDevicesInternal(DeviceViewModel[] devices, bool storeInDb, string? connectionStringTemp = null, Dictionary<DeviceViewModel, int>? devicesOriginalIdMap = null)
     {
         if (host is null)
         {
@@ -1190,7 +1190,7 @@ public sealed class GatewayManager : IGatewayManager
 
         try
         {
-            await Parallel.ForEachAsync(grouped, linkedOptions, async (device, cancellationToken) =>
+            await Parallel.ForEachAsync(devices, linkedOptions, async (device, cancellationToken) =>
             {
                 try
                 {
@@ -1263,14 +1263,14 @@ public sealed class GatewayManager : IGatewayManager
         LicensingViewModel licenseViewModel = host.LicensingViewModel;
         // The server is read once, and the subscription delegate below uses this captured value
         // for every device.
-        ServerViewModel? createdServerSaved = host.Server;
+        ServerViewModel? server = host.Server;
 
         // Subscribe callbacks and alarms for all devices in one pass.
-        foreach (DeviceViewModel device in grouped.Where(d => DeviceViewModelValidation.IsValid(d, false) && !d.IsEzvizDevice() && !d.IsDisconnected))
+        foreach (DeviceViewModel device in devices.Where(d => DeviceViewModelValidation.IsValid(d, false) && !d.IsEzvizDevice() && !d.IsDisconnected))
         {
             // Self-monitoring is set up only for valid non-EZVIZ devices not marked as
             // disconnected, and each receives the total number of devices in this batch.
-            device.SetSelfMonitoring(licenseViewModel.AppKey!, licenseViewModel.SecretKey!, host.ManageCallbacksForDevice, d => createdServerSaved?.SubscribeToEvents(d), grouped.Length);
+            device.SetSelfMonitoring(licenseViewModel.AppKey!, licenseViewModel.SecretKey!, host.ManageCallbacksForDevice, d => server?.SubscribeToEvents(d), devices.Length);
         }
 
         // Initial check timers init.
