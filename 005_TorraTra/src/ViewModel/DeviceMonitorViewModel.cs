@@ -940,16 +940,16 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
         }
 
         // VALIDAR CONEXIÓN AL DISPOSITIVO (Solo con la nube de Univiews)
-        DeviceVendorEnum? vendorEnumNull = selectedDevice.DeviceVendor?.VendorEnum;
+        DeviceVendorEnum? vendorEnum = selectedDevice.DeviceVendor?.VendorEnum;
         // If no vendor object is set, the vendor enum is derived from the stored vendor string.
         // The Uniview string gives Uniview and the FendatorSmart string gives FendatorInternational.
         // Any other string leaves it null, which later skips the connection probe.
-        if (vendorEnumNull == null && !string.IsNullOrEmpty(selectedDevice.Vendor))
+        if (vendorEnum == null && !string.IsNullOrEmpty(selectedDevice.Vendor))
         {
             if (selectedDevice.Vendor == Global.UNIVIEW_STRING)
-                vendorEnumNull = DeviceVendorEnum.UNIVIEW;
+                vendorEnum = DeviceVendorEnum.UNIVIEW;
             else if (selectedDevice.Vendor == Global.SAFIRESMART_STRING)
-                vendorEnumNull = DeviceVendorEnum.FENDATOR;
+                vendorEnum = DeviceVendorEnum.FENDATOR;
         }
 
         // A failed or declined probe returns before EndEdit, so the device stays in edit mode with
@@ -963,7 +963,7 @@ public sealed class DeviceMonitorViewModel : INotifyPropertyChanged, IDisposable
                 selectedDevice.Password,
                 selectedDevice.RTSPPort,
                 selectedDevice.DeviceID,
-                vendorEnumNull) || selectedDevice != device)
+                vendorEnum) || selectedDevice != device)
             return;
 
         // FIN VALIDACIÓN
