@@ -701,12 +701,12 @@ namespace TorraTra.ViewModel
                 // Uniview devices reached through the SQS path skip the online check below. That
                 // means SQS is enabled and the device is either P2P or has a username containing
                 // '@'.
-                bool univiewSubscribingIgnorance = isUniview && Global.IsSqsEnabled && ((aDevice.IsP2P.HasValue && aDevice.IsP2P.Value) || aDevice.Username.Contains('@'));
+                bool isUniviewSqsDevice = isUniview && Global.IsSqsEnabled && ((aDevice.IsP2P.HasValue && aDevice.IsP2P.Value) || aDevice.Username.Contains('@'));
 
                 // Otherwise the device needs an OK status or ONLINE connectivity. For example, an
                 // error status with ONLINE connectivity still subscribes, while an error status
                 // that is offline returns here.
-                if (!univiewSubscribingIgnorance && aDevice.Status != DeviceStatus.EVERYTHING_OK && aDevice.ConnectivityLevel != DeviceViewModel.ConnectivityLevels.ONLINE)
+                if (!isUniviewSqsDevice && aDevice.Status != DeviceStatus.EVERYTHING_OK && aDevice.ConnectivityLevel != DeviceViewModel.ConnectivityLevels.ONLINE)
                 {
                     return;
                 }
@@ -884,7 +884,7 @@ namespace TorraTra.ViewModel
         private void _alarmEventHandler(object sender, GenericEventArgs args)
         {
             if(!IsArcForwardingEnabled())
-                          {
+            {
                 return;
             }
 
@@ -973,9 +973,9 @@ namespace TorraTra.ViewModel
 
             string theDeviceID = DevicesIdsStore.GetDeviceId(device.DeviceID, args.LoginId, args.Vendor, alarmUniqueId: args.AlarmUniqueId);
 
-                        // Same attachment split as _alarmEventHandler, with the alarm unique ID
-                        // passed on both paths.
-                        if (args.AllMediaAttachments.Count == 0)
+            // Same attachment split as _alarmEventHandler, with the alarm unique ID
+            // passed on both paths.
+            if (args.AllMediaAttachments.Count == 0)
             {
                 this.theArcServer.handleMotionDetectionEvent(theDeviceID, args.Changeset, alarmUniqueId: args.AlarmUniqueId, args.Vendor.GetDescription());
                 return;
@@ -1036,7 +1036,7 @@ namespace TorraTra.ViewModel
 
             string theDeviceID = DevicesIdsStore.GetDeviceId(device.DeviceID, args.LoginId, args.Vendor, alarmUniqueId: args.AlarmUniqueId);
 
-                        if (args.AllMediaAttachments.Count == 0)
+            if (args.AllMediaAttachments.Count == 0)
             {
                 this.theArcServer.handleExitRegionEvent(theDeviceID, args.Changeset, args.AlarmUniqueId, args.Vendor.GetDescription());
                 return;
@@ -1175,6 +1175,6 @@ namespace TorraTra.ViewModel
             return validInput;
         }
 
-        #endregion Public Methods
+        #endregion Exposed Methods
     }
 }
