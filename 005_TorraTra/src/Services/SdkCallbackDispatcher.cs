@@ -112,16 +112,16 @@ namespace TorraTra.Services
                 // The same GUID goes to the lookup and to the wrapper, so their log lines for this
                 // one event can be matched.
                 string callbackId = Guid.NewGuid().ToString();
-                bool forceAlarmEventReport = false;
+                bool isIgnoredEvent = false;
 
                 // Only report type 0 reads stAlarmInfo.dwAlarmType. For any other report type the
                 // flag stays false and the fallback stays allowed.
                 if (pstReportInfo.dwReportType == 0)
-                    forceAlarmEventReport = ignoredEvents.Contains(pstReportInfo.stAlarmInfo.dwAlarmType);
+                    isIgnoredEvent = ignoredEvents.Contains(pstReportInfo.stAlarmInfo.dwAlarmType);
 
                 // Example: dwReportType 0 with dwAlarmType 1421 gives reportDeviceIdUnknown false.
                 // Any alarm type outside the list, or a nonzero report type, gives true.
-                Device? device = SearchUniviewDevice(lpUserID, callbackId, reportDeviceIdUnknown: !forceAlarmEventReport);
+                Device? device = SearchUniviewDevice(lpUserID, callbackId, reportDeviceIdUnknown: !isIgnoredEvent);
 
                 if (device != null)
                     using (var univiewWrapper = new DeviceLib.Uniview.SDKWrapperUniview(device))
@@ -167,10 +167,10 @@ namespace TorraTra.Services
             try
             {
                 // Validar que devices no sea null o esté vacío
-                IReadOnlyList<DeviceViewModel> Devs = Devices();
+                IReadOnlyList<DeviceViewModel> devices = Devices();
                 // No device is returned while the registry is empty or while any device's
                 // RestartSDKs() returns true, so callbacks arriving then are not passed on.
-                if (Devs.Count == 0 || Devs.Any(x => x?.RestartSDKs() == true))
+                if (devices.Count == 0 || devices.Any(x => x?.RestartSDKs() == true))
                 {
                     return null;
                 }
@@ -179,7 +179,7 @@ namespace TorraTra.Services
                 // no entry. It never decides the result.
                 var deviceLibIdFromCallback = DevicesIdsStore.UniviewIntPtr.ContainsKey(lpUserID) ? DevicesIdsStore.UniviewIntPtr[lpUserID] : null;
                 // If two devices share a handle, the first one in registry order wins.
-                var deviceFromCallback = Devs
+                var deviceFromCallback = devices
                             .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.UNIVIEW)
                             .Where(x => x?.deviceLibService?.Device is UniviewDevice device && device.theDevHandle == lpUserID)
                             .FirstOrDefault()?
@@ -199,7 +199,7 @@ namespace TorraTra.Services
                     // Fallback is the first online Uniview device in registry order, whatever its
                     // handle. The log line records both the searched handle and the substituted
                     // one.
-                    Device? onlineDevice = Devs
+                    Device? onlineDevice = devices
                     .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.UNIVIEW)
                     .Where(x => x.deviceLibService?.Device?.IsOnline == true)
                     .FirstOrDefault()?
@@ -243,7 +243,7 @@ namespace TorraTra.Services
             }
             catch (Exception ex)
             {
-                BRAVANIA.BRAVANIALogger.Error("PerformAlarmCallbackFendatorSmart", "Error en el callback de alarma Fendator Smart.", ex);
+                BRAVANIALogger.Error("PerformAlarmCallbackFendatorSmart", "Error en el callback de alarma Fendator Smart.", ex);
             }
         }
 
@@ -264,7 +264,7 @@ namespace TorraTra.Services
             }
             catch (Exception ex)
             {
-                BRAVANIA.BRAVANIALogger.Error("PerformExceptionCallbackFendatorSmart", "Error en el callback de excepción Fendator Smart.", ex);
+                BRAVANIALogger.Error("PerformExceptionCallbackFendatorSmart", "Error en el callback de excepción Fendator Smart.", ex);
             }
         }
 
@@ -278,12 +278,12 @@ namespace TorraTra.Services
         {
             try
             {
-                var Devs = Devices();
+                var devices = Devices();
                 // The correlation suffix is left out of the log lines when no id is supplied.
                 var uuidPart = string.IsNullOrEmpty(correlationId) ? "" : $" | {Global.UUID_STRING}: {correlationId}";
 
                 var deviceLibIdFromCallback = DevicesIdsStore.FendatorSmart.ContainsKey(lUserID) ? DevicesIdsStore.FendatorSmart[lUserID] : null;
-                var deviceFromCallback = Devs
+                var deviceFromCallback = devices
                 .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.T_SASM)
                 .Where(x => x?.deviceLibService?.Device is FendatorSmartDevice device && device.LoginId == lUserID)
                 .FirstOrDefault()?
@@ -297,7 +297,7 @@ namespace TorraTra.Services
 
                 if (deviceFromCallback == null)
                 {
-                    deviceFromCallback = Devs
+                    deviceFromCallback = devices
                     .Where(x => x?.deviceLibService?.Device != null && x.DeviceVendor?.VendorEnum == DeviceVendorEnum.T_SASM)
                     .Where(x => x.deviceLibService?.Device?.IsOnline == true)
                     .FirstOrDefault()?
@@ -351,14 +351,14 @@ namespace TorraTra.Services
             }
 
             // Alarm-silence watchdog (UNIVIEW): fuerza re-registro si el DVR está online pero las alarmas cesaron.
-            int calbackSilenceRefreshMinutes = 0;
+            int callbackSilenceRefreshMinutes = 0;
             // A missing or non-numeric setting leaves 0, which turns the silence check off.
             // Convert.ToInt32 of null also gives 0.
-            try { calbackSilenceRefreshMinutes = Convert.ToInt32(Global.GetGlobalConfig("Callback_Silence_Refresh_Minutes")); } catch { }
+            try { callbackSilenceRefreshMinutes = Convert.ToInt32(Global.GetGlobalConfig("Callback_Silence_Refresh_Minutes")); } catch { }
 
             // The check runs only for online Uniview devices that have no re-registration already
             // pending.
-            if (!device.PendingSdkCallbackRegistration && bIsOnline && calbackSilenceRefreshMinutes > 0 && device.DevVendor == DeviceLib.DeviceVendor.UNIVIEW)
+            if (!device.PendingSdkCallbackRegistration && bIsOnline && callbackSilenceRefreshMinutes > 0 && device.DevVendor == DeviceLib.DeviceVendor.UNIVIEW)
             {
                 DateTime lastAlarmUtc = device.LastAlarmCallbackUtc;
                 // The value is truncated to whole minutes, so 29.9 minutes of silence counts as
@@ -368,7 +368,7 @@ namespace TorraTra.Services
                 // Example: with a setting of 30 and a last alarm 45 minutes ago, 45 >= 30, so the
                 // flags below are reset. A MinValue stamp is skipped, so a device with no recorded
                 // alarm is never forced by this check.
-                if (lastAlarmUtc != DateTime.MinValue && minutesSilent >= calbackSilenceRefreshMinutes)
+                if (lastAlarmUtc != DateTime.MinValue && minutesSilent >= callbackSilenceRefreshMinutes)
                 {
                     BRAVANIALogger.WarningStatus(aCurrent.LogPrefix, $"[callback_alarm_silence] No alarms in {minutesSilent} minutes while ONLINE — forcing SDK callback re-registration");
 
