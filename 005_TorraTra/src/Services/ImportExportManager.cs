@@ -52,7 +52,7 @@ namespace TorraTra.Services
         {
             try
             {
-                System.IO.File.Copy(DatabaseManager.DATABASE_FILE, aPath, true);
+                File.Copy(DatabaseManager.DATABASE_FILE, aPath, true);
             }
             catch (Exception e)
             {
@@ -166,13 +166,13 @@ namespace TorraTra.Services
                         }
 
                         // Columns 6 to 8 are optional. A row of exactly six fields gets 0, an
-                        // empty string and the brand '<IMPORTED>', and a non-numeric column 6 also
+                        // empty string and the group '<IMPORTED>', and a non-numeric column 6 also
                         // becomes 0.
-                        string previousCloudDeviceId = aDevice.Length > 7 ? aDevice[7] : string.Empty;
-                        int smartPmsPort = aDevice.Length > 6 && int.TryParse(aDevice[6], out int parsedSmartPmsPort)
-                            ? parsedSmartPmsPort
+                        string secretKey = aDevice.Length > 7 ? aDevice[7] : string.Empty;
+                        int rtspPort = aDevice.Length > 6 && int.TryParse(aDevice[6], out int parsedRtspPort)
+                            ? parsedRtspPort
                             : 0;
-                        string brand = aDevice.Length > 8 && !string.IsNullOrWhiteSpace(aDevice[8])
+                        string group = aDevice.Length > 8 && !string.IsNullOrWhiteSpace(aDevice[8])
                             ? aDevice[8]
                             : "<IMPORTED>";
 
@@ -186,10 +186,10 @@ namespace TorraTra.Services
                             Convert.ToInt32(aDevice[3]),
                             aDevice[4],
                             aDevice[5],
-                            brand,
+                            group,
                             string.Empty,
-                            smartPmsPort,
-                            previousCloudDeviceId,
+                            rtspPort,
+                            secretKey,
                             false,
                             0));
                     }
