@@ -196,7 +196,7 @@ public sealed class GatewayManager : IGatewayManager
         try
         {
             // The first ARC server check runs one minute after the timers are set up.
-            const int panelsDirectiveStartSeconds = 60;
+            const int arcServerStartSeconds = 60;
             // All three settings are parsed before any timer is created. A non-numeric value
             // throws FormatException, the catch below logs it, and no timer starts.
             int serverStatusMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Server_Status_Minutes"));
@@ -209,15 +209,15 @@ public sealed class GatewayManager : IGatewayManager
             SetDevicesBackupTimer();
             SetDevicesBackupDeleteTimer();
             SetLogPortsDeleteTimer();
-            SetCheckArcServerTimer(host, panelsDirectiveStartSeconds, serverStatusMinutes);
+            SetCheckArcServerTimer(host, arcServerStartSeconds, serverStatusMinutes);
 
             // Counts devices not marked as disconnected, ignoring null entries. A null collection
             // counts as zero.
             int connectedDevicesCount = (host.Devices?.Where(x => x != null && !x.IsDisconnected).Count()) ?? 0;
             // The first health check waits 10 seconds per connected device: 30 devices give 300
             // seconds, and 0 devices give no delay at all.
-            int genericTimerSeconds = connectedDevicesCount * 10;
-            SetDevicesHealthTimer(host, genericTimerSeconds, healthMinutes);
+            int healthStartSeconds = connectedDevicesCount * 10;
+            SetDevicesHealthTimer(host, healthStartSeconds, healthMinutes);
             // The disk interval is passed as the first-run delay in minutes, and the helper reads
             // the same setting again for the period.
             SetCheckDiskStatusTimer(host, checkDiskMinutes);
@@ -700,7 +700,7 @@ public sealed class GatewayManager : IGatewayManager
     /// <summary>
     /// Periodically makes sure the ARC server instance exists and is connected.
     /// </summary>
-    private void SetCheckArcServerTimer(IGatewayHost ctx, int genericTimerStartSeconds, int periodMinutes)
+    private void SetCheckArcServerTimer(IGatewayHost ctx, int startSeconds, int periodMinutes)
     {
         if (checkArcServerTimer != null)
         {
@@ -727,7 +727,7 @@ public sealed class GatewayManager : IGatewayManager
                     BRAVANIALogger.Info("arcserver_status", "Server reiniciado porque no estaba conectado.");
                 }
             }, TimerErrorPolicy.LogError, null),
-            TimeSpan.FromSeconds(genericTimerStartSeconds),
+            TimeSpan.FromSeconds(startSeconds),
             TimeSpan.FromMinutes(periodMinutes));
     }
     #endregion
