@@ -318,7 +318,7 @@ public sealed class GatewayManager : IGatewayManager
                     writer.WriteLine($"================= BRAVANIA TASKS DUMP AT {DateTime.Now} =================");
                     writer.WriteLine();
 
-                    // Reads the internal BRAVANIA statistics dictionary directly instead of naive PID matching.
+                    // Reads the internal BRAVANIA statistics dictionary directly.
                     var bravaniaTaskCounts = TaskExtension.GetAllTaskCounts();
                     // Names with a count of zero are dropped, so only names with running work are
                     // written, highest count first.
