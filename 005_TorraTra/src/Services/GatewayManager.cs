@@ -150,7 +150,7 @@ public sealed class GatewayManager : IGatewayManager
                 // allowed by the device manager, and both licensing keys present. A missing device
                 // manager counts as not allowed.
                 if (!isRunningCheckEzvizDevice
-                    && (ctx.DeviceManager?.AllowedBrands[BRAVANIA.Global.EZVIZ_STRING] ?? false)
+                    && (ctx.DeviceManager?.AllowedBrands[Global.EZVIZ_STRING] ?? false)
                     && !string.IsNullOrEmpty(ctx.LicensingViewModel?.AppKey)
                     && !string.IsNullOrEmpty(ctx.LicensingViewModel?.SecretKey))
                 {
@@ -188,7 +188,7 @@ public sealed class GatewayManager : IGatewayManager
         // none.
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | InitTimerChecks",
+            BRAVANIALogger.Error("GatewayManager | InitTimerChecks",
                 new InvalidOperationException("GatewayManager.Initialize must be called before InitTimerChecks."));
             return;
         }
@@ -196,12 +196,12 @@ public sealed class GatewayManager : IGatewayManager
         try
         {
             // The first ARC server check runs one minute after the timers are set up.
-            const int panelsDirectiveStartSeconds = 60;
+            const int arcServerStartSeconds = 60;
             // All three settings are parsed before any timer is created. A non-numeric value
             // throws FormatException, the catch below logs it, and no timer starts.
-            int serverStatusMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Server_Status_Minutes"));
-            int healthMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Health_Minutes"));
-            int checkDiskMinutes = Convert.ToInt32(BRAVANIA.Global.GetGlobalConfig("Timer_Check_Disk_Status_Minutes"));
+            int serverStatusMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Server_Status_Minutes"));
+            int healthMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Health_Minutes"));
+            int checkDiskMinutes = Convert.ToInt32(Global.GetGlobalConfig("Timer_Check_Disk_Status_Minutes"));
 
             // This helper parses its own interval setting. If that throws, the catch skips every
             // timer scheduled after it.
@@ -209,25 +209,25 @@ public sealed class GatewayManager : IGatewayManager
             SetDevicesBackupTimer();
             SetDevicesBackupDeleteTimer();
             SetLogPortsDeleteTimer();
-            SetCheckArcServerTimer(host, panelsDirectiveStartSeconds, serverStatusMinutes);
+            SetCheckArcServerTimer(host, arcServerStartSeconds, serverStatusMinutes);
 
             // Counts devices not marked as disconnected, ignoring null entries. A null collection
             // counts as zero.
             int connectedDevicesCount = (host.Devices?.Where(x => x != null && !x.IsDisconnected).Count()) ?? 0;
             // The first health check waits 10 seconds per connected device: 30 devices give 300
             // seconds, and 0 devices give no delay at all.
-            int genericTimerSeconds = connectedDevicesCount * 10;
-            SetDevicesHealthTimer(host, genericTimerSeconds, healthMinutes);
+            int healthStartSeconds = connectedDevicesCount * 10;
+            SetDevicesHealthTimer(host, healthStartSeconds, healthMinutes);
             // The disk interval is passed as the first-run delay in minutes, and the helper reads
             // the same setting again for the period.
             SetCheckDiskStatusTimer(host, checkDiskMinutes);
             // The thread dump timer starts only when the setting is exactly "1".
-            SetDevicesThreadsTimer(BRAVANIA.Global.GetGlobalConfig("Bool_Log_Threads") == "1");
+            SetDevicesThreadsTimer(Global.GetGlobalConfig("Bool_Log_Threads") == "1");
         }
         catch (Exception ex)
         {
             // Timers created before the failure keep running, and those after it are not created.
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | InitTimerChecks", ex);
+            BRAVANIALogger.Error("GatewayManager | InitTimerChecks", ex);
         }
     }
 
@@ -318,7 +318,7 @@ public sealed class GatewayManager : IGatewayManager
                     writer.WriteLine($"================= BRAVANIA TASKS DUMP AT {DateTime.Now} =================");
                     writer.WriteLine();
 
-                    // Reads the internal BRAVANIA statistics dictionary directly instead of naive PID matching.
+                    // Reads the internal BRAVANIA statistics dictionary directly.
                     var bravaniaTaskCounts = TaskExtension.GetAllTaskCounts();
                     // Names with a count of zero are dropped, so only names with running work are
                     // written, highest count first.
@@ -334,7 +334,7 @@ public sealed class GatewayManager : IGatewayManager
                 {
                     // This inner catch does its own logging because the runner is given the Silent
                     // policy for this callback.
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | SetDevicesThreadsTimer", ex);
+                    BRAVANIALogger.Error("GatewayManager | SetDevicesThreadsTimer", ex);
                 }
             }, TimerErrorPolicy.Silent, null),
             delay: TimeSpan.FromSeconds(30),
@@ -501,7 +501,7 @@ public sealed class GatewayManager : IGatewayManager
                         {
                             // Errors inside the background task are logged here, because the
                             // runner only sees errors raised before the task is started.
-                            BRAVANIA.BRAVANIALogger.Error("CheckOfflineDevicesTimer", ex);
+                            BRAVANIALogger.Error("CheckOfflineDevicesTimer", ex);
                         }
                     });
                 },
@@ -631,8 +631,8 @@ public sealed class GatewayManager : IGatewayManager
                 });
 
                 // The globals are overwritten on each tick with the fresh counts, not added to.
-                BRAVANIA.Global.AlarmsCallbackRegistered = alarmsCallbackRegistered;
-                BRAVANIA.Global.ExceptionsCallbackRegistered = exceptionsCallbackRegistered;
+                Global.AlarmsCallbackRegistered = alarmsCallbackRegistered;
+                Global.ExceptionsCallbackRegistered = exceptionsCallbackRegistered;
                 BRAVANIALogger.InfoStatus("AlarmsRegistered", $"alarms_callback_registered: {alarmsCallbackRegistered}");
                 BRAVANIALogger.InfoStatus("ExceptionsRegistered", $"exceptions_callback_registered: {exceptionsCallbackRegistered}");
 
@@ -700,7 +700,7 @@ public sealed class GatewayManager : IGatewayManager
     /// <summary>
     /// Periodically makes sure the ARC server instance exists and is connected.
     /// </summary>
-    private void SetCheckArcServerTimer(IGatewayHost ctx, int genericTimerStartSeconds, int periodMinutes)
+    private void SetCheckArcServerTimer(IGatewayHost ctx, int startSeconds, int periodMinutes)
     {
         if (checkArcServerTimer != null)
         {
@@ -710,8 +710,8 @@ public sealed class GatewayManager : IGatewayManager
         checkArcServerTimer = scheduler.Schedule(() =>
             TimerCallbackRunner.Run("arc_server_exception", () =>
             {
-                ServerViewModel? createdServerSaved = ctx.Server;
-                if (createdServerSaved is null)
+                ServerViewModel? server = ctx.Server;
+                if (server is null)
                 {
                     BRAVANIALogger.Info("arcserver_status", "server is null :: Server no creado, no existe conexión con el ARC Server porque desde BRAVANIA no se ha creado la instancia. Creando e iniciando...");
                     // When no server exists, the tick creates one and returns, so its connection
@@ -720,14 +720,14 @@ public sealed class GatewayManager : IGatewayManager
                     return;
                 }
 
-                if (!createdServerSaved.Connected)
+                if (!server.Connected)
                 {
                     // A server that exists but is not connected is reinitialized on this tick.
                     ctx.ReinitServer();
                     BRAVANIALogger.Info("arcserver_status", "Server reiniciado porque no estaba conectado.");
                 }
             }, TimerErrorPolicy.LogError, null),
-            TimeSpan.FromSeconds(genericTimerStartSeconds),
+            TimeSpan.FromSeconds(startSeconds),
             TimeSpan.FromMinutes(periodMinutes));
     }
     #endregion
@@ -741,7 +741,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices",
+            BRAVANIALogger.Error("GatewayManager | LoadInitialDevices",
                 new InvalidOperationException("GatewayManager.Initialize must be called before LoadInitialDevices."));
             return;
         }
@@ -751,7 +751,7 @@ public sealed class GatewayManager : IGatewayManager
             // A null collection is logged and no load task is started.
             if (host.Devices == null)
             {
-                BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", new InvalidOperationException("Devices returned null."));
+                BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", new InvalidOperationException("Devices returned null."));
                 return;
             }
 
@@ -764,7 +764,7 @@ public sealed class GatewayManager : IGatewayManager
             // Reached only for exceptions raised while starting the load, after which the host
             // resets its collection.
             host.ResetDevicesCollectionOnLoadFailure();
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", ex);
+            BRAVANIALogger.Error("GatewayManager | LoadInitialDevices", ex);
         }
     }
 
@@ -788,7 +788,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | AddImportedDeviceList",
+            BRAVANIALogger.Error("GatewayManager | AddImportedDeviceList",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -827,7 +827,7 @@ public sealed class GatewayManager : IGatewayManager
                 // user message.
                 if (DeviceViewModelValidation.CheckDuplicity(device, target))
                 {
-                    BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
+                    BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
                     Interlocked.Increment(ref devicesWrongConfiguration);
                     duplicatesCount++;
                     continue;
@@ -904,7 +904,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | ImportFromSmartPSS",
+            BRAVANIALogger.Error("GatewayManager | ImportFromSmartPSS",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return 0;
         }
@@ -941,7 +941,7 @@ public sealed class GatewayManager : IGatewayManager
             // Duplicates are logged, counted for the user message and skipped.
             if (DeviceViewModelValidation.CheckDuplicity(newDevice, devicesCollection))
             {
-                BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{newDevice.FriendlyName}' (ID: {newDevice.DeviceID}) is already present. Skipping import.");
+                BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{newDevice.FriendlyName}' (ID: {newDevice.DeviceID}) is already present. Skipping import.");
                 duplicatesCount++;
                 continue;
             }
@@ -985,7 +985,7 @@ public sealed class GatewayManager : IGatewayManager
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase",
+            BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -1089,7 +1089,7 @@ public sealed class GatewayManager : IGatewayManager
                             // user.
                             if (!string.IsNullOrEmpty(connectionStringTemp))
                             {
-                                BRAVANIA.BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
+                                BRAVANIALogger.WarningStatus("[import_duplicate]", $"Device '{device.FriendlyName}' (ID: {device.DeviceID}) is already present. Skipping import.");
                                 duplicatesCount++;
                             }
                             Interlocked.Increment(ref devicesWrongConfiguration);
@@ -1133,7 +1133,7 @@ public sealed class GatewayManager : IGatewayManager
                 catch (Exception ex)
                 {
                     // A failing row is logged and the loop moves on to the next row.
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase", ex);
+                    BRAVANIALogger.Error("GatewayManager | LoadDevicesFromDatabase", ex);
                 }
             }
 
@@ -1163,15 +1163,15 @@ public sealed class GatewayManager : IGatewayManager
     /// Prepares the devices, optionally stores them in the database, then sets up their
     /// self-monitoring and starts the check timers.
     /// </summary>
-    /// <param name="grouped">Device collection to build.</param>
+    /// <param name="devices">Device collection to build.</param>
     /// <param name="storeInDb">Whether the devices should be stored in SQLite.</param>
     /// <param name="connectionStringTemp">Temporary connection string for backups.</param>
     /// <param name="devicesOriginalIdMap">Map of new device instances to original database IDs.</param>
-    private async Task BuildDevicesInternal(DeviceViewModel[] grouped, bool storeInDb, string? connectionStringTemp = null, Dictionary<DeviceViewModel, int>? devicesOriginalIdMap = null)
+    private async Task BuildDevicesInternal(DeviceViewModel[] devices, bool storeInDb, string? connectionStringTemp = null, Dictionary<DeviceViewModel, int>? devicesOriginalIdMap = null)
     {
         if (host is null)
         {
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices",
+            BRAVANIALogger.Error("GatewayManager | BuildDevices",
                 new InvalidOperationException("GatewayManager.Initialize must be called first."));
             return;
         }
@@ -1190,7 +1190,7 @@ public sealed class GatewayManager : IGatewayManager
 
         try
         {
-            await Parallel.ForEachAsync(grouped, linkedOptions, async (device, cancellationToken) =>
+            await Parallel.ForEachAsync(devices, linkedOptions, async (device, cancellationToken) =>
             {
                 try
                 {
@@ -1230,7 +1230,7 @@ public sealed class GatewayManager : IGatewayManager
                             {
                                 // A failed save is logged, but the device is still counted as
                                 // initialized below.
-                                BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices", "Error al almacenar el device en la base de datos.", ex);
+                                BRAVANIALogger.Error("GatewayManager | BuildDevices", "Error al almacenar el device en la base de datos.", ex);
                             }
                         }
 
@@ -1245,7 +1245,7 @@ public sealed class GatewayManager : IGatewayManager
                     // Makes sure an unexpected error does not leave the device showing as
                     // connecting.
                     device.IsConnecting = false;
-                    BRAVANIA.BRAVANIALogger.Error("GatewayManager | BuildDevices", "Comprobar que no se haya cerrado la aplicación mientras se creaban los dispositivos.", ex);
+                    BRAVANIALogger.Error("GatewayManager | BuildDevices", "Comprobar que no se haya cerrado la aplicación mientras se creaban los dispositivos.", ex);
                 }
             }).ConfigureAwait(false);
         }
@@ -1263,14 +1263,14 @@ public sealed class GatewayManager : IGatewayManager
         LicensingViewModel licenseViewModel = host.LicensingViewModel;
         // The server is read once, and the subscription delegate below uses this captured value
         // for every device.
-        ServerViewModel? createdServerSaved = host.Server;
+        ServerViewModel? server = host.Server;
 
         // Subscribe callbacks and alarms for all devices in one pass.
-        foreach (DeviceViewModel device in grouped.Where(d => DeviceViewModelValidation.IsValid(d, false) && !d.IsEzvizDevice() && !d.IsDisconnected))
+        foreach (DeviceViewModel device in devices.Where(d => DeviceViewModelValidation.IsValid(d, false) && !d.IsEzvizDevice() && !d.IsDisconnected))
         {
             // Self-monitoring is set up only for valid non-EZVIZ devices not marked as
             // disconnected, and each receives the total number of devices in this batch.
-            device.SetSelfMonitoring(licenseViewModel.AppKey!, licenseViewModel.SecretKey!, host.ManageCallbacksForDevice, d => createdServerSaved?.SubscribeToEvents(d), grouped.Length);
+            device.SetSelfMonitoring(licenseViewModel.AppKey!, licenseViewModel.SecretKey!, host.ManageCallbacksForDevice, d => server?.SubscribeToEvents(d), devices.Length);
         }
 
         // Initial check timers init.
@@ -1314,7 +1314,7 @@ public sealed class GatewayManager : IGatewayManager
                 // row is skipped with a warning.
                 if (alarmInVideo is null)
                 {
-                    BRAVANIA.BRAVANIALogger.Warning(device.LogPrefix, "Can not get the alarmInVideo because the VideoMatrix is not configured during import.");
+                    BRAVANIALogger.Warning(device.LogPrefix, "Can not get the alarmInVideo because the VideoMatrix is not configured during import.");
                     continue;
                 }
 
@@ -1336,12 +1336,12 @@ public sealed class GatewayManager : IGatewayManager
             // device is handled on this thread.
             device.VideoMatrix = videoMatrix;
             DevicePersistenceService.SaveDeviceVideoMatrixSync(device);
-            BRAVANIA.BRAVANIALogger.Info(device.LogPrefix, $"VideoMatrix imported from database for device ID {originalDeviceID}.");
+            BRAVANIALogger.Info(device.LogPrefix, $"VideoMatrix imported from database for device ID {originalDeviceID}.");
         }
         catch (Exception ex)
         {
             // Any error is logged, and the build of the device goes on without the import.
-            BRAVANIA.BRAVANIALogger.Error("GatewayManager | ImportVideoMatrixFromDatabase", $"Error importing VideoMatrix for device {device?.DeviceID}", ex);
+            BRAVANIALogger.Error("GatewayManager | ImportVideoMatrixFromDatabase", $"Error importing VideoMatrix for device {device?.DeviceID}", ex);
         }
     }
 
@@ -1366,7 +1366,7 @@ public sealed class GatewayManager : IGatewayManager
     /// </summary>
     private static void LogReadDevicesOK(int total, int disconnected, string source)
     {
-        BRAVANIA.BRAVANIALogger.InfoStatus("[ReadDevices_OK]", $"Total {total} :: Source {source} :: disconnected_by_default {disconnected}");
+        BRAVANIALogger.InfoStatus("[ReadDevices_OK]", $"Total {total} :: Source {source} :: disconnected_by_default {disconnected}");
     }
 
     private static void LogReadDevicesNoOK(int total, string source)
@@ -1374,7 +1374,7 @@ public sealed class GatewayManager : IGatewayManager
         // Logs only when at least one device was rejected.
         if (total > 0)
         {
-            BRAVANIA.BRAVANIALogger.InfoStatus("[ReadDevices_NoOK]", $"Total {total} :: Source {source} :: Devices with wrong configuration.");
+            BRAVANIALogger.InfoStatus("[ReadDevices_NoOK]", $"Total {total} :: Source {source} :: Devices with wrong configuration.");
         }
     }
     #endregion
