@@ -83,7 +83,7 @@ public static class ApplicationShutdownService
         }
         catch (Exception ex)
         {
-            BRAVANIA.BRAVANIALogger.Debug("Dispose DeviceMonitorViewModel", ex);
+            BRAVANIALogger.Debug("Dispose DeviceMonitorViewModel", ex);
         }
     }
 }

@@ -50,9 +50,9 @@ namespace TorraTra.Services
         {
             try
             {
-                if (Directory.Exists($@"{BRAVANIA.Global.LOG_BASEDIR}\temp"))
+                if (Directory.Exists($@"{Global.LOG_BASEDIR}\temp"))
                 {
-                    Directory.Delete($@"{BRAVANIA.Global.LOG_BASEDIR}\temp", true);
+                    Directory.Delete($@"{Global.LOG_BASEDIR}\temp", true);
                 }
             }
             catch
