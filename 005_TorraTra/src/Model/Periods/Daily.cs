@@ -31,18 +31,18 @@ namespace TorraTra.Model.Periods
                 DateTime now = DateTime.Now;
                 // Milliseconds of the current time are dropped, so the computed delay can run up
                 // to one second long.
-                TimeSpan ipDeviceUpdateTime = new TimeSpan(now.Hour, now.Minute, now.Second);
+                TimeSpan currentTimeOfDay = new TimeSpan(now.Hour, now.Minute, now.Second);
                 TimeSpan userCfgUpdateTime = new TimeSpan(hour, minutes, 0);
 
                 // Equal times give a zero delay. Example: at 22:30:00 with 06:15 configured, the
                 // delay is 06:15 + (24:00 − 22:30) = 7 h 45 min.
-                if (userCfgUpdateTime.CompareTo(ipDeviceUpdateTime) >= 0)
+                if (userCfgUpdateTime.CompareTo(currentTimeOfDay) >= 0)
                 {
-                    dueTime = userCfgUpdateTime.Subtract(ipDeviceUpdateTime);
+                    dueTime = userCfgUpdateTime.Subtract(currentTimeOfDay);
                 }
                 else
                 {
-                    dueTime = userCfgUpdateTime.Add(TimeSpan.FromDays(1).Subtract(ipDeviceUpdateTime));
+                    dueTime = userCfgUpdateTime.Add(TimeSpan.FromDays(1).Subtract(currentTimeOfDay));
                 }
                 return dueTime;
             }
