@@ -24,8 +24,8 @@ namespace TorraTra.Services
         {
             // The session is assigned before ShowDialog, so the view has it for the whole time the
             // modal window is open.
-            var v = new ExportDevicesView { ExportSession = session };
-            v.ShowDialog();
+            var dialog = new ExportDevicesView { ExportSession = session };
+            dialog.ShowDialog();
         }
 
         public bool ShowConfirmation(
@@ -91,8 +91,8 @@ namespace TorraTra.Services
             // The window type follows the CRATech server type from the licensing view model.
             // Softguard, Avante and any unlisted value share the VDM dialog, and Standalone shares
             // the S24 dialog.
-            var server = hostViewModel.LicensingViewModel.CRATech;
-            Window dialog = server switch
+            var serverType = hostViewModel.LicensingViewModel.CRATech;
+            Window dialog = serverType switch
             {
                 ServerType.Manitou => new ManitouServerSettingsDialog(hostViewModel),
                 ServerType.SBN => new SBNServerSettingsDialog(hostViewModel),
