@@ -16,8 +16,7 @@ public sealed class SystemTimerScheduler : IGatewayScheduler
     public ITimerHandle Schedule(Action callback, TimeSpan delay, TimeSpan period)
     {
         // A null callback makes each tick do nothing.
-        var t = new Timer(_ => callback?.Invoke(), null, delay, period);
-        return new TimerHandle(t);
+        return new TimerHandle(new Timer(_ => callback?.Invoke(), null, delay, period));
     }
 
     private sealed class TimerHandle : ITimerHandle
