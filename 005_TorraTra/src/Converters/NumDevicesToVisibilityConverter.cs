@@ -27,7 +27,7 @@ namespace TorraTra.Converters
         {
             var value = (int)aValue;
             // True only when the value is exactly 100.
-            return value == 100 ? true : false;
+            return value == 100;
         }
         public object ConvertBack(object aValue, Type aTargetType, object aParameter, CultureInfo aCulture)
         {
