@@ -28,15 +28,15 @@ public static class ApplicationArcGatewayState
     {
         // The accessor is called on every check, so it always sees whichever view model is
         // current.
-        ServerViewModel s = serverAccessor();
-        if (s == null)
+        ServerViewModel server = serverAccessor();
+        if (server == null)
         {
             return false;
         }
 
-        if (s.SelectedServer is ServerType.Manitou or ServerType.SBN)
+        if (server.SelectedServer is ServerType.Manitou or ServerType.SBN)
         {
-            return s.Connected;
+            return server.Connected;
         }
 
         // VDM, Softguard, Avante and any other type are allowed without checking Connected.
