@@ -101,10 +101,10 @@ public sealed class DeviceMonitorApplicationService : IDeviceMonitorApplicationS
 
     public void ImportDevicesFromDatabaseFile(string inputPath)
     {
-        // DatabaseManager first prepares the file, and the gateway then loads devices from the
-        // returned path, not from the original one.
-        var preparedPath = DatabaseManager.PrepareImportDatabase(inputPath);
-        gatewayManager.LoadDevicesFromDatabaseTask(preparedPath);
+        // DatabaseManager first prepares the file, and the gateway then loads devices through the
+        // returned connection string, not from the original path.
+        var connectionString = DatabaseManager.PrepareImportDatabase(inputPath);
+        gatewayManager.LoadDevicesFromDatabaseTask(connectionString);
     }
 
     public int ImportDevicesFromSmartPss()
