@@ -533,8 +533,8 @@ namespace BRAVANIA.Common.Database
                 return;
             }
 
-            object idDeviceProperty = deviceViewModel.GetType().GetProperty("IDDevice")?.GetValue(deviceViewModel);
-            int deviceId = (idDeviceProperty is int id) ? id : 0;
+            object idDeviceValue = deviceViewModel.GetType().GetProperty("IDDevice")?.GetValue(deviceViewModel);
+            int deviceId = (idDeviceValue is int id) ? id : 0;
 
             if (deviceId <= 0)
             {
@@ -558,8 +558,8 @@ namespace BRAVANIA.Common.Database
             // A null argument makes GetType throw. When IDDevice is missing, not positive or
             // VideoMatrix is null, the method returns without touching the database or logging.
             Type viewModelType = deviceViewModel.GetType();
-            object idDeviceProperty = viewModelType.GetProperty("IDDevice")?.GetValue(deviceViewModel);
-            int deviceId = (idDeviceProperty is int id) ? id : 0;
+            object idDeviceValue = viewModelType.GetProperty("IDDevice")?.GetValue(deviceViewModel);
+            int deviceId = (idDeviceValue is int id) ? id : 0;
 
             if (deviceId > 0)
             {
