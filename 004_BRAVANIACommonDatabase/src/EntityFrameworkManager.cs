@@ -274,7 +274,7 @@ namespace BRAVANIA.Common.Database
                     (m, joined) => new { m, joined }
                 )
                 .SelectMany(
-                    x => x.joined.Where(x => x.IDDevice == deviceId).DefaultIfEmpty(),
+                    x => x.joined.Where(r => r.IDDevice == deviceId).DefaultIfEmpty(),
                     (x, r) => new
                     {
                         SubscriptionName = x.m.SubscriptionName,
