@@ -11,7 +11,6 @@
  * SubscribeTo flags, and SaveDeviceInfoCore encrypts the password, inserts or updates the row,
  * then writes subscriptions and the video matrix.
  */
-using DatabaseManager = BRAVANIA.Common.Database.DatabaseManager;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Sqlite;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -1122,7 +1121,7 @@ namespace BRAVANIA.Common.Database
             if (videoMatrix == null || deviceId <= 0)
                 return;
 
-            System.Collections.IList items = videoMatrix.GetType().GetProperty("Items")?.GetValue(videoMatrix) as System.Collections.IList;
+            IList items = videoMatrix.GetType().GetProperty("Items")?.GetValue(videoMatrix) as IList;
             
             if (items == null || items.Count == 0)
                 return;
@@ -1197,7 +1196,7 @@ namespace BRAVANIA.Common.Database
                 context.RelChannelSelections.RemoveRange(oldSelections);
                 
                 // Guardar selecciones de canales usando el IDAlarmInVideo correcto
-                var channelsSelected = item.GetType().GetProperty("ChannelsSelected")?.GetValue(item) as System.Collections.IList;
+                var channelsSelected = item.GetType().GetProperty("ChannelsSelected")?.GetValue(item) as IList;
                 if (channelsSelected != null)
                 {
                     // ChannelIndex is the 0-based list position and each element must be a bool,
