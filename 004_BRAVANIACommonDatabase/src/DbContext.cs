@@ -27,7 +27,7 @@ namespace BRAVANIA.Common.Database
         }
 
         // Existing options constructor
-        public DbContext(Microsoft.EntityFrameworkCore.DbContextOptions<DbContext> options)
+        public DbContext(DbContextOptions<DbContext> options)
             : base(options)
         {
             InitializeSQLitePCL();
@@ -58,10 +58,10 @@ namespace BRAVANIA.Common.Database
                 if (!_isConfigured)
                 {
 
-                    SQLitePCL.Batteries_V2.Init();
+                    Batteries_V2.Init();
                     // Replaces the provider chosen by Init with the SQLite3 Multiple Ciphers build,
                     // so database files are opened through the encrypting engine.
-                    SQLitePCL.raw.SetProvider(new SQLite3Provider_sqlite3mc());
+                    raw.SetProvider(new SQLite3Provider_sqlite3mc());
 
                     _isConfigured = true;
                 }
@@ -69,7 +69,7 @@ namespace BRAVANIA.Common.Database
         }
 
 
-        protected override void OnConfiguring(Microsoft.EntityFrameworkCore.DbContextOptionsBuilder optionsBuilder)
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             // Options already configured by the caller win; otherwise the shared connection string
             // is used.
