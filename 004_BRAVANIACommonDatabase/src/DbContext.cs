@@ -18,7 +18,7 @@ namespace BRAVANIA.Common.Database
     /// </summary>
     public class DbContext : Microsoft.EntityFrameworkCore.DbContext
     {
-        // Add explicit parameterless constructor for DI
+        // Parameterless constructor for DI
         public DbContext() 
         {
             // Runs before any query, so the SQLCipher provider is already set when EF Core first
@@ -26,7 +26,7 @@ namespace BRAVANIA.Common.Database
             InitializeSQLitePCL();
         }
 
-        // Existing options constructor
+        // Options constructor
         public DbContext(DbContextOptions<DbContext> options)
             : base(options)
         {
