@@ -117,7 +117,7 @@ namespace DeviceLib.Ezviz
                     response.EnsureSuccessStatusCode();
 
                     var resultStr = await response.Content.ReadAsStringAsync();
-                    anInstance = Newtonsoft.Json.JsonConvert.DeserializeObject<EntrustedDeviceServerResponseRootObject>(resultStr);
+                    anInstance = JsonConvert.DeserializeObject<EntrustedDeviceServerResponseRootObject>(resultStr);
                 }
                 catch (Exception anException) 
                 {
