@@ -27,13 +27,13 @@ namespace DeviceLib.Ezviz
             string anURL = aPlatform + ONLINE_STATUS;
             // With the token "t1" and the serial "S9", this gives
             // "accessToken=t1&deviceSerial=S9".
-            string aRquestParams = ACCESS_TOKEN + anAccessTokenStr + DEVICE_SERIAL + aDeviceSerial;
+            string aRequestParams = ACCESS_TOKEN + anAccessTokenStr + DEVICE_SERIAL + aDeviceSerial;
             string resultStr = string.Empty;
             IntPtr aResult = 0;
             int lenRet = 0;
             try
             {
-                EzvizNetSDKCS.OpenSDK_HttpSendWithWait(anURL, aRquestParams, aRquestParams, ref aResult, ref lenRet);
+                EzvizNetSDKCS.OpenSDK_HttpSendWithWait(anURL, aRequestParams, aRequestParams, ref aResult, ref lenRet);
                 // Reads lenRet bytes at aResult as an ANSI string.
                 resultStr = Marshal.PtrToStringAnsi(aResult, lenRet);
             }
