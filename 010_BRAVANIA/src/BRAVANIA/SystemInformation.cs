@@ -33,9 +33,9 @@ namespace BRAVANIA
                 RegistryKey registry_key = null;
                 // 64bit or 32bit
                 if (Environment.Is64BitOperatingSystem)
-                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 else
-                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
                 // A missing key or value keeps the fallback id. Braces are trimmed, so "{ABC-123}"
                 // becomes "ABC-123". Both keys are closed when done.
