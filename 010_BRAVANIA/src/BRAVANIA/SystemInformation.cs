@@ -128,8 +128,8 @@ namespace BRAVANIA
             // machine, so 50 on 4 cores shows "12.50 %".
             cpuUsageCounter.NextValue();
             Thread.Sleep(200);
-            float cpuUSage = cpuUsageCounter.NextValue() / Environment.ProcessorCount;
-            return cpuUSage.ToString("F2") + " %";
+            float cpuUsage = cpuUsageCounter.NextValue() / Environment.ProcessorCount;
+            return cpuUsage.ToString("F2") + " %";
         }
 
         private string CalculateMemoryForPC(string processName)
