@@ -49,8 +49,7 @@ public class ApplicationService : Interfaces.IApplicationService
             }
             else
             {
-                string? logMessage = $"La aplicación se ha cerrado :: Solicitado por: {sender} :: PID: {currentPid}";
-                BRAVANIALogger.InfoStatus("[STOP_BRAVANIA]", logMessage);
+                BRAVANIALogger.InfoStatus("[STOP_BRAVANIA]", $"La aplicación se ha cerrado :: Solicitado por: {sender} :: PID: {currentPid}");
                 BRAVANIALogger.Dispose();
                 Process.GetProcessById((int)currentPid)?.Kill();
             }
