@@ -97,8 +97,8 @@ namespace BRAVANIA.Services.Security
         /// </summary>
         public void DecryptAppSettings(string enc_app_settings_file, AmazonS3Model amazonS3Model)
         {
-            Assembly currentAssembly = Assembly.GetEntryAssembly();
-            string jsonContent = DecryptEmbeddedResource(currentAssembly, enc_app_settings_file);
+            Assembly entryAssembly = Assembly.GetEntryAssembly();
+            string jsonContent = DecryptEmbeddedResource(entryAssembly, enc_app_settings_file);
 
             if (!string.IsNullOrWhiteSpace(jsonContent))
             {
