@@ -33,9 +33,9 @@ namespace BRAVANIA
                 RegistryKey registry_key = null;
                 // 64bit or 32bit
                 if (Environment.Is64BitOperatingSystem)
-                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 else
-                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+                    registry_key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
                 // A missing key or value keeps the fallback id. Braces are trimmed, so "{ABC-123}"
                 // becomes "ABC-123". Both keys are closed when done.
@@ -128,8 +128,8 @@ namespace BRAVANIA
             // machine, so 50 on 4 cores shows "12.50 %".
             cpuUsageCounter.NextValue();
             Thread.Sleep(200);
-            float cpuUSage = cpuUsageCounter.NextValue() / Environment.ProcessorCount;
-            return cpuUSage.ToString("F2") + " %";
+            float cpuUsage = cpuUsageCounter.NextValue() / Environment.ProcessorCount;
+            return cpuUsage.ToString("F2") + " %";
         }
 
         private string CalculateMemoryForPC(string processName)
