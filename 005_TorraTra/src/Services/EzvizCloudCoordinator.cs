@@ -72,7 +72,7 @@ namespace TorraTra.Services
         public void EzvizConnect(IEzvizSessionHost host)
         {
             // Connects only when the EZVIZ brand is allowed and both license keys are non-empty;
-            // otherwise all three host flags and the root device are cleared.
+            // otherwise both host flags and the root device are cleared.
             if (deviceManager.AllowedBrands[Global.EZVIZ_STRING] &&
                   !string.IsNullOrEmpty(licensing.AppKey) &&
                   !string.IsNullOrEmpty(licensing.SecretKey))
